@@ -1,0 +1,3 @@
+namespace LannoLio.Kalkyl.Vy;
+
+public enum Kantval { Alla, Yttre, TjockYttre, Underkant, TjockUnderkant, DubbelUnderkant, Överkant, Vänster, Höger, Ingen }
