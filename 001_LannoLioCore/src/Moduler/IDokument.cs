@@ -7,7 +7,7 @@ public interface IDokument
     IModul Modul { get; }
     /// <summary>Rubrik för fliken.</summary>
     string Titel { get; }
-    string Sökväg { get; }
+    string? Sökväg { get; }
     bool ÄrÄndrat { get; }
 
     /// <summary>Dokumentets skärmyta.</summary>
@@ -17,7 +17,10 @@ public interface IDokument
     event EventHandler TillståndÄndrat;
 
     /// <summary>Svarar false om användaren avbröt (t.ex. stängde i dialogrutan Spara som).</summary>
-    Task<bool> SparaAsync(bool somNy);
+    Task<bool> SparaAsync(bool alltidNyFil = false);
+
+    /// <summary>Dokumentet har sparats i molnet: det är inte längre ändrat och heter som i molnet.</summary>
+    void SparatIMolnet(string titel);
 
     /// <summary>Svarar false om kommandot inte känns igen.</summary>
     bool Utför(Kommando kommando);
@@ -30,5 +33,5 @@ public interface IDokument
     long Ändringsnummer => 0;
     Task SparaKopiaAsync(string sökväg) => Task.CompletedTask;
 
-    void Återställd(string titel, string sökväg) { }
+    void Återställd(string titel, string? sökväg) { }
 }

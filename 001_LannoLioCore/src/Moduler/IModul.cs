@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media;
+using LannoLio.Core.Moln;
 
 namespace LannoLio.Core.Moduler;
 
@@ -28,6 +29,8 @@ public interface IModul
 
     /// <summary>Färdiga mallar som modulen erbjuder.</summary>
     IReadOnlyList<Mall> Mallar => [];
+    /// <summary>Hur modulens dokument sparas i molnet; null om de inte kan det.</summary>
+    IMolnformat? Moln => null;
     /// <summary>Skapar ett nytt, tomt dokument av den här typen.</summary>
     IDokument SkapaNytt(IVärd värd);
     /// <summary>Öppnar dokumentet i sökvägen.</summary>
@@ -35,7 +38,7 @@ public interface IModul
 }
 
 /// <summary>En färdig dokumentmall; Skapa ger ett nytt dokument utifrån mallen.</summary>
-public sealed record Mall(string Namn, string Beskrivning, string Ikon, Func<IVärd, IDokument> Skapa);
+public sealed record Mall(string Namn, string Beskrivning, string? Ikon, Func<IVärd, IDokument> Skapa);
 
 /// <param name="Ändelser">Filändelser (eller filnamnsslut) som hör till typen.</param>
 public sealed record Filtyp(string Namn, params string[] Ändelser)

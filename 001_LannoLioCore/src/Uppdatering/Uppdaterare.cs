@@ -15,7 +15,7 @@ public sealed record NyVersion(string Version, string Adress, string Nyheter);
 public static class Uppdaterare
 {
     /// <summary>
-    /// Adressen till versionsfilen.
+    /// Adressen till versionsfilen, om inställningarna inte anger en annan.
     /// </summary>
     public const string Versionsfil = "https://ralrodex.se/program/lannolio/version.json";
 
@@ -64,7 +64,7 @@ public static class Uppdaterare
     {
         using var http = Klient(TimeSpan.FromSeconds(20), nuvarande);
         // Tidsstämpeln hindrar att en cache i mellanledet ger ett gammalt svar.
-        using var svar = await http.GetAsync($"{Versionsfil}?t={DateTime.UtcNow.Ticks}", ct);
+        using var svar = await http.GetAsync($"{Installningar.Inställningar.Nuvarande.Versionsfil}?t={DateTime.UtcNow.Ticks}", ct);
         if (svar.StatusCode == HttpStatusCode.NotFound)
             throw new InvalidOperationException("Versionsfilen finns inte på ralrodex.se än.");
         svar.EnsureSuccessStatusCode();
