@@ -244,12 +244,12 @@ public sealed partial class KalkylDokument : IDokument
             case Kommando.Ångra: _vy.Ångra(); break;
             case Kommando.GörOm: _vy.GörOm(); break;
             case Kommando.Kopiera: _ = _vy.KopieraAsync(klipp: false); break;
-            case Kommando.Klipp: _ = _vy.KopieraAsync(klipp: true); break;
-            case Kommando.Klistra: _ = _vy.KlistraInAsync(); break;
-            case Kommando.VäljAllt: _vy.Rutnät.MarkeraAllt(); break;
+            case Kommando.KlippUt: _ = _vy.KopieraAsync(klipp: true); break;
+            case Kommando.KlistraIn: _ = _vy.KlistraInAsync(); break;
+            case Kommando.MarkeraAllt: _vy.Rutnät.MarkeraAllt(); break;
             case Kommando.Radera: _vy.Radera(); break;
             case Kommando.ExporteraPdf: _ = PdfAsync(false); break;
-            case Kommando.SkrivUtPdf: _ = PdfAsync(true); break;
+            case Kommando.SkrivUt: _ = PdfAsync(true); break;
             default: return false;
         }
         return true;

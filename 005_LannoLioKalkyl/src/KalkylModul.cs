@@ -1,15 +1,15 @@
 /*
  * Registers the spreadsheet module with the host and supplies its identity, icon, colour,
- * templates and file types, and creates, opens and cloud-loads workbook documents. Templates and
- * cloud documents both pass through MolnKalkyl.Läs, which turns stored content into an Arbetsbok.
- * KalkylMoln reverses that path on save with MolnKalkyl.Skriv. The icon geometry and the cloud
+ * templates and file types, and creates, opens and cloud-loads workbook documents. Templates come
+ * from Kalkylmallar; cloud documents pass through MolnKalkyl.Läs, which turns stored content into
+ * an Arbetsbok. KalkylMoln reverses that path on save with MolnKalkyl.Skriv. The icon geometry and the cloud
  * format object are created on first use and cached in fields.
  */
 using Avalonia.Media;
-using LannoLio.Core.Mallar;
 using LannoLio.Core.Moln;
 using LannoLio.Core.Moduler;
 using LannoLio.Kalkyl.Filer;
+using LannoLio.Kalkyl.Mallar;
 using LannoLio.Kalkyl.Motor;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,19 +33,15 @@ public sealed class KalkylModul : IModul
     public Color Färg => Color.Parse("#2F8F5B");
     public bool ÄrTillgänglig => true;
 
-    public IReadOnlyList<Mall> Mallar
-    {
-        get
-        {
-            var lista = new List<Mall>();
-            // The list is rebuilt on every read. Each web template's builder fills the template
-            // workbook and reads it, discarding the shown-sheet index. It runs only when a
-            // document is created from the template, not while the list is built.
-            lista.AddRange(Webbmallar.För("kalkyl").Select(m => Mall(m.Namn, "Kalkyl",
-                () => MolnKalkyl.Läs(Webbmallar.Fyll(m.Bok), out _), Webbmallar.Ikon(m))));
-            return lista;
-        }
-    }
+    /// <summary>
+    /// The module's own templates (Kalkylmallar). Each builder runs only when a document is created
+    /// from the template, not while the list is built.
+    /// </summary>
+    public IReadOnlyList<Mall> Mallar =>
+    [
+        Mall("Hushållsbudget", "Budget och utfall per kategori, med ett cirkeldiagram", Kalkylmallar.Hushållsbudget, null),
+        Mall("Reseräkning", "Resor och milersättning med kilometersats", Kalkylmallar.Reseräkning, null),
+    ];
 
     /// <summary>
     /// The factory calls bygg on every invocation, so each document created from a template gets

@@ -40,6 +40,85 @@ internal static class DiagramOds
                 new XAttribute(Xlink + "show", "embed"),
                 new XAttribute(Xlink + "actuate", "onLoad")));
 
+    /// <summary>
+    /// Diagramobjektets <c>content.xml</c>, det som <see cref="Läs"/> läser tillbaka: diagramslag, rubrik,
+    /// förklaring, hela dataområdet och varje serie med sitt namn, sina värden och kategorierna.
+    /// </summary>
+    public static XDocument Innehåll(Kalkylblad blad, Diagram d)
+    {
+        Diagramdata data = Diagramdata.Läs(blad, d.Data, d.SerierIRader);
+        string klass = d.Typ switch
+        {
+            Diagramtyp.Stapel or Diagramtyp.LiggandeStapel => "chart:bar",
+            Diagramtyp.Linje => "chart:line",
+            Diagramtyp.Ring => "chart:ring",
+            _ => "chart:circle",
+        };
+        // Namnen står i första raden när serierna står i kolumner, annars i första kolumnen; kategorierna tvärtom.
+        bool namn = data.Serier.Any(s => s.NamnCell is not null), kategorier = data.Kategoriområde is not null;
+        bool förstaRaden = d.SerierIRader ? kategorier : namn, förstaKolumnen = d.SerierIRader ? namn : kategorier;
+        string etiketter = förstaRaden && förstaKolumnen ? "both" : förstaRaden ? "row" : förstaKolumnen ? "column" : "none";
+
+        XElement stilar = new(Office + "automatic-styles",
+            new XElement(Style + "style",
+                new XAttribute(Style + "name", "rityta"),
+                new XAttribute(Style + "family", "chart"),
+                new XElement(Style + "chart-properties",
+                    new XAttribute(Chart + "vertical", d.Typ == Diagramtyp.LiggandeStapel ? "true" : "false"))));
+        XElement rityta = new(Chart + "plot-area",
+            new XAttribute(Chart + "style-name", "rityta"),
+            new XAttribute(Table + "cell-range-address", Adress(blad.Namn, d.Data)),
+            new XAttribute(Chart + "series-source", d.SerierIRader ? "rows" : "columns"),
+            new XAttribute(Chart + "data-source-has-labels", etiketter),
+            new XElement(Chart + "axis",
+                new XAttribute(Chart + "dimension", "x"),
+                new XAttribute(Chart + "name", "primary-x"),
+                data.Kategoriområde is { } k
+                    ? new XElement(Chart + "categories", new XAttribute(Table + "cell-range-address", Adress(blad.Namn, k)))
+                    : null),
+            new XElement(Chart + "axis",
+                new XAttribute(Chart + "dimension", "y"),
+                new XAttribute(Chart + "name", "primary-y")));
+        for (int i = 0; i < data.Serier.Count; i++)
+        {
+            Dataserie s = data.Serier[i];
+            string färg = Hex(Diagramlayout.Färger[i % Diagramlayout.Färger.Length]);
+            stilar.Add(new XElement(Style + "style",
+                new XAttribute(Style + "name", $"serie{i + 1}"),
+                new XAttribute(Style + "family", "chart"),
+                new XElement(Style + "graphic-properties",
+                    new XAttribute(Draw + "fill-color", färg),
+                    new XAttribute(Svg + "stroke-color", färg))));
+            rityta.Add(new XElement(Chart + "series",
+                new XAttribute(Chart + "style-name", $"serie{i + 1}"),
+                new XAttribute(Chart + "values-cell-range-address", Adress(blad.Namn, s.Värdeområde)),
+                s.NamnCell is { } n ? new XAttribute(Chart + "label-cell-address", Adress(blad.Namn, new Område(n))) : null,
+                new XAttribute(Chart + "class", klass)));
+        }
+
+        return new XDocument(new XElement(Office + "document-content",
+            new XAttribute(XNamespace.Xmlns + "office", Office),
+            new XAttribute(XNamespace.Xmlns + "style", Style),
+            new XAttribute(XNamespace.Xmlns + "text", Text),
+            new XAttribute(XNamespace.Xmlns + "table", Table),
+            new XAttribute(XNamespace.Xmlns + "draw", Draw),
+            new XAttribute(XNamespace.Xmlns + "svg", Svg),
+            new XAttribute(XNamespace.Xmlns + "chart", Chart),
+            new XAttribute(Office + "version", "1.2"),
+            stilar,
+            new XElement(Office + "body",
+                new XElement(Office + "chart",
+                    new XElement(Chart + "chart",
+                        new XAttribute(Chart + "class", klass),
+                        new XAttribute(Svg + "width", Tum(d.Bredd)),
+                        new XAttribute(Svg + "height", Tum(d.Höjd)),
+                        d.Rubrik.Length > 0 ? new XElement(Chart + "title", new XElement(Text + "p", d.Rubrik)) : null,
+                        d.VisaFörklaring
+                            ? new XElement(Chart + "legend", new XAttribute(Chart + "legend-position", "end"))
+                            : null,
+                        rityta)))));
+    }
+
     private static string Tum(double bildpunkter) =>
         (bildpunkter / 96).ToString("0.####", CultureInfo.InvariantCulture) + "in";
 
@@ -95,7 +174,7 @@ internal static class DiagramOds
         Diagramtyp? typ = (string?)diagram.Attribute(Chart + "class") switch
         {
             // `vertical` avgör om staplarna ligger eller står.
-            "chart:bar" => liggande ? Diagramtyp.Stapel : Diagramtyp.Kolumn,
+            "chart:bar" => liggande ? Diagramtyp.LiggandeStapel : Diagramtyp.Stapel,
             "chart:line" or "chart:area" => Diagramtyp.Linje,
             "chart:circle" or "chart:ring" => Diagramtyp.Cirkel,
             _ => null

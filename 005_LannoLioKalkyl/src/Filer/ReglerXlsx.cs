@@ -140,7 +140,7 @@ internal static class ReglerXlsx
 
         var stil = Stil(cf.Style);
         if (cf.ConditionalFormatType == XLConditionalFormatType.ContainsText)
-            return new Formatregel(område, Villkor.Innehåller, Värde(1) is { Length: > 0 } text ? Okciterad(text)
+            return new Formatregel(område, Villkor.InnehållerText, Värde(1) is { Length: > 0 } text ? Okciterad(text)
                 : cf.Values.Values.FirstOrDefault()?.Value ?? "", "", stil);
         if (cf.ConditionalFormatType != XLConditionalFormatType.CellIs)
             return null;

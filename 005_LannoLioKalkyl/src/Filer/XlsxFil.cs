@@ -406,7 +406,7 @@ public static class XlsxFil
 
     private static void SkrivResultat(Kalkylblad blad, WorksheetPart del)
     {
-        foreach (var cell in del.Worksheet.Descendants<Cell>().Where(c => c.CellFormula != null))
+        foreach (var cell in del.Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().Where(c => c.CellFormula != null))
         {
             if (cell.CellReference?.Value is not { } referens || !CellAdress.FörsökTolka(referens, out var adress))
                 continue;

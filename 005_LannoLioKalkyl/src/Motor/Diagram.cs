@@ -1,5 +1,3 @@
-using LannoLio.Core.Excel;
-
 namespace LannoLio.Kalkyl.Motor;
 
 public sealed record Diagram

@@ -1,5 +1,3 @@
-using LannoLio.Core.Excel;
-
 namespace LannoLio.Kalkyl.Motor;
 
 /// <summary>En namngiven serie med sina värden.</summary>

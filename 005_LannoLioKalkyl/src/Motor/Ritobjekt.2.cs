@@ -6,7 +6,7 @@ namespace LannoLio.Kalkyl.Motor;
 /// Rak linje från (<see cref="X1"/>, <see cref="Y1"/>) till (<see cref="X2"/>, <see cref="Y2"/>).
 /// <see cref="Färg"/> är ett ARGB-värde.
 /// </summary>
-public sealed record RitLinje(double X1, double Y1, double X2, double Y2, uint Färg, double Tjocklek) : Ritobjekt;
+public sealed record RitLinje(double X1, double Y1, double X2, double Y2, uint Färg, double Tjocklek = 1) : Ritobjekt;
 
 /// <summary>
 /// Polylinje genom punkterna i <see cref="Punkter"/>.
@@ -28,4 +28,4 @@ public sealed record RitSektor(double X, double Y, double R, double Start, doubl
 /// Text vid (<see cref="X"/>, <see cref="Y"/>) med textstorlek <see cref="Storlek"/>.
 /// <see cref="Fet"/> är <c>true</c> för fetstil.
 /// </summary>
-public sealed record RitText(double X, double Y, string Text, double Storlek, uint Färg, Textjustering Justering, bool Fet = false) : Ritobjekt;
+public sealed record RitText(double X, double Y, string Text, double Storlek, uint Färg, Textjustering Justering = Textjustering.Vänster, bool Fet = false) : Ritobjekt;

@@ -107,6 +107,6 @@ internal sealed class Formatregeldialog : Regelfönster
                 Children = { villkor, värde1, och, värde2 } },
             Rubrik("Format"),
             stil, exempel, fel,
-        }, primära: new Control[] { ok, Avbryt("Avbryt") });
+        }, null, ok, Avbryt("Avbryt"));
     }
 }

@@ -1,5 +1,3 @@
-using LannoLio.Kalkyl.Motor.Formler.Ast;
-
 namespace LannoLio.Kalkyl.Motor.Formler;
 
 /// <summary>

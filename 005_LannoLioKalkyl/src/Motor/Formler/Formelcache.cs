@@ -1,6 +1,5 @@
 using System.Text;
 using LannoLio.Kalkyl.Motor;
-using LannoLio.Kalkyl.Motor.Formler.Ast;
 
 namespace LannoLio.Kalkyl.Motor.Formler;
 

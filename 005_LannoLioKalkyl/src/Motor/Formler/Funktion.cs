@@ -18,7 +18,7 @@ public sealed class Funktion
     /// <summary>Om funktionen är flyktig.</summary>
     public bool Flyktig { get; init; }
 
-    public required Func<Utvärderare, IReadOnlyList<Ast.Uttryck>, Värde> Beräkna { get; init; }
+    public required Func<Utvärderare, IReadOnlyList<Uttryck>, Värde> Beräkna { get; init; }
 
     public string? FilPrefix { get; init; }
 
