@@ -179,7 +179,7 @@ public sealed class SkrivDokument : IDokument
         // i minnet men försvinner nästa gång filen öppnas – varnas en gång per dokument,
         // med förslaget som löser det.
         if (!_txtVarningVisad && sökväg.EndsWith(".txt", StringComparison.OrdinalIgnoreCase)
-            && dok.Stycken.Any(s => s.Mall != Styckemall.Brödtext || s.Lista != Listtyp.Ingen
+            && dok.Stycken.Any(s => s.Mall != Formatmall.Normal || s.Lista != Listtyp.Ingen
                 || s.Bitar.Any(b => b.Format != Teckenformat.Standard)))
         {
             // The check looks at dok, the tree that was written; any paragraph with a non-body
@@ -210,6 +210,15 @@ public sealed class SkrivDokument : IDokument
         return Task.Run(() => Skrivfil.Spara(dok, sökväg));
     }
 
+    /// <summary>Sparat i molnet: dokumentet räknas som sparat och får molnets titel.</summary>
+    public void SparatIMolnet(string titel)
+    {
+        Titel = titel;
+        Redigerare.ÄrÄndrad = false;
+        ÄrÄndrat = false;
+        TillståndÄndrat?.Invoke(this, EventArgs.Empty);
+    }
+
     public void Återställd(string titel, string? sökväg)
     {
         Titel = titel;
@@ -230,15 +239,15 @@ public sealed class SkrivDokument : IDokument
             case Kommando.Ångra: r.Ångra(); break;
             case Kommando.GörOm: r.GörOm(); break;
             // The clipboard tasks are not awaited, so Utför returns true before the clipboard work
-            // ends; false here means cut, true means copy.
-            case Kommando.Klipp: _vy.Yta.KopieraAsync(false); break;
-            case Kommando.Kopiera: _vy.Yta.KopieraAsync(true); break;
-            case Kommando.Klistra: _vy.Yta.KlistraInAsync(); break;
+            // ends; true here means cut, false means copy.
+            case Kommando.KlippUt: _vy.Yta.KopieraAsync(true); break;
+            case Kommando.Kopiera: _vy.Yta.KopieraAsync(false); break;
+            case Kommando.KlistraIn: _vy.Yta.KlistraInAsync(); break;
             case Kommando.MarkeraAllt: r.MarkeraAllt(); break;
             case Kommando.Radera: r.Radera(false); break;
             // Not awaited either; PdfAsync catches its own errors and shows them as a message.
-            case Kommando.ExportPdf: PdfAsync(utskrift: false); break;
-            case Kommando.Skriv_ut: PdfAsync(utskrift: true); break;
+            case Kommando.ExporteraPdf: PdfAsync(utskrift: false); break;
+            case Kommando.SkrivUt: PdfAsync(utskrift: true); break;
             // False tells the caller the command was not handled here.
             default: return false;
         }

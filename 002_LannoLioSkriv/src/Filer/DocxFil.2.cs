@@ -114,12 +114,12 @@ public static partial class DocxFil
                     Type = TableWidthUnitValues.Dxa
                 },
                 new TableBorders(
-                    Kantdefinition<TopBorder>(topp),
-                    Kantdefinition<LeftBorder>(vänster),
-                    Kantdefinition<BottomBorder>(botten),
-                    Kantdefinition<RightBorder>(höger),
-                    Kantdefinition<InsideHorizontalBorder>(botten),
-                    Kantdefinition<InsideVerticalBorder>(vänster)),
+                    Kant<TopBorder>(topp),
+                    Kant<LeftBorder>(vänster),
+                    Kant<BottomBorder>(botten),
+                    Kant<RightBorder>(höger),
+                    Kant<InsideHorizontalBorder>(botten),
+                    Kant<InsideVerticalBorder>(vänster)),
                 new TableLayout { Type = TableLayoutValues.Fixed },
                 new TableCellMarginDefault(
                     new TopMargin { Width = "45", Type = TableWidthUnitValues.Dxa },

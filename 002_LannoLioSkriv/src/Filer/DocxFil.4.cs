@@ -13,7 +13,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using LannoLio.Skriv.Modell;
 using V = DocumentFormat.OpenXml.Wordprocessing;
-using LannoLio.Skriv.Tjänster;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Text;
@@ -65,55 +64,30 @@ public static partial class DocxFil
         var numrering = huvud.NumberingDefinitionsPart?.Numbering;
 
         var stycken = new List<Stycke>();
+        // Slår upp stilar, listor, bilder och länkar mot paketets delar.
+        var läsare = new Läsare
+        {
+            huvud = huvud, kommentarAv = kommentarAv, stilar = stilar, numrering = numrering,
+            varningar = varningar,
+        };
         foreach (var element in body.ChildElements)
         {
             // Only direct children of the body are visited, and kinds other than these three are
             // passed over. A content-control block contributes every paragraph nested anywhere
-            // inside it. The lambda lets LäsStycke look up each run's comment id in the map built
-            // above.
+            // inside it. Läsare.Kommentar lets LäsStycken look up each run's comment id in the map
+            // built above.
             if (element is Paragraph p)
-                stycken.AddRange(LäsStycke(p, MallFör, ListaFör, Listtyp, Bild,
-                    varningar, LänkFör, körning => kommentarAv.GetValueOrDefault(körning)));
+                stycken.AddRange(LäsStycken(p, läsare.MallFörStil, läsare.ListtypFörStil, läsare.ListtypFörNumrering,
+                    läsare.LäsBild, varningar, läsare.LänkAdress, läsare.Kommentar));
             else if (element is Table tabell)
-                Tabell(tabell);
+                LäsTabell(tabell, stycken, läsare.MallFörStil, läsare.ListtypFörStil, läsare.ListtypFörNumrering,
+                    läsare.LäsBild, varningar, läsare.LänkAdress, läsare.Kommentar);
             else if (element is SdtBlock sdt) // innehållsförteckningen ligger i ett inbyggt block
                 foreach (var inre in sdt.Descendants<Paragraph>())
-                    stycken.AddRange(LäsStycke(inre, MallFör, ListaFör, Listtyp, Bild,
-                        varningar, LänkFör, körning => kommentarAv.GetValueOrDefault(körning)));
+                    stycken.AddRange(LäsStycken(inre, läsare.MallFörStil, läsare.ListtypFörStil, läsare.ListtypFörNumrering,
+                        läsare.LäsBild, varningar, läsare.LänkAdress, läsare.Kommentar));
         }
 
-        void Tabell(Table tabell)
-        {
-            // Descendants also returns rows of tables nested inside cells, so those rows are added
-            // as rows here too.
-            var rader = tabell.Descendants<TableRow>().ToList();
-            for (var r = 0; r < rader.Count; r++)
-            {
-                var celler = rader[r].Elements<TableCell>().ToList();
-                // lodrät sammanslagning med nästa rad
-                List<TableCell> spann(TableCell k)
-                {
-                    // A cell that starts a vertical merge is paired with the first cell in the
-                    // next row that has any vMerge mark and the same grid span and first width. On
-                    // the last row, or when nothing matches, the cell stands alone. For example, a
-                    // restart cell of width 2000 above a continue cell of width 2000 yields a list
-                    // of both cells.
-                    if (k.TableCellProperties?.VerticalMerge?.Val?.Value != MergedCellValues.Restart
-                        || r + 1 >= rader.Count)
-                        return [k];
-                    var under = rader[r + 1].Elements<TableCell>().FirstOrDefault(n =>
-                        n.TableCellProperties?.VerticalMerge is not null
-                        && n.TableCellProperties.GridSpan?.Val?.Value == k.TableCellProperties.GridSpan?.Val?.Value
-                        && n.TableCellProperties.Elements<TableCellWidth>().FirstOrDefault()?.Width?.Value
-                            == k.TableCellProperties.Elements<TableCellWidth>().FirstOrDefault()?.Width?.Value);
-                    return under is null ? [k] : [k, .. spann(under)];
-                }
-                // Every row, including rows that only hold continuation cells, becomes one empty
-                // paragraph. It carries a RadCell with one list per cell and the row's cell count
-                // as Storlek.
-                stycken.Add(Stycke.Tomt with { Cell = new RadCell([.. celler.Select(spann)], Storlek: celler.Count) });
-            }
-        }
         // det sista stycket placeras inte i en tabellcell som stängs av ett stycke efter
         if (stycken.Count > 0 && stycken[^1].Cell is not null)
             stycken.Add(Stycke.Tomt);
@@ -132,8 +106,11 @@ public static partial class DocxFil
         var startnummer = sektion?.GetFirstChild<PageNumberType>()?.Start?.Value;
         // A missing start value compares unequal to 0, so this flag is false only when numbering
         // explicitly starts at 0.
-        dokument.Sidnumrering = new Sidnumrering(egenFörstaSida, startnummer != 0);
-        dokument.Sidformat = LäsSidformat(sektion);
+        dokument = dokument with
+        {
+            Sidnumrering = new Sidnumrering(egenFörstaSida, startnummer != 0),
+            Sidformat = LäsSidformat(sektion),
+        };
 
         var kommentarer = huvud.WordprocessingCommentsPart?.Comments;
         if (kommentarer is not null)
@@ -165,6 +142,26 @@ public static partial class DocxFil
             dokument = dokument with { Kommentarer = [.. lista] };
         }
         return new Inläsning(dokument, varningar.ToList());
+
+        // Sidhuvudet eller sidfoten som gäller för sidorna i allmänhet.
+        Sidtext SidtextFör<TRef, TDel>(Func<TDel, OpenXmlElement?> rot)
+            where TRef : HeaderFooterReferenceType where TDel : OpenXmlPart
+        {
+            TRef? referens = sektion?.Elements<TRef>()
+                .FirstOrDefault(r => r.Type is null || r.Type.Value == HeaderFooterValues.Default);
+            if (referens?.Id?.Value is not { } id)
+                return Sidtext.Tom;
+            try
+            {
+                return huvud.GetPartById(id) is TDel del && rot(del) is { } element
+                    ? TolkaSidtext(element)
+                    : Sidtext.Tom;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                return Sidtext.Tom;
+            }
+        }
     }
 
     private static Sidtext TolkaSidtext(OpenXmlElement rot)
@@ -183,10 +180,10 @@ public static partial class DocxFil
             switch (element)
             {
                 case SimpleField fält:
-                    skrev.Append(Rensa(fält.Instruction?.Value));
+                    skrev.Append(Fältplatshållare(fält.Instruction?.Value));
                     break;
                 case FieldCode field:
-                    skrev.Append(Rensa(field.Text));
+                    skrev.Append(Fältplatshållare(field.Text));
                     break;
                 case FieldChar typ:
                     if (typ.FieldCharType?.Value == FieldCharValues.Separate)
@@ -278,8 +275,8 @@ public static partial class DocxFil
                 if (rad is >= 1.07 and <= 1.09) rad = 1; // 1,08 räknas som enkelt radavstånd
                 rad = Math.Clamp(rad, 0.5, 5);
             }
-        return new Styckeavstånd(rad, Egen(LäsTal(sp.Before?.Value), info.Före),
-                                 Egen(LäsTal(sp.After?.Value), info.Efter));
+        return new Styckeavstånd(rad, Egen(TwipsTillPunkter(sp.Before?.Value), info.Före),
+                                 Egen(TwipsTillPunkter(sp.After?.Value), info.Efter));
     }
 
     /// <summary>Innehållsförteckningens nivå för en formatmall, eller null.</summary>

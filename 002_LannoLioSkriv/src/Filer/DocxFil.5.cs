@@ -66,7 +66,7 @@ public static partial class DocxFil
         }
 
         // Känns stilen inte igen på namnet går man uppåt i stilträdet, högst tio steg.
-        internal F MallFörStil(string id, int djup = 0)
+        internal F MallFörStil(string? id, int djup = 0)
         {
             // Cycles in basedOn chains end here: after eleven levels, or at an unknown or null id,
             // the id itself is matched by name.
@@ -78,7 +78,7 @@ public static partial class DocxFil
             return mall != F.Normal ? mall : MallFörStil(s.BasedOn?.Val?.Value, djup + 1);
         }
 
-        internal L? ListtypFörStil(string id)
+        internal L? ListtypFörStil(string? id)
         {
             if (id is null || !stilar.TryGetValue(id, out Style s)
                 || s.StyleParagraphProperties?.NumberingProperties?.NumberingId?.Val?.Value is not { } numId)
@@ -169,9 +169,11 @@ public static partial class DocxFil
         };
         // Calibri är standardtypsnittet och lagras inte.
         string typsnitt = rPr.RunFonts?.Ascii?.Value;
-        f.Typsnitt = typsnitt is not null and not "Calibri" ? typsnitt : null;
-        f.Överstrykning = Överstrykning(rPr);
-        return f;
+        return f with
+        {
+            Typsnitt = typsnitt is not null and not "Calibri" ? typsnitt : null,
+            Överstrykning = Överstrykning(rPr),
+        };
     }
 
     private static uint? Överstrykning(RunProperties rPr)
@@ -225,14 +227,6 @@ public static partial class DocxFil
     internal static double? TwipsTillPunkter(string twips)
         => double.TryParse(twips, NumberStyles.Integer, CultureInfo.InvariantCulture, out double t)
             ? t / 20d : null;
-
-    private static void TömText(ref hc a, ref hd b)
-    {
-        // The pending text is appended at the end of the paragraph with the pending format. The
-        // buffer is then cleared, so the same text is not added twice.
-        if (b.text.Length > 0) a.stycke = a.stycke.Infoga(a.stycke.Längd, b.text.ToString(), b.format);
-        b.text.Clear();
-    }
 
     // Booleska element kan slås av med val="0" eller "false".
     internal static bool Påslagen(OnOffType v) => v is not null && (v.Val == null || v.Val.Value);

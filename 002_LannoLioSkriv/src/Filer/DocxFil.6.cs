@@ -57,9 +57,9 @@ public static partial class DocxFil
             .Select(g => double.TryParse(g.Width?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var w) ? w : 0)
             .ToList() ?? [];
         // The column count is the larger of the grid size and the widest row summed over
-        // HareSpann; for example, a three-column grid with a row whose two cells each give 2
+        // Kolumnspann; for example, a three-column grid with a row whose two cells each give 2
         // yields 4 columns.
-        int antalKolumner = Math.Max(bredder.Count, rader.Max(rad => rad.Sum(HareSpann)));
+        int antalKolumner = Math.Max(bredder.Count, rader.Max(rad => rad.Sum(Kolumnspann)));
 
         // Stored widths are kept only when there is one for every column and all are positive;
         // otherwise the columns are made even.
@@ -97,11 +97,11 @@ public static partial class DocxFil
                 }
                 else
                 {
-                    if (HareSpann(cell) > 1 || cell.TableCellProperties?.VerticalMerge is not null)
+                    if (Kolumnspann(cell) > 1 || cell.TableCellProperties?.VerticalMerge is not null)
                     {
                         // A new span starts with one row, and its width is cut to the columns that
                         // remain: at k=2 of 4 columns, a value of 3 becomes 2.
-                        spann[(r, k)] = (1, Math.Min(HareSpann(cell), antalKolumner - k));
+                        spann[(r, k)] = (1, Math.Min(Kolumnspann(cell), antalKolumner - k));
                     }
 
                     // Only a six-character hex fill counts as a colour.
@@ -125,7 +125,7 @@ public static partial class DocxFil
                     // lands flat in this cell.
                     foreach (var p in cell.Descendants<Paragraph>())
                     {
-                        innehåll.AddRange(LäsStycke(p, läsFormatmall, läsListtyp, punktLista, läsBild, varningar, läsFält, läsRunFält));
+                        innehåll.AddRange(LäsStycken(p, läsFormatmall, läsListtyp, punktLista, läsBild, varningar, läsFält, läsRunFält));
                     }
                 }
 
@@ -138,7 +138,7 @@ public static partial class DocxFil
 
                 // En cell som spänner över flera kolumner ger sitt innehåll i den första kolumnen
                 // och ett tomt stycke i var och en av de övriga.
-                for (int rd = 0; rd < HareSpann(cell) && k < antalKolumner; rd++)
+                for (int rd = 0; rd < Kolumnspann(cell) && k < antalKolumner; rd++)
                 {
                     // The first column a cell covers gets its content, and each further column
                     // gets one empty paragraph, so k still tracks the true grid column for the
@@ -178,12 +178,17 @@ public static partial class DocxFil
             Rubrikrad = t.Elements<TableRow>().FirstOrDefault()?.TableRowProperties?.GetFirstChild<TableHeader>() is not null,
         };
 
-        // En tabell vars övre kant och inre linjer alla är satta till Nil får stilen Utan, annars Rutnät.
+        // En tabell vars övre kant och inre linjer alla är satta till Nil får stilen UtanRamar, annars Rutnät.
         var kanter = t.GetFirstChild<TableProperties>()?.TableBorders;
-        // The style is Utan only when the top, inside horizontal and inside vertical borders are
-        // all Nil; any other or missing value gives Rutnät.
-        byggd.Stil = kanter is { TopBorder.Val.Value: BorderValues.Nil, InsideHorizontalBorder.Val.Value: BorderValues.Nil, InsideVerticalBorder.Val.Value: BorderValues.Nil }
-            ? Tabellstil.Utan : Tabellstil.Rutnät;
+        // The style is UtanRamar only when the top, inside horizontal and inside vertical borders
+        // are all Nil; any other or missing value gives Rutnät.
+        byggd = byggd with
+        {
+            Stil = kanter?.TopBorder?.Val?.Value == BorderValues.Nil
+                && kanter.InsideHorizontalBorder?.Val?.Value == BorderValues.Nil
+                && kanter.InsideVerticalBorder?.Val?.Value == BorderValues.Nil
+                ? Tabellstil.UtanRamar : Tabellstil.Rutnät,
+        };
         tabell = byggd;
         // The paragraphs captured the table value made before spans, colours and style were known,
         // so each is pointed at the finished table.

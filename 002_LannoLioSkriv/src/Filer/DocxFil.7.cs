@@ -1,11 +1,8 @@
 /*
- * Builds a Word paragraph from a model paragraph and holds the state used when a Word file is read
- * back into model paragraphs. SkrivStycke first fills a ParagraphProperties element in a fixed
- * order, then adds runs while wrapping them in comment ranges and hyperlinks. It shares list ids,
- * the previous list type and an image counter across calls, so paragraphs must be written in
- * document order. Small matcher classes each hold one value and compare items against it.
- * StyckeLäsare is an enumerable that is also its own enumerator, and its Dispose finishes any walk
- * still in progress.
+ * Builds a Word paragraph from a model paragraph. SkrivStycke first fills a ParagraphProperties
+ * element in a fixed order, then adds runs while wrapping them in comment ranges and hyperlinks. It
+ * shares list ids, the previous list type and an image counter across calls, so paragraphs must be
+ * written in document order.
  */
 using System;
 using System.Collections.Generic;
@@ -23,6 +20,26 @@ public static partial class DocxFil
 {
     private sealed partial class StyckeSkrivare
     {
+        // Skrivningens tillstånd, satt av Skriv: dokumentet, paketets delar och tabeller, och det
+        // som delas mellan stycken (listornas id, föregående listtyp, bildnumret).
+        public Textdokument dok = null!;
+        public MainDocumentPart huvud = null!;
+        public List<NumberingInstance> nummer = null!;
+        public Dictionary<byte[], string> bilddelar = null!;
+        public Dictionary<string, string?> länkar = null!;
+        public Dictionary<string, int> kommentarnr = null!;
+        public int textbredd;
+        public int? punktlista;
+        public int? numreradLista;
+        public Modell.Listtyp föregående = Modell.Listtyp.Ingen;
+        public uint bildnr;
+
+        /// <summary>En ny listinstans för den abstrakta numreringen (0 punkt, 1 numrerad).</summary>
+        private int NyLista(int abstraktId) => SkapaOmstart(nummer, abstraktId);
+        private int KommentarNr(string id) => KommentarsnumretFör(kommentarnr, id);
+        private string ArkivnamnFör(Modell.Bild bild) => SkapaBildrelation(huvud, bilddelar, bild);
+        private string? NormaliseradLänk(string url) => SkapaHyperlänkrelation(huvud, länkar, url);
+
         /// <summary>
         /// förstICell and sistICell zero the space before the first paragraph and after the last
         /// paragraph in a table cell, so cell padding alone sets the gap.
@@ -189,131 +206,6 @@ public static partial class DocxFil
                 öppen = null;
                 länk = null;
             }
-        }
-    }
-
-    /// <summary>
-    /// Holds one comment id and matches comments whose Id equals it.
-    /// </summary>
-    private sealed class KommentarSökning
-    {
-        public string? kid;
-
-        internal bool Matchar(Modell.Kommentar k)
-        {
-            return k.Id == kid;
-        }
-    }
-
-    private sealed class KommentarIdSökning
-    {
-        public string? id;
-
-        internal bool Matchar(Modell.Kommentar x)
-        {
-            return x.Id == id;
-        }
-    }
-
-    /// <summary>
-    /// Matches image tuples by Nummer only, ignoring Sida and Namn.
-    /// </summary>
-    private sealed class BildnummerSökning
-    {
-        public uint ö;
-
-        internal bool Matchar((string Sida, uint Nummer, string Namn) x)
-        {
-            return x.Nummer == ö;
-        }
-    }
-
-    private sealed class Breddomräkning
-    {
-        public int textbredd;
-
-        /// <summary>
-        /// This turns a fraction of the text width into twips by rounding, so 0.25 with a textbredd
-        /// of 9360 gives 2340.
-        /// </summary>
-        internal int TillTwips(double b)
-        {
-            return (int)Math.Round(b * textbredd);
-        }
-    }
-
-    private sealed partial class StyckeLäsare : IEnumerable<Modell.Stycke>, System.Collections.IEnumerable,
-        IEnumerator<Modell.Stycke>, System.Collections.IEnumerator, IDisposable
-    {
-        private int tillstånd;
-        private Modell.Stycke aktuellt;
-        private int trådId;
-        private Paragraph p;
-        /// <summary>
-        /// Each field ending in Argument holds a value supplied from outside, next to a private
-        /// field of the same name without the suffix.
-        /// </summary>
-        public Paragraph pArgument;
-        private Func<string, int, Modell.Formatmall> mallFör;
-        public Func<string, int, Modell.Formatmall> mallFörArgument;
-        private Func<int, Modell.Listtyp> listtyp;
-        public Func<int, Modell.Listtyp> listtypArgument;
-        private Func<string, Modell.Listtyp?> listaFörStil;
-        public Func<string, Modell.Listtyp?> listaFörStilArgument;
-        private HashSet<string> varningar;
-        public HashSet<string> varningarArgument;
-        private Func<string, string?> länkFör;
-        public Func<string, string?> länkFörArgument;
-        private Func<Run, string?> kommentarFör;
-        public Func<Run, string?> kommentarFörArgument;
-        private Läsläge läge;
-        private Func<W.Drawing, Modell.Bild?> läsBild;
-        public Func<W.Drawing, Modell.Bild?> läsBildArgument;
-        private string? stilId;
-        private Modell.Formatmall mall;
-        private Modell.Listtyp lista;
-        private int nivå;
-        private Modell.Styckejustering justering;
-        private Modell.Styckeavstånd? avstånd;
-        private double indrag;
-        private IEnumerator<Run>? körningar;
-        private OpenXmlElementList.Enumerator element;
-
-        public StyckeLäsare(int tillstånd)
-        {
-            // The thread id is recorded alongside the starting state.
-            this.tillstånd = tillstånd;
-            trådId = Environment.CurrentManagedThreadId;
-        }
-
-        void IDisposable.Dispose()
-        {
-            int läget = tillstånd;
-            // Only states -4, -3 and 1 have open work. The runs enumerator is finished only in -4
-            // and 1, while the element enumerator is finished in all three. It sits in finally so
-            // that it still runs if SlutförKörningar throws.
-            if (läget == -4 || läget == -3 || läget == 1)
-            {
-                try
-                {
-                    if (läget == -4 || läget == 1)
-                    {
-                        SlutförKörningar();
-                    }
-                }
-                finally
-                {
-                    SlutförElement();
-                }
-            }
-            // The per-paragraph fields are cleared and the state is set to -2, so a second Dispose
-            // matches none of the states above and does nothing beyond this clearing.
-            läge = default;
-            stilId = null;
-            avstånd = null;
-            körningar = null;
-            element = default;
-            tillstånd = -2;
         }
     }
 }

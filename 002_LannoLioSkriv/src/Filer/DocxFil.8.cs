@@ -55,13 +55,13 @@ public static partial class DocxFil
         Styckejustering justering = pp?.Justification?.Val?.Value switch
         {
             _ when pp?.Justification?.Val?.Value == JustificationValues.Center
-                => Styckejustering.Center,
+                => Styckejustering.Centrerad,
             _ when pp?.Justification?.Val?.Value == JustificationValues.Right
                 || pp?.Justification?.Val?.Value == JustificationValues.End
                 => Styckejustering.Höger,
             _ when pp?.Justification?.Val?.Value == JustificationValues.Both
                 || pp?.Justification?.Val?.Value == JustificationValues.Distribute
-                => Styckejustering.Justerad,
+                => Styckejustering.Marginaler,
             _ => Styckejustering.Vänster,
         };
 
@@ -114,7 +114,7 @@ public static partial class DocxFil
             {
                 if (sb.Length > 0)
                 {
-                    stycke = stycke.InfogaText(stycke.Längd, sb.ToString(), format);
+                    stycke = stycke.Infoga(stycke.Längd, sb.ToString(), format);
                     sb.Clear();
                 }
             }

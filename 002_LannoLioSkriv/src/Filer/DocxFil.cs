@@ -51,19 +51,22 @@ public static partial class DocxFil
         // instead of reference equality.
         var bilddelar = new Dictionary<byte[], string>(Bild.SammaData);
         var bildnr = 0u;
-        var länkar = new Dictionary<string, string>(); // URL → relation-id
+        var länkar = new Dictionary<string, string?>(); // URL → relation-id (null: ogiltig adress)
 
         var kropp = new Body();
         var sida = dok.Sidformat;
         // This width is shared by tables and by the tab stops of the header and footer, so they
         // match the area between the margins.
         var textbredd = Cm(sida.Textbredd);
-        int? punktlista = null;
-        int? numreradLista = null;
-        var föregående = Listtyp.Ingen;
 
         // Kommentarerna i dokumentet: kommentarens id → sekventiellt Word-id.
         var kommentarnr = new Dictionary<string, int>();
+        // Skriver stycke för stycke och håller listornas id, föregående listtyp och bildnumret.
+        var skrivare = new StyckeSkrivare
+        {
+            dok = dok, huvud = huvud, nummer = nummer, bilddelar = bilddelar, länkar = länkar,
+            kommentarnr = kommentarnr, textbredd = textbredd,
+        };
 
         // Stycke för stycke. Stycken som hör till en tabell skrivs tillsammans som en <w:tbl>.
         for (var i = 0; i < dok.Stycken.Count; i++)
@@ -73,17 +76,17 @@ public static partial class DocxFil
             if (dok.Stycken[i].Cell is { } cellref &&
                 dok.TabellVid(i) is (var början, var slutet))
             {
-                kropp.Append(Tabellxml(dok, början, slutet, Ari, textbredd));
+                kropp.Append(Tabellxml(dok, början, slutet, skrivare.SkrivStycke, textbredd));
                 // Setting i to the table's last index makes the loop's i++ resume after the table,
                 // so no cell paragraph is written twice. For example, a table over 3..7 continues
                 // at 8.
                 i = slutet;
-                föregående = Listtyp.Ingen;
+                skrivare.föregående = Listtyp.Ingen;
                 continue;
             }
-            // Ari is used for ordinary paragraphs here and is also passed as a delegate to
+            // SkrivStycke is used for ordinary paragraphs here and is also passed as a delegate to
             // Tabellxml.
-            kropp.Append(Ari(dok.Stycken[i], false, false));
+            kropp.Append(skrivare.SkrivStycke(dok.Stycken[i], false, false));
         }
 
         // Sektionen med sidhuvud, sidfot, sidformat och sidnumrering.

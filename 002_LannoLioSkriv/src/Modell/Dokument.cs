@@ -45,6 +45,23 @@ public sealed record Bild(byte[] Data, string Typ, double Bredd, double Höjd)
         }
     }
 
+    /// <summary>En bild i ett format som <see cref="Storlek"/> inte läser (BMP, WebP …) omgjord
+    /// till PNG, eller null när det inte går.</summary>
+    public static byte[]? TillPng(byte[] data)
+    {
+        try
+        {
+            using var bild = new Avalonia.Media.Imaging.Bitmap(new MemoryStream(data));
+            using var ut = new MemoryStream();
+            bild.Save(ut, new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
+            return ut.ToArray();
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
     /// <summary>Bildtyp och (okrympt) pixelstorlek ur filhuvudet.</summary>
     public static (string Typ, int Bredd, int Höjd)? Storlek(ReadOnlySpan<byte> d)
     {
@@ -87,6 +104,8 @@ public sealed record Teckenformat
     public string? Typsnitt { get; init; }
     public string? Länk { get; init; }          // url
     public uint? Överstrykning { get; init; }   // ARGB
+    /// <summary>Id för kommentaren som textbiten hör till.</summary>
+    public string? Kommentar { get; init; }
 
     /// <summary>Överstrykningsfärgerna: namn, ARGB och OOXML-värde.</summary>
     public static readonly (string Namn, uint Färg, string Ooxml)[] Överstrykningsfärger =

@@ -21,9 +21,12 @@ public sealed record Stycke
     /// <summary>Listnivå 0–8.</summary>
     public int Nivå { get; init; }
     /// <summary>Innehållselement (Word-Innehållsförteckning eller Skrivs index/innehåll).</summary>
-    public Innehållsrad Innehåll { get; init; } = Innehållsrad.Ingen;
+    /// <summary>Null utom för en rad i innehållsförteckningen.</summary>
+    public Innehållsrad? Innehåll { get; init; }
     /// <summary>Sidbrytning före stycket.</summary>
     public bool NySidaFöre { get; init; }
+    /// <summary>En vågrät linje ovanför stycket.</summary>
+    public bool LinjeFöre { get; init; }
     /// <summary>Tabellcellens plats (om stycket finns i en tabell).</summary>
     public Cellplats? Cell { get; init; }
     public const int MaxNivå = 8;
@@ -50,7 +53,7 @@ public sealed record Stycke
 
     public bool Equals(Stycke? o)
         => o is not null && Mall == o.Mall && Justering == o.Justering && Lista == o.Lista
-           && NySidaFöre == o.NySidaFöre && Nivå == o.Nivå && Avstånd == o.Avstånd
+           && NySidaFöre == o.NySidaFöre && LinjeFöre == o.LinjeFöre && Nivå == o.Nivå && Avstånd == o.Avstånd
            && Innehåll == o.Innehåll && Cell == o.Cell
            && Bitar.SequenceEqual(o.Bitar);
 

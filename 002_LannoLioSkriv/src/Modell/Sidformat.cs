@@ -51,8 +51,29 @@ public sealed record Sidformat(
     /// <summary>Minst så mycket textyta måste finnas kvar efter marginalerna.</summary>
     public const double MinstaTextyta = 3.0;
 
-    public double Bredd    => Liggande ? A4Lång : A4Kort;
-    public double Höjd     => Liggande ? A4Kort : A4Lång;
+    /// <summary>Pappersstorleken; bredd och höjd följer den och orienteringen.</summary>
+    public Pappersstorlek Papper { get; init; } = Pappersstorlek.A4;
+
+    /// <summary>Pappersets kortsida och långsida i centimeter.</summary>
+    public static (double Kort, double Lång) Mått(Pappersstorlek papper) => papper switch
+    {
+        Pappersstorlek.A5 => (14.8, 21.0),
+        Pappersstorlek.Letter => (21.59, 27.94),
+        _ => (A4Kort, A4Lång),
+    };
+
+    /// <summary>Den kända pappersstorlek som ligger närmast de uppmätta måtten (i vilken
+    /// orientering som helst); A4 när måtten saknas.</summary>
+    public static Pappersstorlek Närmast(double? breddCm, double? höjdCm)
+    {
+        if (breddCm is not { } b || höjdCm is not { } h) return Pappersstorlek.A4;
+        var (kort, lång) = (Math.Min(b, h), Math.Max(b, h));
+        return Enum.GetValues<Pappersstorlek>().MinBy(p =>
+            Math.Abs(Mått(p).Kort - kort) + Math.Abs(Mått(p).Lång - lång));
+    }
+
+    public double Bredd    => Liggande ? Mått(Papper).Lång : Mått(Papper).Kort;
+    public double Höjd     => Liggande ? Mått(Papper).Kort : Mått(Papper).Lång;
     public double Textbredd => Bredd - Vänster - Höger;
 
     public bool ÄrGiltigt =>

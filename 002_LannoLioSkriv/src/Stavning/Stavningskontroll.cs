@@ -24,7 +24,7 @@ public sealed class Stavningskontroll
 
     public static Task<Stavningskontroll?> Svenska => _laddning ??= Task.Run(() =>
     {
-        try { return SkapaSvensk(Path.Combine(Installningar.Datamapp.Sökväg, "ordlista.txt")); }
+        try { return SkapaSvensk(Path.Combine(Core.Installningar.Datamapp.Sökväg, "ordlista.txt")); }
         catch (Exception fel) { Logg.Fel("Kunde inte läsa in den svenska ordlistan", fel); return null; }
     });
 

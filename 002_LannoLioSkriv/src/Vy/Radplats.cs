@@ -1,3 +1,5 @@
+using LannoLio.Skriv.Modell;
+
 namespace LannoLio.Skriv.Vy;
 
 /// <summary>
@@ -15,7 +17,7 @@ public readonly record struct Radplats(
 
 /// <summary>
 /// Skärmruta för en tabellcell: sida, rektangel, tabellens start samt rad,
-/// kolumn och antal kolumner.
+/// kolumn och antal kolumner, tabellen och hur många kolumner cellen spänner över.
 /// </summary>
 public readonly record struct Cellruta(
     int Sida,
@@ -23,4 +25,6 @@ public readonly record struct Cellruta(
     int Tabellstart,
     int Rad,
     int Kolumn,
-    int Kolumner);
+    int Kolumner,
+    Tabell Tabell,
+    int Spann);

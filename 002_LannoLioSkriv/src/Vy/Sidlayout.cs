@@ -572,6 +572,8 @@ public sealed class Sidlayout
         }
 
         public override Size Size => _storlek;
+        // Bildens nederkant står på baslinjen (som i Bildruta).
+        public override double Baseline => _storlek.Height;
         public override int Length => 1;
         public override TextRunProperties Properties => _egenskaper;
         public override void Draw(DrawingContext dc, Point origin) => RitaBild(dc, _bild, new Rect(origin, _storlek));

@@ -7,6 +7,7 @@
  * pane current. Zoom is kept in Zoom and mirrored in the combo box, and the painter's state is
  * kept in Pensel. Every dialog path ends with FokuseraText so typing goes back to the page.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;

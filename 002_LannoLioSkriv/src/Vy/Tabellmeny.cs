@@ -149,7 +149,7 @@ internal static class Tabellmeny
             MenuItem färgmeny = new()
             {
                 Header = "Cellfärg",
-                ItemsSource = färger.Select(x => Post(x.namn, () => red.SättCellfärg(x.färg), true)).ToList()
+                ItemsSource = färger.Select(x => Post(x.Namn, () => red.SättCellfärg(x.Färg), true)).ToList()
             };
             poster.Add(stilmeny);
             poster.Add(färgmeny);
