@@ -55,6 +55,8 @@ public sealed class DokumentYta : Control
     /// <summary>Bilden som ändrar storlek: platsen, rutan och den nya bredden i bildpunkter.</summary>
     private (Position Plats, Rect Ruta, double Bredd)? _bilddrag;
     private Cursor? _förraPekare;
+    /// <summary>Den del av ytan som syns i scrollvyn; bara sidorna där ritas.</summary>
+    private Rect _synligt;
 
     static DokumentYta() => AffectsRender<DokumentYta>(IsFocusedProperty);
 
@@ -65,6 +67,7 @@ public sealed class DokumentYta : Control
         Cursor = new Cursor(StandardCursorType.Ibeam);
         Layout.Bygg(red.Dokument);
         red.Ändrad += (_, _) => Omlayouta();
+        EffectiveViewportChanged += (_, e) => { _synligt = e.EffectiveViewport; InvalidateVisual(); };
     }
 
     public Sidlayout Layout { get; } = new();
@@ -126,7 +129,7 @@ public sealed class DokumentYta : Control
             _förraMarkör = _red.Markör;
             var (sida, ruta) = Layout.Markörplats(_red.Markör);
             var o = Sidstart(sida);
-            var synlig = ruta.Translate(new Vector(o.X, o.Y)).Inflate(new Thickness(0, 24));
+            var synlig = ruta.Translate(new Vector(o.X, o.Y)).Inflate(new Thickness(0, Mått.Överst + Mellanrum, 0, Mellanrum));
             Dispatcher.UIThread.Post(() => this.BringIntoView(synlig), DispatcherPriority.Background);
         }
     }
@@ -158,6 +161,7 @@ public sealed class DokumentYta : Control
         for (int sida = 0; sida < Layout.AntalSidor; sida++)
         {
             var o = Sidstart(sida);
+            if (_synligt.Height > 0 && !_synligt.Intersects(new Rect(o.X, o.Y, Mått.Bredd, Mått.Höjd))) continue;
             using (dc.PushTransform(Matrix.CreateTranslation(o.X, o.Y)))
             {
                 dc.FillRectangle(Skugga, new Rect(2, 3, Mått.Bredd, Mått.Höjd));
@@ -378,6 +382,7 @@ public sealed class DokumentYta : Control
             foreach (var förslag in k.Förslag(ord)) först.Add(Post(förslag, () => _red.ErsättOrd(a, b, förslag)));
             först.Add(Post("Lägg till i ordlistan", () => k.LäggTill(ord)));
             först.Add(Post("Ignorera", () => k.Ignorera(ord)));
+            först.Add(new Separator());
         }
         if (_red.KanKommentera) först.Add(Post("Ny kommentar…", () => KommentarBegärd?.Invoke()));
         först.Add(Post("Länk…", () => LänkBegärd?.Invoke()));

@@ -117,7 +117,7 @@ internal sealed class Skrivverktyg : UserControl
             })),
         ]);
         _stavning = Växel(new TextBlock { Text = "ABC✓" }, "Visa felstavade ord (F7 går till nästa)", () => _vy.SättStavning(!_vy.Yta.VisaStavfel));
-        _pensel = Växel(new TextBlock { Text = "🖌" }, "Hämta format: markera sedan texten som ska få det",
+        _pensel = Växel(Ui.Ikon(Geometry.Parse("M7,14C5.3,14 4,15.3 4,17C4,18.3 2.8,19 2,19C2.9,20.2 4.5,21 6,21A4,4 0 0,0 10,17C10,15.3 8.7,14 7,14M20.7,4.6L19.4,3.3C19,2.9 18.4,2.9 18,3.3L9,12.3L11.8,15L20.7,6C21.1,5.7 21.1,5 20.7,4.6Z"), 14), "Hämta format: markera sedan texten som ska få det",
             () => _vy.SättPensel(_vy.Pensel is null ? Red.AktuelltFormat : null));
         vy.PenselÄndrad += () => Visa(Red);
         var sök = Knapp("Sök", "Sök och ersätt (Ctrl+F, Ctrl+H)", () => _vy.Sökfält.Visa(false));

@@ -41,9 +41,9 @@ internal sealed class Kortkommandon : Window
             ("Page Up / Page Down", "Förra / nästa bild"), ("Esc", "Sluta skriva / avsluta uppspelningen")]),
         ("Kalkyl", [("F2", "Redigera cellen"), ("Enter / Tab", "Nästa cell nedåt / åt höger"),
             ("Ctrl+pil", "Till kanten av tabellen"), ("Skift+pil", "Utöka markeringen"),
-            ("Ctrl+B / I / U", "Fet / kursiv / understruken"), ("Delete", "Rensa cellerna"),
+            ("Ctrl+F / K / U", "Fet / kursiv / understruken"), ("Delete", "Rensa cellerna"),
             ("Ctrl+plus / Ctrl+minus", "Infoga / ta bort rader eller kolumner"),
-            ("Ctrl+D / Ctrl+R", "Fyll nedåt / åt höger"), ("Ctrl+F / Ctrl+H", "Sök / ersätt"),
+            ("Ctrl+D / Ctrl+R", "Fyll nedåt / åt höger"), ("Ctrl+B / Ctrl+H", "Sök / ersätt"),
             ("Alt+pil ned", "Öppna en listruta"), ("Esc", "Avbryt redigeringen")]),
     ];
 

@@ -39,6 +39,7 @@ internal sealed class KalkylVy : UserControl
         Rutnät.MarkeringÄndrad += Visa;
         Rutnät.RedigeringÄndrad += text => _formelrad.Text = text;
         blad.Ändrat += (_, _) => Rutnät.Uppdatera();
+        _formelrad.GotFocus += (_, _) => Rutnät.Bekräfta();
         _formelrad.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter && SättCell(Rutnät.Aktiv, _formelrad.Text ?? "")) FokuseraRutnät();
@@ -75,9 +76,9 @@ internal sealed class KalkylVy : UserControl
 
     public void FokuseraRutnät()
     {
-        Rutnät.Focus();
+        Rutnät.Fokusera();
         // Just efter att vyn visats finns den inte i fönstret än; då tar den fokus när den laddats.
-        Dispatcher.UIThread.Post(() => { if (!Rutnät.Redigerar && !_sökfält.IsKeyboardFocusWithin) Rutnät.Focus(); }, DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(() => { if (!_sökfält.IsKeyboardFocusWithin) Rutnät.Fokusera(); }, DispatcherPriority.Loaded);
     }
 
     public void MarkeraCell(CellAdress a) => Rutnät.Markera(a);
@@ -268,6 +269,7 @@ internal sealed class KalkylVy : UserControl
         var ä = new Ändring();
         foreach (var a in m.Celler()) ä.LäggFormat(Blad, a, ändra(a, Blad.Format(a)));
         Utför(ä);
+        FokuseraRutnät();
     }
 
     public void SättKanter(Kantval val)
@@ -403,6 +405,7 @@ internal sealed class KalkylVy : UserControl
     {
         if (!Bekräfta()) return;
         MedBild(() => { Blad.LåstaRader = rader; Blad.LåstaKolumner = kolumner; });
+        FokuseraRutnät();
     }
 
     /// <summary>Det som sorteras eller blir diagram: markeringen, eller den ifyllda tabellen runt en ensam cell.</summary>
@@ -482,6 +485,7 @@ internal sealed class KalkylVy : UserControl
             Ankare = new CellAdress(data.Start.Rad, Math.Min(data.Slut.Kolumn + 2, CellAdress.MaxKolumner - 1)),
         };
         Utför(new Ändring { Diagram = (Blad.Diagrammen, [.. Blad.Diagrammen, diagram]) });
+        FokuseraRutnät();
     }
 
     /// <summary>Byter ut ett diagram (flyttat, ändrat) eller tar bort det (null).</summary>
@@ -524,11 +528,16 @@ internal sealed class KalkylVy : UserControl
         var m = Rutnät.Markering;
         var före = Blad.Sammanfogade;
         if (före.Any(o => o.Överlappar(m))) Utför(new Ändring { Sammanfogade = (före, före.Where(o => !o.Överlappar(m)).ToList()) });
+        FokuseraRutnät();
     }
 
     // ── Villkorsstyrd formatering och listrutor ──
 
-    private void SättFormatregler(IReadOnlyList<Formatregel> regler) => Utför(new Ändring { Formatregler = (Blad.Formatregler, regler) });
+    private void SättFormatregler(IReadOnlyList<Formatregel> regler)
+    {
+        Utför(new Ändring { Formatregler = (Blad.Formatregler, regler) });
+        FokuseraRutnät();
+    }
 
     public async Task NyFormatregelAsync()
     {

@@ -42,6 +42,8 @@ internal sealed class Rutnät : Canvas
     private List<(int Index, double Pos, double Storlek)> _rader = [], _kolumner = [];
     private CellAdress _hörn, _fyllTill;
     private int _förstaRad, _förstaKolumn;
+    /// <summary>Kolumnen där en rad med Tab började, dit Enter går tillbaka (som i Excel).</summary>
+    private int? _tabbStart;
     private bool _skriver, _rullar;
     private Dra _dra;
     private int _draIndex;
@@ -92,6 +94,7 @@ internal sealed class Rutnät : Canvas
     /// <summary>Markerar ett område med den aktiva cellen i hörnet och rullar fram den.</summary>
     public void Markera(CellAdress aktiv, CellAdress? hörn = null)
     {
+        _tabbStart = null;
         Aktiv = aktiv;
         _hörn = hörn ?? aktiv;
         VisaCell(_hörn);
@@ -102,6 +105,15 @@ internal sealed class Rutnät : Canvas
     {
         _yta.InvalidateVisual();
         MarkeringÄndrad?.Invoke();
+    }
+
+    /// <summary>Enter och Tab: nästa cell nedåt eller åt höger (Skift: tillbaka).</summary>
+    private void Nästa(bool tab, bool skift)
+    {
+        var start = _tabbStart ?? Aktiv.Kolumn;
+        if (tab) { Flytta(0, skift ? -1 : 1, false, false); _tabbStart = start; }
+        else if (_tabbStart is { } k && !skift) Markera(new CellAdress(Aktiv.Rad, k).Flytta(1, 0));
+        else Flytta(skift ? -1 : 1, 0, false, false);
     }
 
     private void Flytta(int dr, int dk, bool utöka, bool tillKanten)
@@ -120,7 +132,7 @@ internal sealed class Rutnät : Canvas
         do a = a.Flytta(dr, dk);
         while ((dr != 0 && Blad.ÄrDold(a.Rad) && a.Rad > 0 && a.Rad < CellAdress.MaxRader - 1)
                || (dk != 0 && Blad.ÄrKolumnDold(a.Kolumn) && a.Kolumn > 0 && a.Kolumn < CellAdress.MaxKolumner - 1));
-        return a;
+        return Blad.SammanfogatVid(a)?.Start ?? a;
     }
 
     /// <summary>Ctrl+pil: till kanten av det ifyllda, eller till nästa ifyllda cell.</summary>
@@ -370,6 +382,13 @@ internal sealed class Rutnät : Canvas
         return true;
     }
 
+    /// <summary>Tangentbordet till redigeraren om en cell redigeras, annars till rutnätet.</summary>
+    public void Fokusera()
+    {
+        if (Redigerar) _redigerare.Focus();
+        else Focus();
+    }
+
     public void Avbryt()
     {
         _redigerare.IsVisible = false;
@@ -383,8 +402,6 @@ internal sealed class Rutnät : Canvas
         bool skift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
         (int dr, int dk)? steg = e.Key switch
         {
-            Key.Enter when !e.KeyModifiers.HasFlag(KeyModifiers.Alt) => (skift ? -1 : 1, 0),
-            Key.Tab => (0, skift ? -1 : 1),
             Key.Up when _skriver => (-1, 0),
             Key.Down when _skriver => (1, 0),
             Key.Left when _skriver => (0, -1),
@@ -398,6 +415,7 @@ internal sealed class Rutnät : Canvas
             _redigerare.Text = (_redigerare.Text ?? "").Insert(i, "\n");
             _redigerare.CaretIndex = i + 1;
         }
+        else if (e.Key is Key.Enter or Key.Tab) { if (Bekräfta()) Nästa(e.Key == Key.Tab, skift); }
         else if (steg is { } s) { if (Bekräfta()) Flytta(s.dr, s.dk, false, false); }
         else return;
         e.Handled = true;
@@ -425,8 +443,7 @@ internal sealed class Rutnät : Canvas
             case Key.Down: Flytta(1, 0, skift, ctrl); break;
             case Key.Left: Flytta(0, -1, skift, ctrl); break;
             case Key.Right: Flytta(0, 1, skift, ctrl); break;
-            case Key.Enter: Flytta(skift ? -1 : 1, 0, false, false); break;
-            case Key.Tab: Flytta(0, skift ? -1 : 1, false, false); break;
+            case Key.Enter or Key.Tab: Nästa(e.Key == Key.Tab, skift); break;
             case Key.PageDown: Flytta(sida, 0, skift, false); break;
             case Key.PageUp: Flytta(-sida, 0, skift, false); break;
             case Key.Home when ctrl: Markera(new CellAdress(0, 0)); break;
@@ -497,7 +514,7 @@ internal sealed class Rutnät : Canvas
         {
             _dra = Dra.Markera;
             if (skift) _hörn = cell;
-            else Aktiv = _hörn = cell;
+            else Aktiv = _hörn = Blad.SammanfogatVid(cell)?.Start ?? cell;
         }
         e.Pointer.Capture(this);
         Ändrad();
@@ -659,7 +676,9 @@ internal sealed class Rutnät : Canvas
                 }
             foreach (var (r, y, h) in _rader)
                 foreach (var (k, x, b) in _kolumner)
-                    RitaKanter(dc, Blad.Format(new CellAdress(r, k)), new Rect(x, y, b, h));
+                    if (sammanfogade.Count == 0 || !sammanfogade.Any(m => m.Innehåller(new CellAdress(r, k))))
+                        RitaKanter(dc, Blad.Format(new CellAdress(r, k)), new Rect(x, y, b, h));
+            foreach (var m in sammanfogade) RitaKanter(dc, Blad.Format(m.Start), Rekt(m));
 
             if (Blad.LåstaRader > 0) dc.DrawLine(Låslinje, new Point(Radrubrik, Pos(Blad.LåstaRader, true)), new Point(bredd, Pos(Blad.LåstaRader, true)));
             if (Blad.LåstaKolumner > 0) dc.DrawLine(Låslinje, new Point(Pos(Blad.LåstaKolumner, false), Kolumnrubrik), new Point(Pos(Blad.LåstaKolumner, false), höjd));
@@ -699,7 +718,7 @@ internal sealed class Rutnät : Canvas
         var f = Blad.VisatFormat(a);
         var visat = Blad.Visningstext(a);
         if (visat.Text.Length == 0) return;
-        var typsnitt = new Typeface(f.Typsnitt is { } t ? new FontFamily(t) : FontFamily.Default,
+        var typsnitt = new Typeface(f.Typsnitt is { } t ? new FontFamily(t) : Avalonia.Controls.Documents.TextElement.GetFontFamily(this),
             f.Kursiv ? FontStyle.Italic : FontStyle.Normal, f.Fet ? FontWeight.Bold : FontWeight.Normal);
         var text = new FormattedText(visat.Text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, typsnitt,
             (f.Storlek ?? Cellformat.Standardstorlek) * 4 / 3, Färg(visat.Färg ?? f.Textfärg ?? 0xFF1F2933));
