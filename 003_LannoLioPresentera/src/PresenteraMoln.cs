@@ -12,7 +12,7 @@ namespace LannoLio.Presentera;
 /// <summary>Presentera som molnformat: dokumenten lagras som JSON utan fil.</summary>
 public sealed class PresenteraMoln(PresenteraModul modul) : IMolnformat
 {
-    private PresenteraModul _modul = modul;
+    private readonly PresenteraModul _modul = modul;
 
     public string Sort => "presentera";
 
@@ -20,10 +20,12 @@ public sealed class PresenteraMoln(PresenteraModul modul) : IMolnformat
         new PresenteraDokument(_modul, värd, dokument.Titel,
             Bildspel.Läs(string.IsNullOrWhiteSpace(dokument.Innehåll) ? "{}" : dokument.Innehåll), null);
 
-    public MolnInnehåll? Innehåll(IDokument dokument, MolnKoppling koppling)
+    public MolnInnehåll? Innehåll(IDokument dokument, MolnKoppling? koppling)
     {
         // Documents of any other kind give null.
         if (dokument is not PresenteraDokument pd) return null;
+        // A text box still open in the editor is committed first, so its text is sent too.
+        pd.Bekräfta();
         Bildspel spel = pd.Spel;
         return new MolnInnehåll(spel.TillJson(), "{\"kind\":\"presentera\"}", spel.Utdrag(), spel.Miniatyr());
     }

@@ -214,7 +214,7 @@ internal static class Filhjälp
         var res = Textinnehåll.Tolka(J.Str(o, "html", ""));
         // When parsing yields no paragraphs, one paragraph with no runs is returned, so callers
         // never get an empty list.
-        return res.Count > 0 ? res : new[] { new Textstycke(Array.Empty<Textbit>(), false) };
+        return res.Count > 0 ? res : new[] { new Textstycke(Array.Empty<Textbit>(), false, null) };
     }
 
     /// <summary>Styckena ur textrutans HTML med deras stilar — gemensam storlek, färg och typsnitt över

@@ -6,7 +6,9 @@
  * shapes, text boxes and notes. Positions all pass through Läge and text runs through Bitar, and
  * every style lookup goes through Egenskap, which follows parent styles. Content that cannot be
  * shown adds a deduplicated warning, and only a missing content part or a file with no pages
- * throws. The writing helpers turn screen points into ODF lengths, place rotated boxes, encode
+ * throws. Skriv is the inverse: one page per slide with a background style, shapes, pictures under
+ * Pictures/, text frames whose box-wide look sits in a paragraph style, and notes, with theme
+ * colours written out. Its helpers turn screen points into ODF lengths, place rotated boxes, encode
  * whitespace and serialise XML parts into the zip.
  */
 using System;
@@ -203,6 +205,183 @@ public static class OdpFil
             new XDocument(new XDeclaration("1.0", "UTF-8", null), rot).Save(xml);
         }
         Filhjälp.SkrivDel(zip, namn, buffert.ToArray(), true);
+    }
+
+    /// <summary>
+    /// Bildspelet som OpenDocument-presentation, det omvända mot <see cref="Läs"/>. Temats
+    /// rollfärger och typsnitt skrivs som egna värden, så att filen ser likadan ut i andra program.
+    /// </summary>
+    public static byte[] Skriv(Bildspel spel)
+    {
+        Tema tema = Teman.Hämta(spel.Tema);
+        List<XElement> stilar = new();
+        SortedSet<string> textstilar = new(StringComparer.Ordinal);
+        List<(string Namn, string Mime, byte[] Data)> bilder = new();
+        XElement Stil(string namn, string familj, params object[] innehåll) => new(Style + "style",
+            new XAttribute(Style + "name", namn), new XAttribute(Style + "family", familj), innehåll);
+        // A box draws neither outline nor fill of its own unless it is a shape.
+        XElement Grafik(params object[] innehåll) => new(Style + "graphic-properties",
+            new XAttribute(Draw + "stroke", "none"), new XAttribute(Draw + "fill", "none"), innehåll);
+
+        XElement presentation = new(Office + "presentation");
+        int nr = 0;
+        for (int i = 0; i < spel.Bilder.Count; i++)
+        {
+            JsonObject bild = spel.Bild(i);
+            string dp = "dp" + (i + 1);
+            stilar.Add(Stil(dp, "drawing-page", new XElement(Style + "drawing-page-properties",
+                new XAttribute(Draw + "fill", "solid"),
+                new XAttribute(Draw + "fill-color", Teman.Hex(Teman.Bakgrund(bild, tema))))));
+            XElement sida = new(Draw + "page", new XAttribute(Draw + "name", "Bild " + (i + 1)),
+                new XAttribute(Draw + "style-name", dp), new XAttribute(Draw + "master-page-name", "Standard"));
+            foreach (JsonObject o in Bildspel.Objekt(bild).OfType<JsonObject>())
+            {
+                string gr = "gr" + ++nr;
+                switch (J.Str(o, "t"))
+                {
+                    case "shape":
+                    {
+                        stilar.Add(Stil(gr, "graphic", new XElement(Style + "graphic-properties",
+                            new XAttribute(Draw + "stroke", "none"), new XAttribute(Draw + "fill", "solid"),
+                            new XAttribute(Draw + "fill-color", Teman.Hex(Teman.Fyllnad(o, tema))))));
+                        bool ellips = J.Str(o, "shape") == "ellipse";
+                        XElement form = new(Draw + (ellips ? "ellipse" : "rect"), new XAttribute(Draw + "style-name", gr));
+                        if (!ellips && J.Tal(o, "radius") > 0) form.Add(new XAttribute(Draw + "corner-radius", Tum(J.Tal(o, "radius"))));
+                        sida.Add(Placera(form, o));
+                        break;
+                    }
+                    case "image":
+                    {
+                        // Only embedded data addresses can go into the package.
+                        if (Filhjälp.FrånDataAdress(J.Str(o, "src")) is not { } data) break;
+                        string namn = $"Pictures/bild{bilder.Count + 1}{Filhjälp.ÄndelseFörMime(data.Mime)}";
+                        bilder.Add((namn, data.Mime, data.Data));
+                        stilar.Add(Stil(gr, "graphic", Grafik()));
+                        sida.Add(Placera(new XElement(Draw + "frame", new XAttribute(Draw + "style-name", gr),
+                            new XElement(Draw + "image", new XAttribute(Xlink + "href", namn),
+                                new XAttribute(Xlink + "type", "simple"), new XAttribute(Xlink + "show", "embed"),
+                                new XAttribute(Xlink + "actuate", "onLoad"))), o));
+                        break;
+                    }
+                    case "text":
+                    {
+                        // Size, colour, font, bold, italic and alignment hold for the whole box,
+                        // in a paragraph style that every paragraph names; runs that differ get a
+                        // span style of their own.
+                        XElement textegenskaper = new(Style + "text-properties",
+                            new XAttribute(Fo + "font-size", Pt(Math.Max(6, J.Tal(o, "fs", 32)))),
+                            new XAttribute(Fo + "color", Teman.Hex(Teman.Textfärg(o, tema))),
+                            new XAttribute(Fo + "font-family", Teman.FörstaTypsnitt(Teman.Typsnitt(o, tema))));
+                        if (J.Sant(o, "bold")) textegenskaper.Add(new XAttribute(Fo + "font-weight", "bold"));
+                        if (J.Sant(o, "italic")) textegenskaper.Add(new XAttribute(Fo + "font-style", "italic"));
+                        stilar.Add(Stil(gr, "graphic",
+                            Grafik(new XAttribute(Draw + "textarea-vertical-align", "top"),
+                                new XAttribute(Draw + "auto-grow-height", "false"),
+                                new XAttribute(Fo + "padding-left", Tum(10)), new XAttribute(Fo + "padding-right", Tum(10)),
+                                new XAttribute(Fo + "padding-top", Tum(6)), new XAttribute(Fo + "padding-bottom", Tum(6)))));
+                        string pstil = "P" + nr;
+                        stilar.Add(Stil(pstil, "paragraph",
+                            new XElement(Style + "paragraph-properties", new XAttribute(Fo + "text-align", J.Str(o, "align") switch
+                            {
+                                "center" => "center",
+                                "right" => "end",
+                                _ => "start"
+                            })),
+                            textegenskaper));
+                        XElement låda = new(Draw + "text-box");
+                        XElement? lista = null;
+                        foreach (Textstycke st in Filhjälp.Stycken(o))
+                        {
+                            XElement p = new(Text + "p", new XAttribute(Text + "style-name", pstil));
+                            // A br closing the paragraph adds no line, as the renderer draws it.
+                            List<Textbit> bitar = st.Bitar.ToList();
+                            while (bitar.Count > 0 && bitar[^1].Text == "\n") bitar.RemoveAt(bitar.Count - 1);
+                            foreach (Textbit bit in bitar)
+                            {
+                                string märke = (bit.Fet ? "b" : "") + (bit.Kursiv ? "i" : "") + (bit.Understruken ? "u" : "");
+                                if (märke == "") { p.Add(TextnoderFör(bit.Text)); continue; }
+                                textstilar.Add("T" + märke);
+                                p.Add(new XElement(Text + "span", new XAttribute(Text + "style-name", "T" + märke), TextnoderFör(bit.Text)));
+                            }
+                            if (!st.Punkt) { lista = null; låda.Add(p); continue; }
+                            // Adjacent items of the same kind share one list; L2 is numbered.
+                            string liststil = st.Nummer is null ? "L1" : "L2";
+                            if ((string?)lista?.Attribute(Text + "style-name") != liststil)
+                            {
+                                lista = new XElement(Text + "list", new XAttribute(Text + "style-name", liststil));
+                                låda.Add(lista);
+                            }
+                            lista!.Add(new XElement(Text + "list-item", p));
+                        }
+                        sida.Add(Placera(new XElement(Draw + "frame", new XAttribute(Draw + "style-name", gr), låda), o));
+                        break;
+                    }
+                }
+            }
+            // Notes become one paragraph per line in the notes page's notes frame.
+            string anteckningar = J.Str(bild, "notes");
+            if (anteckningar.Trim().Length > 0)
+                sida.Add(new XElement(Pres + "notes",
+                    new XElement(Draw + "frame", new XAttribute(Pres + "class", "notes"), new XAttribute(Draw + "layer", "layout"),
+                        new XAttribute(Svg + "x", "0.85in"), new XAttribute(Svg + "y", "5in"),
+                        new XAttribute(Svg + "width", "6.8in"), new XAttribute(Svg + "height", "4.8in"),
+                        new XElement(Draw + "text-box", anteckningar.ReplaceLineEndings("\n").Split('\n')
+                            .Select(rad => new XElement(Text + "p", TextnoderFör(rad)))))));
+            presentation.Add(sida);
+        }
+
+        foreach (string t in textstilar)
+        {
+            XElement egenskaper = new(Style + "text-properties");
+            if (t.Contains('b')) egenskaper.Add(new XAttribute(Fo + "font-weight", "bold"));
+            if (t.Contains('i')) egenskaper.Add(new XAttribute(Fo + "font-style", "italic"));
+            if (t.Contains('u')) egenskaper.Add(new XAttribute(Style + "text-underline-style", "solid"),
+                new XAttribute(Style + "text-underline-width", "auto"), new XAttribute(Style + "text-underline-color", "font-color"));
+            stilar.Add(Stil(t, "text", egenskaper));
+        }
+        XElement Listnivå(string typ, params object[] egenskaper) => new(Text + typ, new XAttribute(Text + "level", 1), egenskaper,
+            new XElement(Style + "list-level-properties", new XAttribute(Text + "min-label-width", "0.4in")));
+        stilar.Add(new XElement(Text + "list-style", new XAttribute(Style + "name", "L1"),
+            Listnivå("list-level-style-bullet", new XAttribute(Text + "bullet-char", "•"))));
+        stilar.Add(new XElement(Text + "list-style", new XAttribute(Style + "name", "L2"),
+            Listnivå("list-level-style-number", new XAttribute(Style + "num-format", "1"), new XAttribute(Style + "num-suffix", "."))));
+
+        XAttribute Version() => new(Office + "version", "1.3");
+        using MemoryStream ut = new();
+        using (ZipArchive zip = new(ut, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            // mimetype must come first and unpacked, so the file can be recognised by its start.
+            Filhjälp.SkrivDel(zip, "mimetype", Mimetyp, packa: false);
+            Del(zip, "META-INF/manifest.xml", new XElement(Manifest + "manifest",
+                new XAttribute(XNamespace.Xmlns + "manifest", Manifest.NamespaceName),
+                new XAttribute(Manifest + "version", "1.3"),
+                Post("/", Mimetyp, version: true),
+                Post("content.xml", "text/xml"), Post("styles.xml", "text/xml"), Post("meta.xml", "text/xml"),
+                bilder.Select(b => Post(b.Namn, b.Mime)),
+                // Presentationsfil adds this part after writing; every part must be listed.
+                Post(Presentationsfil.Inbäddad, "application/json")));
+            Del(zip, "content.xml", new XElement(Office + "document-content", Namnrymder(), Version(),
+                new XElement(Office + "automatic-styles", stilar),
+                new XElement(Office + "body", presentation)));
+            Del(zip, "styles.xml", new XElement(Office + "document-styles", Namnrymder(), Version(),
+                new XElement(Office + "styles"),
+                new XElement(Office + "automatic-styles",
+                    new XElement(Style + "page-layout", new XAttribute(Style + "name", "PM1"),
+                        new XElement(Style + "page-layout-properties",
+                            new XAttribute(Fo + "margin-top", "0in"), new XAttribute(Fo + "margin-bottom", "0in"),
+                            new XAttribute(Fo + "margin-left", "0in"), new XAttribute(Fo + "margin-right", "0in"),
+                            new XAttribute(Fo + "page-width", Tum(Bildspel.Bredd)), new XAttribute(Fo + "page-height", Tum(Bildspel.Höjd)),
+                            new XAttribute(Style + "print-orientation", "landscape")))),
+                new XElement(Office + "master-styles",
+                    new XElement(Style + "master-page", new XAttribute(Style + "name", "Standard"),
+                        new XAttribute(Style + "page-layout-name", "PM1")))));
+            Del(zip, "meta.xml", new XElement(Office + "document-meta", Namnrymder(), Version(),
+                new XElement(Office + "meta",
+                    new XElement(Meta + "generator", "LannoLio Presentera"),
+                    new XElement(Dc + "date", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)))));
+            foreach (var b in bilder) Filhjälp.SkrivDel(zip, b.Namn, b.Data);
+        }
+        return ut.ToArray();
     }
 
     // ------------------------------------------------------------

@@ -125,7 +125,7 @@ public static class Presentationsfil
                 ["avtryck"] = avtryck,
                 ["bildspel"] = JsonNode.Parse(spel.TillJson()),
             };
-            Filhjälp.SkrivDel(zip, Inbäddad, del.ToJsonString(), ny: true);
+            Filhjälp.SkrivDel(zip, Inbäddad, del.ToJsonString());
         }
         return mina.ToArray();
     }

@@ -118,9 +118,11 @@ public static partial class Textinnehåll
     public static string TillRenText(string html) => string.Join(" ", Tolka(html).Select(s => s.Text));
 
     /// <summary>En rad per stycke, med punkt eller nummer först och stilen markerad som *kursiv*, **fet** och __understruken__.</summary>
+    /// <remarks>A br at the end of a paragraph adds no line of its own (as Bildritare draws it), so
+    /// the empty paragraph FrånRader writes as &lt;p&gt;&lt;br&gt;&lt;/p&gt; reads back as one blank line.</remarks>
     public static string TillRader(string html) => string.Join("\n", Tolka(html).Select(s =>
         (s.Punkt ? (s.Nummer is { } n ? $"{n}. " : "• ") : "")
-        + string.Concat(s.Bitar.Select(Märkt))));
+        + string.Concat(s.Bitar.Select(Märkt)).TrimEnd('\n')));
 
     /// <summary>
     /// Escapes *, backslash and the first of two underscores, then wraps the run in its marks; bold

@@ -286,12 +286,21 @@ public sealed class PresenteraVy : UserControl
 
 		// Registered with the tunnel strategy on the view, so F5 is seen before focused children
 		// such as the notes box handle it; Shift+F5 plays from the current slide, F5 from the
-		// first.
+		// first. Ctrl+Z / Ctrl+Y undo and redo the whole deck here too, as the shortcut list
+		// promises; an open text box is committed first and so undone as one step.
 		AddHandler( InputElement.KeyDownEvent, ( _, e ) =>
 		{
 			if ( e.Key == Key.F5 )
 				{
 				Spela( e.KeyModifiers.HasFlag( KeyModifiers.Shift ) ? Aktuell : 0 );
+				e.Handled = true;
+				}
+			else if ( e.KeyModifiers == KeyModifiers.Control && e.Key is Key.Z or Key.Y )
+				{
+				if ( e.Key == Key.Z )
+					Ångra();
+				else
+					GörOm();
 				e.Handled = true;
 				}
 		}, RoutingStrategies.Tunnel );
@@ -709,7 +718,8 @@ public sealed class PresenteraVy : UserControl
 			} );
 		}
 
-	private void TaBortObjekt()
+	/// <summary>Tar bort det valda objektet (Delete, och Radera i programmets meny).</summary>
+	public void TaBortObjekt()
 		{
 		// Works on any selected object, not only text.
 		if ( _yta.Vald is not { } o || !KanÄndras )
@@ -885,7 +895,8 @@ public sealed class PresenteraVy : UserControl
 		tb.SelectionEnd = b + n;
 		}
 
-	private void StängTextredigering()
+	/// <summary>Skriver in en öppen textruta i bilden – också före sparande, export och molnet.</summary>
+	public void StängTextredigering()
 		{
 		if ( _textredigering is not { } tb || _redigeras is not { } o )
 			return;
