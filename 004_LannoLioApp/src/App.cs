@@ -6,6 +6,7 @@ using LannoLio.Core;
 using LannoLio.Core.Installningar;
 using LannoLio.Core.Moduler;
 using LannoLio.Kalkyl;
+using LannoLio.Presentera;
 using LannoLio.Skriv;
 using System;
 using System.IO;
@@ -37,6 +38,7 @@ public class App : Avalonia.Application
         SättTema(Inställningar.Nuvarande.Tema);
         ModulRegister.Registrera(new KalkylModul());
         ModulRegister.Registrera(new SkrivModul());
+        ModulRegister.Registrera(new PresenteraModul());
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
@@ -44,9 +46,13 @@ public class App : Avalonia.Application
             desktop.MainWindow = fönster;
             Logg.Info($"{AppInfo.Namn} {AppInfo.Version} startade");
 
-            // Filer som låg till när programmet startades, öppnas i fönstret
-            foreach (var fil in desktop.Args ?? Array.Empty<string>())
-                if (File.Exists(fil)) fönster.ÖppnaSökvägAsync(fil);
+            // Filer som låg till när programmet startades, öppnas i fönstret när det syns
+            // (rutan om en okänd filtyp kan inte visas över ett fönster som inte syns än)
+            fönster.Opened += async (_, _) =>
+            {
+                foreach (var fil in desktop.Args ?? Array.Empty<string>())
+                    if (File.Exists(fil)) await fönster.ÖppnaSökvägAsync(fil);
+            };
 
             // Läggs filer till när programmet redan är igång, i fönstret som redan
             // finns - inte ett nytt
