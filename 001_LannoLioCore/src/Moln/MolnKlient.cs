@@ -14,8 +14,6 @@ namespace LannoLio.Core.Moln;
 /// </summary>
 public sealed class MolnKlient
 {
-    public static MolnKlient Nuvarande { get; } = new();
-
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private static readonly HttpClient Http = new()
@@ -26,6 +24,9 @@ public sealed class MolnKlient
             UserAgent = { new ProductInfoHeaderValue("LannoLio", Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "1.0") }
         }
     };
+
+    // Efter Json och Http: konstruktorn läser den sparade inloggningen med dem.
+    public static MolnKlient Nuvarande { get; } = new();
 
     private sealed record Inloggning(string? Nyckel, string Epost, string Namn);
 

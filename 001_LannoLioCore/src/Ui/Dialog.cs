@@ -28,7 +28,8 @@ public static class Dialog
         };
         fönster.Bind(TemplatedControl.BackgroundProperty, fönster.GetResourceObservable("BgBrush"));
 
-        var knapprad = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
+        // Radbryts när knapparnas text inte får plats i fönstrets bredd.
+        var knapprad = new WrapPanel { ItemSpacing = 8, LineSpacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
         for (var i = 0; i < knappar.Length; i++)
         {
             var nr = i;
