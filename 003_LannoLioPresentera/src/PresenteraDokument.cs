@@ -162,9 +162,10 @@ public sealed class PresenteraDokument : IDokument
     {
         switch (kommando)
         {
-            case Kommando.Ångra: _vy.Ångra(); break;
-            case Kommando.GörOm: _vy.GörOm(); break;
-            case Kommando.Radera: _vy.TaBortObjekt(); break;
+            // Focus goes back to the canvas (the menu or a closed text box held it), so F5 and Ctrl+Z work on.
+            case Kommando.Ångra: _vy.Ångra(); _vy.Fokusera(); break;
+            case Kommando.GörOm: _vy.GörOm(); _vy.Fokusera(); break;
+            case Kommando.Radera: _vy.TaBortObjekt(); _vy.Fokusera(); break;
             case Kommando.ExporteraPdf: _ = PdfAsync(utskrift: false); break;
             case Kommando.SkrivUt: _ = PdfAsync(utskrift: true); break;
             default: return false;

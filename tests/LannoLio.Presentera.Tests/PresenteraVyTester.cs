@@ -61,6 +61,8 @@ public sealed class PresenteraVyTester : IDisposable
         dok.Aktiverad();
         Dispatcher.UIThread.RunJobs();
         var yta = f.GetVisualDescendants().OfType<Redigeringsyta>().Single();
+        // En ny presentation är oändrad när den visas.
+        Assert.False(dok.ÄrÄndrat);
 
         // Ny bild med layouten "Rubrik och text" ur verktygsfältets meny.
         var nyBild = f.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) is "Lägg till en bild efter den här – välj layout");
@@ -88,9 +90,9 @@ public sealed class PresenteraVyTester : IDisposable
         Assert.Equal(antal - 1, Bildspel.Objekt(dok.Spel.Bild(1)).Count);
         Assert.True(dok.Utför(Kommando.Ångra));
 
-        // F5 spelar upp från början i ett eget fönster, som Esc stänger.
+        // F5 spelar upp från början i ett eget fönster, som Esc stänger; Ångra ur menyn lämnar
+        // fokus på bilden, så F5 når fram utan klick.
         Window? uppspelning = null;
-        Klicka(f, yta, 5, 5);
         using (Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => uppspelning = w))
             Tryck(f, Key.F5);
         Assert.Equal("Uppspelning", uppspelning?.GetType().Name);
@@ -114,5 +116,7 @@ public sealed class PresenteraVyTester : IDisposable
         Assert.Equal("tal.pptx", dok.Titel);
         var öppnad = Assert.IsType<PresenteraDokument>(await modul.ÖppnaAsync(fil, värd));
         Assert.Equal(dok.Spel.TillJson(), öppnad.Spel.TillJson());
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(öppnad.ÄrÄndrat); // en öppnad fil likaså
     }
 }

@@ -178,7 +178,9 @@ public sealed class PresenteraVy : UserControl
 			};
 		_anteckningar.TextChanged += ( _, _ ) =>
 			{
-			if ( _uppdaterar )
+			// TextChanged comes posted, after _uppdaterar is false again, so text that VisaBild wrote
+			// (equal to the slide's notes) is told apart by its value.
+			if ( _uppdaterar || ( _anteckningar.Text ?? "" ) == Modell.J.Str( AktuellBild, "notes" ) )
 				return;
 			// Anteckningar hör till bilden – men en skrivning är bara ett ångra-steg
 			if ( !_anteckningSparad )
