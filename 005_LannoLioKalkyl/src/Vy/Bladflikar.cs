@@ -20,9 +20,7 @@ namespace LannoLio.Kalkyl.Vy;
 internal sealed class Bladflikar : UserControl
 {
     private static readonly IBrush AktivBakgrund = Brushes.White;
-    private static readonly IBrush Kant = new SolidColorBrush(Color.Parse("#C9D3DC"));
     private static readonly IBrush Accent = new SolidColorBrush(Color.Parse("#2E6F9E"));
-    private static readonly IBrush Bakgrund = new SolidColorBrush(Color.Parse("#E9EEF2"));
 
     private readonly Arbetsbok _bok;
     private readonly StackPanel _rad = new() { Orientation = Orientation.Horizontal, Spacing = 2 };
@@ -39,8 +37,7 @@ internal sealed class Bladflikar : UserControl
         Aktivt = aktivt;
         Content = new Border
         {
-            Background = Bakgrund,
-            BorderBrush = Kant,
+            Classes = { "statusbar" }, // bakgrund och kant efter temat
             BorderThickness = new Thickness(0, 1, 0, 0),
             Padding = new Thickness(6, 0, 6, 4),
             Child = new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
@@ -81,9 +78,9 @@ internal sealed class Bladflikar : UserControl
                 BorderThickness = new Thickness(0, 0, 0, aktiv ? 2 : 0),
                 CornerRadius = new Avalonia.CornerRadius(0, 0, 6, 6),
                 FontWeight = aktiv ? FontWeight.SemiBold : FontWeight.Normal,
-                Foreground = aktiv ? Accent : new SolidColorBrush(Color.Parse("#3C4752")),
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
+            if (aktiv) knapp.Foreground = Accent; // de andra följer temat
             ToolTip.SetTip(knapp, "Dubbelklicka för att byta namn, högerklicka för fler val");
             knapp.Click += (_, _) => Valt?.Invoke(blad);
             // Marking the event handled stops the double tap from travelling further up the visual

@@ -108,18 +108,17 @@ internal sealed class Formatverktyg : UserControl
             MinHeight = 30,
             VerticalAlignment = VerticalAlignment.Center,
             PlaceholderText = "Anpassat",
-            ItemsSource = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(Format, f => new ComboBoxItem
+            // Raderna ritas ur en mall (inte färdiga kontroller), så att rutan visar det valda i temats färger.
+            ItemsSource = Format,
+            ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<(string namn, string kod, string exempel)>((f, _) => new DockPanel
             {
-                Content = new DockPanel
+                Children =
                 {
-                    Children =
-                    {
-                        new TextBlock { Text = f.exempel, Classes = { "muted" }, FontSize = 12,
-                            Margin = new Thickness(12, 0, 0, 0), [DockPanel.DockProperty] = Dock.Right },
-                        new TextBlock { Text = f.namn },
-                    },
+                    new TextBlock { Text = f.exempel, Classes = { "muted" }, FontSize = 12,
+                        Margin = new Thickness(12, 0, 0, 0), [DockPanel.DockProperty] = Dock.Right },
+                    new TextBlock { Text = f.namn },
                 },
-            })),
+            }),
         };
         ToolTip.SetTip(_talformat, "Talformat – hur tal och datum visas");
         _talformat.SelectionChanged += (_, _) =>
