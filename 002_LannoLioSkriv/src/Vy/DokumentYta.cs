@@ -1,6 +1,6 @@
 /*
- * The page surface of Skriv: one custom-drawn control over a Redigerare. Every change of the
- * editor rebuilds the Sidlayout (only when the document tree is new) and raises Omlayoutad; Render
+ * The page surface of Skriv: one custom-drawn control over a Redigerare. After every change of the
+ * editor the Sidlayout is rebuilt if the document tree is new, and Omlayoutad is raised; Render
  * then draws the pages one under the other from the layout's placed lines, cell rectangles and
  * rules, with header and footer, list markers, table-of-contents page numbers, search hits,
  * selection, spelling squiggles and the caret. Mouse and keys are turned into editor calls, and

@@ -222,7 +222,7 @@ internal sealed class KalkylVy : UserControl
             var rader = Urklipp.FrånText(text);
             for (int i = 0; i < rader.Count; i++)
                 for (int j = 0; j < rader[i].Count; j++)
-                    if (start.Flytta(i, j) is var a && a == new CellAdress(start.Rad + i, start.Kolumn + j)) celler[a] = rader[i][j];
+                    if (new CellAdress(start.Rad + i, start.Kolumn + j) is { ÄrGiltig: true } a) celler[a] = rader[i][j];
             mål = new Område(start, start.Flytta(Math.Max(0, rader.Count - 1), Math.Max(0, rader.Max(r => r.Count) - 1)));
         }
         else return;
@@ -442,7 +442,6 @@ internal sealed class KalkylVy : UserControl
             var o = Tabell();
             MedBild(() => Blad.SkapaFilter(o));
         }
-        _verktyg.VisaFilter(Blad.Filter is not null);
         FokuseraRutnät();
     }
 

@@ -1,8 +1,9 @@
 /*
  * The grid of one sheet, drawn in Render rather than built from one control per cell. Only the
- * visible rows and columns are laid out (frozen ones first, then from the scroll position), and
- * every drawing and hit test goes through those two lists. The in-cell editor, the anchor for
- * drop-down menus and the charts are children of this Canvas, so they sit on top of the cells.
+ * visible rows and columns are laid out (frozen ones first, then from the scroll position), by
+ * Placera after each scroll, resize or change of the sheet, and every drawing and hit test goes
+ * through those two lists. The in-cell editor, the anchor for drop-down menus and the charts are
+ * children of this Canvas, so they sit on top of the cells.
  * Every change to the sheet goes through the owning KalkylVy, which keeps the undo stack.
  */
 using System.Globalization;
@@ -470,7 +471,6 @@ internal sealed class Rutnät : Canvas
         var punkt = e.GetCurrentPoint(this).Properties;
         if (Redigerar && !Bekräfta()) return;
         Focus();
-        Beräkna();
         foreach (var d in _diagram.Values) d.Vald = false;
         var cell = Cell(p);
         bool iRubrikrad = p.Y < Kolumnrubrik, iRubrikkolumn = p.X < Radrubrik;
@@ -647,7 +647,6 @@ internal sealed class Rutnät : Canvas
 
     private void Rita(DrawingContext dc)
     {
-        Beräkna();
         if (_rader.Count == 0 || _kolumner.Count == 0) return;
         double bredd = Bounds.Width, höjd = Bounds.Height;
         var celler = new Rect(Radrubrik, Kolumnrubrik, Math.Max(0, bredd - Radrubrik), Math.Max(0, höjd - Kolumnrubrik));
