@@ -23,7 +23,7 @@ public partial class MainWindow
             VerticalAlignment = VerticalAlignment.Center,
         };
 
-        // Utan färg ärver ikonen textfärgen (en Foreground satt till null ritade ingenting).
+        // Utan färg ärver ikonen textfärgen.
         var ikonen = Ui.Ikon(ikon, 14, färg is { } f ? new SolidColorBrush(f) : null);
         ikonen.VerticalAlignment = VerticalAlignment.Center;
         var knapp = new Button
@@ -82,23 +82,23 @@ public partial class MainWindow
         _kopierar = true;
         try
         {
-            foreach (var dok in _flikar.Select(f => f.Dokument)
+            foreach (var dok in _flikar.Select(f => f.Dokument).OfType<IDokument>()
                          .Where(d => d is { KopiaÄndelse: not null, ÄrÄndrat: true }).ToList())
             {
                 try
                 {
                     if (_återställning is null) return;   // fönstret har stängts
-                    if (_kopior.TryGetValue(dok!, out var förra))
+                    if (_kopior.TryGetValue(dok, out var förra))
                     {
-                        if (förra.Ändringsnummer == dok!.Ändringsnummer) continue;
+                        if (förra.Ändringsnummer == dok.Ändringsnummer) continue;
                         _återställning.TaBort(förra.Sökväg);
                     }
 
-                    string sökväg = await _återställning.SparaAsync(dok!);
-                    _kopior[dok!] = (sökväg, dok!.Ändringsnummer);
+                    string sökväg = await _återställning.SparaAsync(dok);
+                    _kopior[dok] = (sökväg, dok.Ändringsnummer);
                 }
                 catch (OperationCanceledException) { Logg.Info("Kopian avbröts (menyn stängdes)"); }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { Logg.Fel("Kunde inte skapa återställningskopia av " + dok!.Titel, ex); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { Logg.Fel("Kunde inte skapa återställningskopia av " + dok.Titel, ex); }
             }
         }
         finally { _kopierar = false; }

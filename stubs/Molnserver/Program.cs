@@ -122,7 +122,7 @@ internal sealed class Molnet
         {
             lock (_lås)
             {
-                var konto = _konton.FirstOrDefault(k => string.Equals(k.Epost, f.Epost?.Trim(), StringComparison.OrdinalIgnoreCase));
+                var konto = KontoFör(f.Epost);
                 if (konto is null || konto.Lösenord != f.Lösenord)
                     return Fel(401, "Fel e-postadress eller lösenord.");
                 var nyckel = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
@@ -210,13 +210,13 @@ internal sealed class Molnet
         api.MapPut("/dokument/{id:int}/delning/lank", (HttpContext c, int id, Länk l) => Med(c, id, "owner", (jag, d, roll) =>
         {
             d.Länk = !l.På ? null
-                : d.Länk ?? $"{c.Request.Scheme}://{c.Request.Host}{c.Request.PathBase}/d/{Convert.ToHexString(RandomNumberGenerator.GetBytes(12))}";
+                : d.Länk ?? Länkadress(c, Convert.ToHexString(RandomNumberGenerator.GetBytes(12)));
             return Delning(d);
         }));
 
         api.MapPost("/dokument/{id:int}/delning/personer", (HttpContext c, int id, Person p) => Med(c, id, "owner", (jag, d, roll) =>
         {
-            var konto = _konton.FirstOrDefault(k => string.Equals(k.Epost, p.Epost?.Trim(), StringComparison.OrdinalIgnoreCase));
+            var konto = KontoFör(p.Epost);
             if (konto is null) return Fel(404, $"Det finns inget konto med e-postadressen {p.Epost}.");
             if (konto.Id == jag.Id) return Fel(400, "Dokumentet är redan ditt.");
             d.Delat[konto.Id] = p.FårÄndra;
@@ -243,13 +243,18 @@ internal sealed class Molnet
         {
             lock (_lås)
             {
-                var adress = $"{c.Request.Scheme}://{c.Request.Host}{c.Request.PathBase}/d/{nyckel}";
+                var adress = Länkadress(c, nyckel);
                 return _dokument.Values.FirstOrDefault(d => d.Länk == adress) is { } d
                     ? Results.Json(new { d.Titel, d.Sort, Innehåll = d.Innehåll.Text })
                     : Fel(404, "Länken gäller inte längre.");
             }
         });
     }
+
+    Användare? KontoFör(string? epost) =>
+        _konton.FirstOrDefault(k => string.Equals(k.Epost, epost?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    static string Länkadress(HttpContext c, string nyckel) => $"{c.Request.Scheme}://{c.Request.Host}{c.Request.PathBase}/d/{nyckel}";
 
     static string Nyckel(HttpContext c) =>
         c.Request.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h[7..] : "";

@@ -211,7 +211,9 @@ internal static class Filhjälp
     /// <summary>Stycken ur textrutans HTML; ett tomt stycke där innehållet saknas.</summary>
     public static IReadOnlyList<Textstycke> Stycken(JsonObject o)
     {
-        var res = Textinnehåll.Tolka(J.Str(o, "html", ""));
+        // A br closing a paragraph adds no line, as the renderer draws it, so the writers leave it out.
+        var res = Textinnehåll.Tolka(J.Str(o, "html", ""))
+            .Select(s => s with { Bitar = [.. s.Bitar.Reverse().SkipWhile(b => b.Text == "\n").Reverse()] }).ToList();
         // When parsing yields no paragraphs, one paragraph with no runs is returned, so callers
         // never get an empty list.
         return res.Count > 0 ? res : new[] { new Textstycke(Array.Empty<Textbit>(), false, null) };

@@ -293,10 +293,7 @@ public static class OdpFil
                         foreach (Textstycke st in Filhjälp.Stycken(o))
                         {
                             XElement p = new(Text + "p", new XAttribute(Text + "style-name", pstil));
-                            // A br closing the paragraph adds no line, as the renderer draws it.
-                            List<Textbit> bitar = st.Bitar.ToList();
-                            while (bitar.Count > 0 && bitar[^1].Text == "\n") bitar.RemoveAt(bitar.Count - 1);
-                            foreach (Textbit bit in bitar)
+                            foreach (Textbit bit in st.Bitar)
                             {
                                 string märke = (bit.Fet ? "b" : "") + (bit.Kursiv ? "i" : "") + (bit.Understruken ? "u" : "");
                                 if (märke == "") { p.Add(TextnoderFör(bit.Text)); continue; }

@@ -109,9 +109,7 @@ internal static class PptxFil
 
         // Presentationsfil lägger bildspelet i en egen del (lannolio/bildspel.json). Ett paket får
         // bara ha delar av kända slag, så JSON får en innehållstyp här.
-        using MemoryStream paket = new();
-        paket.Write(ut.ToArray());
-        using (ZipArchive zip = new(paket, ZipArchiveMode.Update, leaveOpen: true))
+        using (ZipArchive zip = new(ut, ZipArchiveMode.Update, leaveOpen: true))
         {
             const string typer = "[Content_Types].xml";
             XDocument innehåll = XDocument.Load(new MemoryStream(Filhjälp.LäsDel(zip, typer)!));
@@ -120,7 +118,7 @@ internal static class PptxFil
             zip.GetEntry(typer)!.Delete();
             Filhjälp.SkrivDel(zip, typer, innehåll.Declaration + innehåll.ToString(SaveOptions.DisableFormatting));
         }
-        return paket.ToArray();
+        return ut.ToArray();
     }
 
     private static void Fyll(OpenXmlPart del, XElement rot)
@@ -263,10 +261,7 @@ internal static class PptxFil
                             : new XElement(A + "buAutoNum", new XAttribute("type", "arabicPeriod")));
                     else pPr.Add(new XElement(A + "buNone"));
                     XElement p = new(A + "p", pPr);
-                    // A br closing the paragraph adds no line, as the renderer draws it.
-                    List<Textbit> bitar = st.Bitar.ToList();
-                    while (bitar.Count > 0 && bitar[^1].Text == "\n") bitar.RemoveAt(bitar.Count - 1);
-                    foreach (Textbit bit in bitar)
+                    foreach (Textbit bit in st.Bitar)
                     {
                         string[] rader = bit.Text.Split('\n');
                         for (int j = 0; j < rader.Length; j++)
