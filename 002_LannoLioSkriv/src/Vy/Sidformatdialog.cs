@@ -211,7 +211,7 @@ internal sealed partial class Sidformatdialog : Window
         innehåll.Children.Add(new TextBlock { Text = "Sidformat", FontSize = 17, FontWeight = FontWeight.SemiBold });
         innehåll.Children.Add(layout);
         var info = new TextBlock
-            { Text = "Pappret är A4. Sidhuvud och sidfot står mitt i den övre och nedre marginalen.", TextWrapping = TextWrapping.Wrap, FontSize = 12 };
+            { Text = "Sidhuvud och sidfot står mitt i den övre och nedre marginalen.", TextWrapping = TextWrapping.Wrap, FontSize = 12 };
         info.Classes.Add("muted");
         innehåll.Children.Add(info);
         innehåll.Children.Add(fel);
