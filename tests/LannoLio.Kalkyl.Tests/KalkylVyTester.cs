@@ -1,8 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using LannoLio.Core.Moduler;
@@ -111,8 +114,11 @@ public sealed class KalkylVyTester : IDisposable
     }
 
     [AvaloniaFact]
-    public void FyllKopieraOchInfogaRaderFlyttarFormlerna()
+    public void FyllKopieraOchInfogaRaderOchKolumnerFlyttarFormlerna()
     {
+        // Att ångra en infogad kolumn hängde en gång UI-tråden (rullningen räknade miljoner radhöjder), och den
+        // tråden kör också xunits Timeout: en vakt avbryter då körningen i stället för att CI väntar för evigt.
+        using var vakt = new Timer(_ => Environment.FailFast("KalkylVyTester: infoga och ångra hänger"), null, 60_000, Timeout.Infinite);
         var (dok, f) = Visa(new KalkylModul().SkapaNytt(new Värd(Path.Combine(_mapp, "fyll.xlsx"))));
         Skriv(f, "januari");
         Tryck(f, Key.Up);
@@ -135,5 +141,17 @@ public sealed class KalkylVyTester : IDisposable
         Assert.Equal("februari!", Värde(dok, "B3"));
         Tryck(f, Key.Z, RawInputModifiers.Control);
         Assert.Equal("februari!", Värde(dok, "B2"));
+
+        var rutnät = f.GetVisualDescendants().OfType<Canvas>().First(c => c.GetType().Name == "Rutnät");
+        var rubrikA = rutnät.TranslatePoint(new Point(60, 10), f)!.Value;
+        f.MouseDown(rubrikA, MouseButton.Left);
+        f.MouseUp(rubrikA, MouseButton.Left);
+        Tryck(f, Key.Add, RawInputModifiers.Control);
+        Assert.Equal("=B2&\"!\"", dok.Blad.HämtaIndata(A("C2")));
+        Tryck(f, Key.Z, RawInputModifiers.Control);
+        Assert.Equal("=A2&\"!\"", dok.Blad.HämtaIndata(A("B2")));
+        Assert.Equal(0, ((Panel)rutnät.Parent!).Children.OfType<ScrollBar>().First(b => b.Orientation == Orientation.Vertical).Value);
+        Tryck(f, Key.Y, RawInputModifiers.Control);
+        Assert.Equal("januari", Värde(dok, "B1"));
     }
 }

@@ -98,7 +98,8 @@ internal sealed class Rutnät : Canvas
         _tabbStart = null;
         Aktiv = aktiv;
         _hörn = hörn ?? aktiv;
-        VisaCell(_hörn);
+        var m = Markering;
+        VisaCell(new CellAdress(m.Rader == CellAdress.MaxRader ? aktiv.Rad : _hörn.Rad, m.Kolumner == CellAdress.MaxKolumner ? aktiv.Kolumn : _hörn.Kolumn));
         Ändrad();
     }
 
@@ -172,15 +173,24 @@ internal sealed class Rutnät : Canvas
         {
             double plats = Bounds.Height - Kolumnrubrik - Summa(0, Blad.LåstaRader, true);
             if (a.Rad < rad) rad = a.Rad;
-            while (rad < a.Rad && Summa(rad, a.Rad + 1, true) > plats) rad++;
+            rad = Math.Max(rad, Första(a.Rad, plats, true));
         }
         if (a.Kolumn >= Blad.LåstaKolumner)
         {
             double plats = Bounds.Width - Radrubrik - Summa(0, Blad.LåstaKolumner, false);
             if (a.Kolumn < kol) kol = a.Kolumn;
-            while (kol < a.Kolumn && Summa(kol, a.Kolumn + 1, false) > plats) kol++;
+            kol = Math.Max(kol, Första(a.Kolumn, plats, false));
         }
         if (rad != _förstaRad || kol != _förstaKolumn) Rulla(rad, kol);
+    }
+
+    /// <summary>Den första raden eller kolumnen från vilken allt till och med <paramref name="sista"/> ryms på platsen.</summary>
+    private int Första(int sista, double plats, bool rader)
+    {
+        double s = Storlek(sista, rader);
+        int i = sista;
+        while (i > 0 && s + Storlek(i - 1, rader) <= plats) s += Storlek(--i, rader);
+        return i;
     }
 
     private double Storlek(int i, bool rader) => rader
