@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
@@ -115,6 +116,15 @@ public sealed class SkrivVyTester : IDisposable
         Tryck(f, Key.Enter);
         Assert.Equal("Hallå kära värld", red.Dokument.Stycken[0].Text);
 
+        // Infoga > Linje och sedan tre stycken: bara det första får linjen, också i den sparade filen.
+        Tryck(f, Key.Escape);
+        Tryck(f, Key.End, RawInputModifiers.Control);
+        var infoga = dok.Vy.GetVisualDescendants().OfType<Button>().Single(b => b.Content is "Infoga ▾");
+        var linje = ((MenuFlyout)infoga.Flyout!).ItemsSource!.OfType<MenuItem>().Single(m => m.Header is "Linje");
+        linje.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        f.KeyTextInput("Ett"); Tryck(f, Key.Enter); f.KeyTextInput("Tva"); Tryck(f, Key.Enter); f.KeyTextInput("Tre");
+        Assert.Equal(["Ett"], red.Dokument.Stycken.Where(s => s.LinjeFöre).Select(s => s.Text));
+
         // Sidorna ritas med tabellen, stavfelen och markören.
         using (var dc = new DrawingGroup().Open()) ((SkrivVy)dok.Vy).Yta.Render(dc);
 
@@ -125,6 +135,7 @@ public sealed class SkrivVyTester : IDisposable
         Assert.True(igen.Stycken[0].FormatVid(16).Fet);
         Assert.False(igen.Stycken[0].FormatVid(10).Fet);
         Assert.Equal(["A", "B", "", ""], igen.Stycken.Where(s => s.Cell is not null).Select(s => s.Text));
+        Assert.Equal(["Ett"], igen.Stycken.Where(s => s.LinjeFöre).Select(s => s.Text));
         f.Close();
     }
 

@@ -2,7 +2,8 @@
  * Builds a Word paragraph from a model paragraph. SkrivStycke first fills a ParagraphProperties
  * element in a fixed order, then adds runs while wrapping them in comment ranges and hyperlinks. It
  * shares list ids, the previous list type and an image counter across calls, so paragraphs must be
- * written in document order.
+ * written in document order. Small matcher classes each hold one value and compare items against
+ * it.
  */
 using System;
 using System.Collections.Generic;
@@ -206,6 +207,56 @@ public static partial class DocxFil
                 öppen = null;
                 länk = null;
             }
+        }
+    }
+
+    /// <summary>
+    /// Holds one comment id and matches comments whose Id equals it.
+    /// </summary>
+    private sealed class KommentarSökning
+    {
+        public string? kid;
+
+        internal bool Matchar(Modell.Kommentar k)
+        {
+            return k.Id == kid;
+        }
+    }
+
+    private sealed class KommentarIdSökning
+    {
+        public string? id;
+
+        internal bool Matchar(Modell.Kommentar x)
+        {
+            return x.Id == id;
+        }
+    }
+
+    /// <summary>
+    /// Matches image tuples by Nummer only, ignoring Sida and Namn.
+    /// </summary>
+    private sealed class BildnummerSökning
+    {
+        public uint ö;
+
+        internal bool Matchar((string Sida, uint Nummer, string Namn) x)
+        {
+            return x.Nummer == ö;
+        }
+    }
+
+    private sealed class Breddomräkning
+    {
+        public int textbredd;
+
+        /// <summary>
+        /// This turns a fraction of the text width into twips by rounding, so 0.25 with a textbredd
+        /// of 9360 gives 2340.
+        /// </summary>
+        internal int TillTwips(double b)
+        {
+            return (int)Math.Round(b * textbredd);
         }
     }
 }

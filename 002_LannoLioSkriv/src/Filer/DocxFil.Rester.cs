@@ -1,9 +1,9 @@
 /*
- * Left out of the build (README): pieces of DocxFil that nothing uses and that cannot compile.
- * Small matcher classes each hold one value and compare items against it. StyckeLäsare is an
- * enumerable that is also its own enumerator (the same walk as LäsStycken), and its Dispose
- * finishes any walk still in progress; its Läsläge type and the hc/hd types of TömText exist nowhere.
- * Moved here from DocxFil.5.cs (TömText) and DocxFil.7.cs (the rest).
+ * Left out of the build (README): the two pieces of DocxFil that nothing uses and that cannot
+ * compile. StyckeLäsare is an enumerable that is also its own enumerator (the same walk as
+ * LäsStycken), and its Dispose finishes any walk still in progress; its Läsläge type and most of
+ * the members it calls, and the hc/hd types of TömText, exist nowhere.
+ * Moved here from DocxFil.5.cs (TömText) and DocxFil.7.cs (StyckeLäsare).
  */
 using System;
 using System.Collections.Generic;
@@ -22,56 +22,6 @@ public static partial class DocxFil
         // buffer is then cleared, so the same text is not added twice.
         if (b.text.Length > 0) a.stycke = a.stycke.Infoga(a.stycke.Längd, b.text.ToString(), b.format);
         b.text.Clear();
-    }
-
-    /// <summary>
-    /// Holds one comment id and matches comments whose Id equals it.
-    /// </summary>
-    private sealed class KommentarSökning
-    {
-        public string? kid;
-
-        internal bool Matchar(Modell.Kommentar k)
-        {
-            return k.Id == kid;
-        }
-    }
-
-    private sealed class KommentarIdSökning
-    {
-        public string? id;
-
-        internal bool Matchar(Modell.Kommentar x)
-        {
-            return x.Id == id;
-        }
-    }
-
-    /// <summary>
-    /// Matches image tuples by Nummer only, ignoring Sida and Namn.
-    /// </summary>
-    private sealed class BildnummerSökning
-    {
-        public uint ö;
-
-        internal bool Matchar((string Sida, uint Nummer, string Namn) x)
-        {
-            return x.Nummer == ö;
-        }
-    }
-
-    private sealed class Breddomräkning
-    {
-        public int textbredd;
-
-        /// <summary>
-        /// This turns a fraction of the text width into twips by rounding, so 0.25 with a textbredd
-        /// of 9360 gives 2340.
-        /// </summary>
-        internal int TillTwips(double b)
-        {
-            return (int)Math.Round(b * textbredd);
-        }
     }
 
     private sealed partial class StyckeLäsare : IEnumerable<Modell.Stycke>, System.Collections.IEnumerable,

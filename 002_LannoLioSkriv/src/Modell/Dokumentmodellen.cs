@@ -139,7 +139,7 @@ public sealed record Stycke
 
     /// <summary>Delar stycket i två vid en position (Retur-tangenten).</summary>
     public (Stycke ForstaHalvan, Stycke AndraHalvan) Dela(int index)
-        => (Med(Del(0, index)), Med(Del(index, Längd)) with { NySidaFöre = false });
+        => (Med(Del(0, index)), Med(Del(index, Längd)) with { NySidaFöre = false, LinjeFöre = false });
 
     /// <summary>Lägger detta styckes bitar före ett annat stycke.</summary>
     public Stycke Lägg(Stycke annat) => Med(Bitar.AddRange(annat.Bitar));

@@ -216,12 +216,12 @@ public sealed record Textdokument(ImmutableList<Stycke> Stycken)
                 nya.Add(new Stycke { Cell = new Cellplats(tabell, r, k) });
         (Stycke före, Stycke efter) = Stycken[p.Stycke].Dela(p.Index);
         // With the cursor at the start of a paragraph, the empty part before it is dropped and the
-        // table takes its place. It is kept when it carries a page break, or when the paragraph
+        // table takes its place. It is kept when it carries a page break or a rule, or when the paragraph
         // before is a cell, because otherwise the new cells would join the earlier table's run and
         // TabellVid would see one table. The part after the cursor is always kept, so the table
         // ends before a paragraph. For example, 2 rows and 3 columns add six empty cell
         // paragraphs, and the cursor goes to the first one.
-        bool medFörstaCell = p.Index == 0 && !före.NySidaFöre && (p.Stycke == 0 || Stycken[p.Stycke - 1].Cell == null);
+        bool medFörstaCell = p.Index == 0 && !före.NySidaFöre && !före.LinjeFöre && (p.Stycke == 0 || Stycken[p.Stycke - 1].Cell == null);
         List<Stycke> styckena = medFörstaCell ? [.. nya, efter] : [före, .. nya, efter];
         int första = medFörstaCell ? p.Stycke : p.Stycke + 1;
         return (this with { Stycken = Stycken.RemoveAt(p.Stycke).InsertRange(p.Stycke, styckena) },

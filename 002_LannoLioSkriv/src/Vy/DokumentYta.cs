@@ -67,7 +67,13 @@ public sealed class DokumentYta : Control
         Cursor = new Cursor(StandardCursorType.Ibeam);
         Layout.Bygg(red.Dokument);
         red.Ändrad += (_, _) => Omlayouta();
-        EffectiveViewportChanged += (_, e) => { _synligt = e.EffectiveViewport; InvalidateVisual(); };
+        EffectiveViewportChanged += (_, e) =>
+        {
+            // Rutan räknas utan ytans egen RenderTransform, där zoomens LayoutTransformControl lägger skalan.
+            var o = Matrix.CreateTranslation(RenderTransformOrigin.ToPixels(Bounds.Size));
+            _synligt = RenderTransform is { } t && t.Value.TryInvert(out var m) ? e.EffectiveViewport.TransformToAABB(-o * m * o) : e.EffectiveViewport;
+            InvalidateVisual();
+        };
     }
 
     public Sidlayout Layout { get; } = new();
@@ -231,7 +237,7 @@ public sealed class DokumentYta : Control
             foreach (int i in rader.Select(r => r.Stycke).Distinct())
                 foreach (var fel in kontroll.Fel(dok.Stycken[i]))
                     foreach (var (s, ruta) in Layout.Markering(new(i, fel.Start), new(i, fel.Slut)))
-                        if (s == sida) Våglinje(dc, ruta.Left, ruta.Right, ruta.Bottom - 1);
+                        if (s == sida) Våglinje(dc, ruta.Left, ruta.Right, ruta.Top + ruta.Height / Layout.Layout(i).Radavstånd - 1);
 
         // Den markerade bilden får en ram och ett handtag i nedre högra hörnet.
         if (_red.MarkeradBild is { } mb && Layout.Bildruta(mb.Plats) is { } br && br.Sida == sida)

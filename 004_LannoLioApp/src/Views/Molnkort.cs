@@ -173,7 +173,10 @@ internal sealed class Molnkort : UserControl
         var rad = new Button { Content = vänster, IsEnabled = modul != null };
         rad.Classes.Add("listrad");
         if (modul == null)
+        {
             ToolTip.SetTip(rad, "Öppna den här på kontoret.example/office – den finns inte i LannoLio för Windows än.");
+            ToolTip.SetShowOnDisabled(rad, true);
+        }
         return rad;
     }
 
