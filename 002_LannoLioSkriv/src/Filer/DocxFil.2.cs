@@ -39,6 +39,7 @@ public static partial class DocxFil
             rPr.Append(new Color { Val = Hex(0xFF0563C1) });
         if (format.Storlek is { } storlek)
             rPr.Append(new FontSize { Val = Halvpunkter(storlek) });
+        Shading? skuggning = null;
         if (format.Överstrykning is { } överstryk)
         {
             // Finds the entry whose Item2 equals the highlight colour; if none matches,
@@ -51,15 +52,17 @@ public static partial class DocxFil
                 rPr.Append(new Highlight
                     { Val = new HighlightColorValues(ordfärg) });
             else
-                rPr.Append(new Shading
+                skuggning = new Shading
                 {
                     Val = ShadingPatternValues.Clear,
                     Fill = Hex(överstryk),
                     Color = "auto"
-                });
+                };
         }
         if (format.Understruken || format.Länk is not null)
             rPr.Append(new Underline { Val = UnderlineValues.Single });
+        // Shading follows the underline in the schema's run-property order.
+        if (skuggning is not null) rPr.Append(skuggning);
         var run = new Run();
         // An unformatted run gets no empty properties element.
         if (rPr.HasChildren) run.Append(rPr);
