@@ -435,6 +435,7 @@ public static class DocxFil
         {
             rPr.Append(new FontSize { Val = Halvpunkter(storlek) });
         }
+        Shading? skuggning = null;
         if (f.Överstrykning is { } ö)
         {
             // Words egna överstrykningsfärger skrivs som sådana, andra som skuggning.
@@ -446,17 +447,21 @@ public static class DocxFil
             }
             else
             {
-                rPr.Append(new Shading
+                skuggning = new Shading
                 {
                     Val = ShadingPatternValues.Clear,
                     Fill = Hex(ö),
                     Color = "auto"
-                });
+                };
             }
         }
         if (f.Understruken || f.Länk is not null)
         {
             rPr.Append(new Underline { Val = UnderlineValues.Single });
+        }
+        if (skuggning is not null)
+        {
+            rPr.Append(skuggning);
         }
 
         Run run = new();
