@@ -354,6 +354,7 @@ public static class OdtFil
                         new XElement(Draw + "image",
                             new XAttribute(Xlink + "href", bildfil(bild)),
                             new XAttribute(Xlink + "type", "simple"), new XAttribute(Xlink + "show", "embed"), new XAttribute(Xlink + "actuate", "onLoad"))));
+                    länk = null;
                 }
                 else
                 {
