@@ -502,7 +502,7 @@ public static class OdtFil
                     }
                 }
                 // A picture becomes a frame sized in points and anchored as a character, so it
-                // moves with the text; it gets no text style and does not join a link.
+                // moves with the text; it gets no text style, does not join a link and ends the open one.
                 if (bit.Bild is { } bild)
                 {
                     ramen.Add(new XElement(Draw + "frame",
@@ -517,6 +517,7 @@ public static class OdtFil
                             new XAttribute(Xlink + "type", "simple"),
                             new XAttribute(Xlink + "show", "embed"),
                             new XAttribute(Xlink + "actuate", "onLoad"))));
+                    länk = null;
                     continue;
                 }
                 var noder = Textnoder(bit.Text);
@@ -798,8 +799,9 @@ public static class OdtFil
             var post = zip.GetEntry(namn);
             // A missing part becomes a document with a single empty root, so later queries find no
             // elements instead of failing; whitespace is preserved because spaces in text matter.
-            return post == null ? new XDocument(new XElement("tom"))
-                : XDocument.Load(post.Open(), LoadOptions.PreserveWhitespace);
+            if (post == null) return new XDocument(new XElement("tom"));
+            using var ström = post.Open();
+            return XDocument.Load(ström, LoadOptions.PreserveWhitespace);
         }
         var innehåll = Del("content.xml");
         var stilfil = Del("styles.xml");
