@@ -556,6 +556,7 @@ public sealed class Redigerare
     {
         Dokument = dokument.Stycken.Count == 0 ? Textdokument.Tomt : dokument;
         Ankare = Markör = Dokument.Början;
+        _senaste = Slag.Annat;
         _ångra.Clear();
         _görOm.Clear();
         ÄrÄndrad = false;
