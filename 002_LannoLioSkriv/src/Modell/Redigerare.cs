@@ -582,8 +582,9 @@ public sealed class Redigerare
             // InfogaRad inserts relative to Markör; Cellstycken is then asked again on the new
             // document for the first cell of the row below.
             FlyttaTill(new Position(sista, 0), false);
-            Ändra(Slag.Annat, dok => dok.InfogaRad(Markör, true));
-            var (första, _) = Dokument.Cellstycken(stycke, c.Rad + 1, 0);
+            var iSumman = c.Tabell.Summarad && c.Rad == Dokument.Rader(stycke) - 1;
+            Ändra(Slag.Annat, dok => dok.InfogaRad(Markör, !iSumman));
+            var (första, _) = Dokument.Cellstycken(stycke, iSumman ? c.Rad : c.Rad + 1, 0);
             FlyttaTill(new Position(första, 0), false);
             return true;
         }
@@ -747,6 +748,7 @@ public sealed class Redigerare
             return (slutlig, m);
         });
         Ankare = från;
+        Ändrad?.Invoke(this, EventArgs.Empty);
         return id;
     }
 
@@ -1059,6 +1061,7 @@ public sealed class Redigerare
         // false marks the new one as unchanged.
         _ångra.Clear();
         _görOm.Clear();
+        _senaste = Slag.Annat;
         ÄrÄndrad = false;
         Ändrad?.Invoke(this, EventArgs.Empty);
     }
