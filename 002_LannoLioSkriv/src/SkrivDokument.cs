@@ -96,16 +96,16 @@ public sealed class SkrivDokument : IDokument
     /// <summary>Läser en Word-fil och lägger den i en ny textredigerare.</summary>
     public static async Task<SkrivDokument> ÖppnaAsync(IModul modul, IVärd värd, string sökväg)
     {
-        // IOException is caught first, and the filter on the second catch lets
+        // IOException and UnauthorizedAccessException are caught first, and the filter on the second catch lets
         // NotSupportedException pass through unchanged; any other failure becomes an
         // InvalidDataException whose message names the file's extension.
         Inläsning läst;
         // Läsningen körs utanför UI-tråden.
         try { läst = await Task.Run(() => Skrivfil.Läs(sökväg)); }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // Vanligast: filen är öppen i ett annat program, eller saknas behörighet till mappen.
-            throw new IOException("Filen gick inte att läsa. Är den öppen i ett annat program?\n\n" + e.Message, e);
+            throw new IOException("Filen gick inte att läsa. Är den öppen i ett annat program, eller saknas behörighet?\n\n" + e.Message, e);
         }
         catch (Exception e) when (e is not NotSupportedException)
         {

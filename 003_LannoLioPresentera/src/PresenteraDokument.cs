@@ -50,9 +50,9 @@ public sealed class PresenteraDokument : IDokument
     {
         Presentationsinläsning läst;
         try { läst = await Task.Run(() => Presentationsfil.Läs(sökväg)); }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            throw new IOException("Filen gick inte att läsa. Är den öppen i ett annat program?\n\n" + e.Message, e);
+            throw new IOException("Filen gick inte att läsa. Är den öppen i ett annat program, eller saknas behörighet?\n\n" + e.Message, e);
         }
         catch (Exception e) when (e is not NotSupportedException)
         {

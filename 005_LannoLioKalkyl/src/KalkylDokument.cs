@@ -110,10 +110,10 @@ public sealed partial class KalkylDokument : IDokument
         {
             läst = await Task.Run(() => Kalkylfil.Läs(sökväg));
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             throw new IOException(
-                $"Filen gick inte att läsa. Är den öppen i ett annat program?\n\n{e.Message}", e);
+                $"Filen gick inte att läsa. Är den öppen i ett annat program, eller saknas behörighet?\n\n{e.Message}", e);
         }
         catch (Exception e) when (e is not NotSupportedException)
         {
