@@ -794,8 +794,9 @@ public static class OdpFil
 
             // The anchor is searched in the graphic style, then the presentation style, then the
             // caller's default: "top" for frames and "middle" for shapes.
-            string förankring = Egenskap("graphic", grafikstil, "graphic-properties", Draw + "textarea-vertical-align")
+            string förankring = (grafikstil != null ? Egenskap("graphic", grafikstil, "graphic-properties", Draw + "textarea-vertical-align") : null)
                 ?? Egenskap("presentation", presstil, "graphic-properties", Draw + "textarea-vertical-align")
+                ?? Egenskap("graphic", null, "graphic-properties", Draw + "textarea-vertical-align")
                 ?? standardFörankring;
             // Any anchor other than middle or bottom becomes "topp". The box is added only when
             // Filhjälp.Textruta returns a JsonObject.
@@ -861,7 +862,8 @@ public static class OdpFil
             string del, XName namn) =>
             (pstil != null ? Egenskap("paragraph", pstil, del, namn) : null)
             ?? (ramtext != null ? Egenskap("paragraph", ramtext, del, namn) : null)
-            ?? Egenskap("graphic", grafikstil, del, namn) ?? Egenskap("presentation", presstil, del, namn);
+            ?? (grafikstil != null ? Egenskap("graphic", grafikstil, del, namn) : null)
+            ?? Egenskap("presentation", presstil, del, namn) ?? Egenskap("graphic", null, del, namn);
 
         private string? Egenskap(string familj, string? stilnamn, string del, XName namn)
         {
