@@ -491,6 +491,7 @@ public sealed class PresenteraVy : UserControl
 		// Out-of-range indexes are ignored, so paging past the first or last slide does nothing.
 		if ( i < 0 || i >= Spel.Bilder.Count )
 			return;
+		StängTextredigering();
 		Aktuell = i;
 		_yta.Vald = null;
 		VisaBild();
@@ -944,7 +945,7 @@ public sealed class PresenteraVy : UserControl
 		// The last argument makes the icon name a resource key rather than path data.
 		return Ikonknapp( ikon, tips, ( _, _ ) =>
 		{
-			if ( ValdText is { } o )
+			if ( ValdText is { } o && KanÄndras )
 				ÄndraObjekt( o, x => x[ "align" ] = justering );
 		}, true );
 		}
