@@ -90,11 +90,12 @@ public partial class MainWindow : Window, IVärd
         if (_återställning is null) return;
 
         foreach (var dok in _flikar.Select(f => f.Dokument)
-                     .Where(d => d is { KanSparas: true, ÄrÄndrat: true }))
+                     .Where(d => d is { KanSparas: true, ÄrÄndrat: true }).ToList())
         {
             try
             {
                 if (_återställning is null) return;   // fönstret har stängts
+                if (!_flikar.Any(f => f.Dokument == dok)) continue;   // fliken har stängts
                 if (dok!.Version == _kopior.GetValueOrDefault(dok).Version)
                     continue;
 

@@ -88,6 +88,7 @@ public partial class MainWindow
                 try
                 {
                     if (_återställning is null) return;   // fönstret har stängts
+                    if (!_flikar.Any(f => f.Dokument == dok)) continue;   // fliken har stängts
                     if (_kopior.TryGetValue(dok, out var förra))
                     {
                         if (förra.Ändringsnummer == dok.Ändringsnummer) continue;
