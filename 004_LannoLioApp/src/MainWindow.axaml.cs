@@ -202,7 +202,7 @@ public partial class MainWindow : Window, IVärd
         _flikar.Remove(flik);
         // Drops the recovery copy and the cloud link so the timers no longer touch a closed
         // document.
-        if (flik.Dokument is { } d) { GlömKopia(d); GlömMolnet(d); }
+        if (flik.Dokument is { } d) { GlömKopia(d); GlömMolnet(d); _molnändringar.Remove(d); }
         Flikrad.Children.Remove(flik.Knapp);
         if (_aktiv == flik)
             Visa(_flikar[Math.Max(0, plats - 1)]);
