@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -46,7 +47,7 @@ internal sealed class Kortkommandon : Window
         Height = 620;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = this.GetResourceObservable("BgBrush").ToBinding();
+        this[!BackgroundProperty] = this.GetResourceObservable("BgBrush").ToBinding();
 
         var innehåll = new StackPanel { Margin = new Avalonia.Thickness(24, 16), Spacing = 4 };
         innehåll.Children.Add(new TextBlock
