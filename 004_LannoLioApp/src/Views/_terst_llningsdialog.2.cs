@@ -23,7 +23,7 @@ internal sealed class Återställningsdialog : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = this.GetResourceObservable("BgBrush").ToBinding();
+        this.Bind(BackgroundProperty, this.GetResourceObservable("BgBrush"));
 
         var rader = new StackPanel { Spacing = 4 };
         var bockar = new List<(CheckBox ruta, Kopiainfo kopia)>();
