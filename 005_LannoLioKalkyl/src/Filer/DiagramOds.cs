@@ -158,7 +158,11 @@ internal static class DiagramOds
             return null;
         }
 
-        XDocument inre = XDocument.Load(förankring.Open(), LoadOptions.PreserveWhitespace);
+        XDocument inre;
+        using (Stream ström = förankring.Open())
+        {
+            inre = XDocument.Load(ström, LoadOptions.PreserveWhitespace);
+        }
         if (inre.Descendants(Chart + "chart").FirstOrDefault() is not { } diagram
             || diagram.Element(Chart + "plot-area") is not { } område)
         {
