@@ -147,9 +147,8 @@ internal static class DiagramXlsx
 
 	private static string Hex(uint argb) => (argb & 0xFFFFFF).ToString("X6", CultureInfo.InvariantCulture);
 
-	/// <summary>Bladnamn i formelform: blotta namn om de bara har bokstäver, siffror och understreck, annars citerade.</summary>
-	internal static string Bladnamn(string namn) =>
-		namn.All(c => char.IsLetterOrDigit(c) || c == '_') ? namn : "'" + namn.Replace("'", "''") + "'";
+	/// <summary>Bladnamn i formelform: citerade när namnet kräver det, som i formlerna.</summary>
+	internal static string Bladnamn(string namn) => Motor.Formler.Bladnamn.Citera(namn);
 
 	/// <summary>
 	/// Läser bladets diagram: ritningsdelens ankare placeras i celler och chartdelarna tolkas till diagram.
@@ -280,7 +279,7 @@ internal static class DiagramXlsx
 		if (grupper.Count == 0) return null;
 		var data = new Område(new CellAdress(grupper.Min(o => o.Start.Rad), grupper.Min(o => o.Start.Kolumn)),
 			new CellAdress(grupper.Max(o => o.Slut.Rad), grupper.Max(o => o.Slut.Kolumn)));
-		var rubrik = xml.Descendants(c + "title").FirstOrDefault()?.Descendants(a + "t").Select(t => t.Value) ?? Array.Empty<string>();
+		var rubrik = xml.Root?.Element(c + "chart")?.Element(c + "title")?.Descendants(a + "t").Select(t => t.Value) ?? Array.Empty<string>();
 		return new Diagram
 		{
 			Typ = typ.Value, Data = data, Rubrik = string.Concat(rubrik), VisaFörklaring = xml.Descendants(c + "legend").Any(),
