@@ -50,9 +50,10 @@ public static class OdsFil
         static XDocument Hämta(ZipArchive zip, string namn)
         {
             var post = zip.GetEntry(namn);
-            return post is null
-                ? new XDocument(new XElement("tom"))
-                : XDocument.Load(post.Open(), LoadOptions.PreserveWhitespace);
+            if (post is null)
+                return new XDocument(new XElement("tom"));
+            using var ström = post.Open();
+            return XDocument.Load(ström, LoadOptions.PreserveWhitespace);
         }
     }
 
@@ -1174,7 +1175,7 @@ public static class OdsFil
 
         // Nummer
         bool procent = false, vetenskaplig = false;
-        int decimaler = 0, heltal = 0;
+        int decimaler = 0, heltal = 0, minDecimaler = 0;
         bool tusental = false, literal = false;
         var prefix = new System.Text.StringBuilder();
         var suffix = new System.Text.StringBuilder();
@@ -1183,7 +1184,7 @@ public static class OdsFil
         for (int i = 0; i < del.Length; i++)
         {
             char c = del[i];
-            if (c == '"') { literal = !literal; continue; }
+            if (c == '"') { literal = !literal; efterSiffror |= iSiffror; iSiffror = false; continue; }
             var mål = efterSiffror ? suffix : prefix;
             if (literal) { mål.Append(c); continue; }
             if (c == '\\' && i + 1 < del.Length)
@@ -1212,7 +1213,7 @@ public static class OdsFil
                 iSiffror = true;
                 if (c == '.') harDecimal = true;
                 else if (c == ',') tusental = true;
-                else if (harDecimal) decimaler += c == '0' ? 1 : 0;
+                else if (harDecimal) { decimaler++; minDecimaler += c == '0' ? 1 : 0; }
                 else if (c == '0') heltal++;
                 continue;
             }
@@ -1239,7 +1240,7 @@ public static class OdsFil
                 new XAttribute(Number + "min-exponent-digits", 2))
             : new XElement(Number + "number",
                 new XAttribute(Number + "decimal-places", decimaler),
-                new XAttribute(Number + "min-decimal-places", decimaler),
+                new XAttribute(Number + "min-decimal-places", minDecimaler),
                 new XAttribute(Number + "min-integer-digits", heltal),
                 tusental ? new XAttribute(Number + "grouping", "true") : null));
         if (procent)
