@@ -231,7 +231,11 @@ public static class XlsxFil
                 }
             }
         }
-        catch (Exception) { /* fel här lämnar diagram och kolumnfilter olästa */ }
+        catch (Exception ex)
+        {
+            /* fel här lämnar diagram och kolumnfilter olästa */
+            varningar.Add($"Diagram och kolumnfilter i \"{blad.Namn}\" kunde inte läsas ({ex.Message}).");
+        }
     }
 
     /// <summary>
