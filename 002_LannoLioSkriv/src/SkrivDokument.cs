@@ -150,6 +150,7 @@ public sealed class SkrivDokument : IDokument
         // The worker gets the tree object current at this point rather than reading
         // Redigerare.Dokument later.
         Textdokument dok = Redigerare.Dokument;
+        long nummer = Ändringsnummer;
         try
         {
             await Task.Run(() => Skrivfil.Spara(dok, sökväg));
@@ -168,8 +169,11 @@ public sealed class SkrivDokument : IDokument
 
         Sökväg = sökväg;
         Titel = Path.GetFileName(sökväg);
-        Redigerare.ÄrÄndrad = false;
-        ÄrÄndrat = false;
+        if (Ändringsnummer == nummer)
+        {
+            Redigerare.ÄrÄndrad = false;
+            ÄrÄndrat = false;
+        }
         // Raised again even if ÄrÄndrat was already false, because Titel and Sökväg may have
         // changed.
         TillståndÄndrat?.Invoke(this, EventArgs.Empty);

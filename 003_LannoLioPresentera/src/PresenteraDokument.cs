@@ -104,6 +104,7 @@ public sealed class PresenteraDokument : IDokument
         Bekräfta();
         // The copy is taken here, because the view edits the deck's JSON tree on this thread.
         Bildspel kopia = Spel.Kopia();
+        long nummer = Ändringsnummer;
         try
         {
             await Task.Run(() => Presentationsfil.Spara(kopia, sökväg));
@@ -119,7 +120,7 @@ public sealed class PresenteraDokument : IDokument
         }
         Sökväg = sökväg;
         Titel = Path.GetFileName(sökväg);
-        ÄrÄndrat = false;
+        if (Ändringsnummer == nummer) ÄrÄndrat = false;
         // Raised again even if ÄrÄndrat was already false, because Titel and Sökväg may have changed.
         TillståndÄndrat?.Invoke(this, EventArgs.Empty);
         _värd.FilAnvänd(sökväg, Modul);

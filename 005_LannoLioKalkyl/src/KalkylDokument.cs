@@ -168,6 +168,7 @@ public sealed partial class KalkylDokument : IDokument
             // "rapport.xlsx".
             if (!Modul.Filtyper.Any(f => f.Matchar(sökväg))) sökväg += ".xlsx";
         }
+        long nummer = Ändringsnummer;
         try
         {
             // Captured here so the background task never reads _vy.
@@ -187,7 +188,7 @@ public sealed partial class KalkylDokument : IDokument
         // leaves them as they were.
         Sökväg = sökväg;
         Titel = Path.GetFileName(sökväg);
-        ÄrÄndrat = false;
+        if (Ändringsnummer == nummer) ÄrÄndrat = false;
         TillståndÄndrat?.Invoke(this, EventArgs.Empty);
         _värd.FilAnvänd(sökväg, Modul);
 
