@@ -111,7 +111,8 @@ public static class Autofyll
         // Text med ett tal på slutet: A1, A2, …
         var slut = text.Select(t => SlutTal.Match(t)).ToList();
         if (slut.All(m => m.Success) && slut.Select(m => m.Groups[1].Value).Distinct().Count() == 1
-            && slut[0].Groups[1].Value.Length > 0)
+            && slut[0].Groups[1].Value.Length > 0
+            && slut.All(m => long.TryParse(m.Groups[2].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _)))
         {
             string början = slut[0].Groups[1].Value;
             var tal = slut.Select(m => long.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToList();
