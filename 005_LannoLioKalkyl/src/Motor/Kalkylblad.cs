@@ -220,21 +220,28 @@ public sealed class Kalkylblad : ICellKälla
     public void SättFlera(IEnumerable<(CellAdress, string)> ändringar, bool tålig = false)
     {
         List<CellAdress> ändrade = [];
-        foreach (var (a, text) in ändringar)
+        try
         {
-            try { SättEnCell(a, text); }
-            // Från en källfil – med *tålig*, så att en formel som inte tolkas blir kvar otolkad i stället för att tappas.
-            catch (FormelFel) when (tålig)
+            foreach (var (a, text) in ändringar)
             {
-                Cell c = NyCell(a);
-                c.OtolkadFormel = text[1..];
-                c.Värde = Värde.FrånFel(Feltyp.Namn);
+                try { SättEnCell(a, text); }
+                // Från en källfil – med *tålig*, så att en formel som inte tolkas blir kvar otolkad i stället för att tappas.
+                catch (FormelFel) when (tålig)
+                {
+                    Cell c = NyCell(a);
+                    c.OtolkadFormel = text[1..];
+                    c.OtolkadDialekt = Dialekt.Svensk;
+                    c.Värde = Värde.FrånFel(Feltyp.Namn);
+                }
+                ändrade.Add(a);
             }
-            ändrade.Add(a);
         }
-        var påverkade = RäknaOm(ändrade);
-        MeddelaÄndring();
-        Bok?.BladÄndrades(this, [.. ändrade, .. påverkade]);
+        finally
+        {
+            var påverkade = RäknaOm(ändrade);
+            MeddelaÄndring();
+            Bok?.BladÄndrades(this, [.. ändrade, .. påverkade]);
+        }
     }
 
     /// <summary>Ett annat blad i arbetsboken har ändrats – räkna om det som uttrycken där hämtar från det andra bladet.</summary>
