@@ -39,7 +39,8 @@ internal sealed class Filtermeny : UserControl
         _alla.IsCheckedChanged += (_, _) =>
         {
             if (_uppdaterar) return;
-            foreach (var r in _rutor.Where(r => r.Ruta.IsVisible)) r.Ruta.IsChecked = _alla.IsChecked == true;
+            var markera = _alla.IsChecked == true;
+            foreach (var r in _rutor.Where(r => r.Ruta.IsVisible)) r.Ruta.IsChecked = markera;
         };
 
         var lista = new StackPanel();
@@ -75,7 +76,8 @@ internal sealed class Filtermeny : UserControl
         {
             var markerade = _rutor.Where(r => r.Ruta.IsVisible && r.Ruta.IsChecked == true)
                                   .Select(r => r.Värde).ToHashSet();
-            bool alla = markerade.Count == värden.Count;
+            bool alla = markerade.Count == värden.Count
+                        || (markerade.Count == _rutor.Count && string.IsNullOrWhiteSpace(sök.Text));
             Klar?.Invoke(alla ? null : markerade);
         };
         var avbryt = new Button
