@@ -89,7 +89,7 @@ internal sealed class Formatregeldialog : Regelfönster
                      or Motor.Villkor.StörreÄnEllerLikaMed or Motor.Villkor.MindreÄnEllerLikaMed)
                      && Motor.Formatregel.Tal(v1) is null)
                 fel_ = "Skriv ett tal, t.ex. 1000 eller 12,5.";
-            else if (val == Motor.Villkor.Mellan && Motor.Formatregel.Tal(v2) is null)
+            else if (val == Motor.Villkor.Mellan && (Motor.Formatregel.Tal(v1) is null || Motor.Formatregel.Tal(v2) is null))
                 fel_ = "Skriv två tal – det lägsta och det högsta.";
             if (fel_ != null) { fel.Text = fel_; fel.IsVisible = true; return; }
 
