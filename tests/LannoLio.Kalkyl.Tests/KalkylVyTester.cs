@@ -153,5 +153,13 @@ public sealed class KalkylVyTester : IDisposable
         Assert.Equal(0, ((Panel)rutnät.Parent!).Children.OfType<ScrollBar>().First(b => b.Orientation == Orientation.Vertical).Value);
         Tryck(f, Key.Y, RawInputModifiers.Control);
         Assert.Equal("januari", Värde(dok, "B1"));
+
+        // Ett ordernummer längre än ett long kopieras i stället för att räknas upp.
+        Tryck(f, Key.Home, RawInputModifiers.Control);
+        Skriv(f, "Order12345678901234567890");
+        Tryck(f, Key.Up);
+        Tryck(f, Key.Down, RawInputModifiers.Shift);
+        Tryck(f, Key.D, RawInputModifiers.Control);
+        Assert.Equal("Order12345678901234567890", Värde(dok, "A2"));
     }
 }

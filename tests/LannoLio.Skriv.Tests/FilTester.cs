@@ -103,6 +103,22 @@ public sealed class FilTester : IDisposable
             Assert.Equal(Pappersstorlek.A5, läst.Sidformat.Papper);
             Assert.Equal((14.8, 21.0), (läst.Sidformat.Bredd, läst.Sidformat.Höjd));
         }
+
+        // En länk som fortsätter efter en bild hamnar inte före bilden.
+        var red = new Redigerare();
+        red.SättLänk("http://127.0.0.1/sida", "före");
+        red.InfogaBild(Bild.Läs(Png)!);
+        red.FlyttaTill(red.Dokument.Slutet, false);
+        red.SättLänk("http://127.0.0.1/sida", "efter");
+        Assert.Equal("före\uFFFCefter", Runt(red.Dokument, ".odt").Stycken[0].Text);
+
+        // Understruken text med en överstrykning utan namn i Word följer schemats ordning.
+        red.Markera(new Position(0, 0), new Position(0, 4));
+        red.Formatera(f => f with { Understruken = true, Överstrykning = 0xFF123456 });
+        var docx = Path.Combine(_mapp, "ordning.docx");
+        Skrivfil.Spara(red.Dokument, docx);
+        using var paket = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(docx, false);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(paket));
     }
 
     [Fact]
