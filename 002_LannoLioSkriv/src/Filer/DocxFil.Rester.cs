@@ -3,7 +3,7 @@
  * compile. StyckeLäsare is an enumerable that is also its own enumerator (the same walk as
  * LäsStycken), and its Dispose finishes any walk still in progress; its Läsläge type and most of
  * the members it calls, and the hc/hd types of TömText, exist nowhere.
- * Moved here from DocxFil.5.cs (TömText) and DocxFil.7.cs (StyckeLäsare).
+ * Moved here from DocxFil.Format.cs (TömText) and DocxFil.SkrivStycke.cs (StyckeLäsare).
  */
 using System;
 using System.Collections.Generic;
