@@ -35,8 +35,8 @@ public static class Ui
 
     public static Geometry Geometri(string nyckel)
     {
-        var res = Avalonia.Application.Current?.TryGetResource(nyckel, null, out var obj) == true && obj is Geometry g ? g : null;
-        return res ?? throw new InvalidOperationException($"Ikonen '{nyckel}' finns inte i Ikoner.axaml.");
+        return Avalonia.Application.Current?.TryGetResource(nyckel, null, out var obj) == true && obj is Geometry g ? g
+            : throw new InvalidOperationException($"Ikonen '{nyckel}' finns inte i Ikoner.axaml.");
     }
 
     /// <summary>Rundad, tonad ikonsockel.</summary>

@@ -183,10 +183,9 @@ internal static class Filhjälp
     {
         // The exact lookup runs first. The case-insensitive scan runs only when that fails, and it
         // returns the first entry that differs only in case.
-        var är = (zip.GetEntry(namn) ?? zip.Entries.FirstOrDefault(e => string.Equals(e.FullName, namn, StringComparison.OrdinalIgnoreCase)))?.Open();
-        if (är == null)
+        using var io = (zip.GetEntry(namn) ?? zip.Entries.FirstOrDefault(e => string.Equals(e.FullName, namn, StringComparison.OrdinalIgnoreCase)))?.Open();
+        if (io == null)
             return null;
-        using var io = är;
         using var ms = new MemoryStream();
         io.CopyTo(ms);
         return ms.ToArray();
@@ -252,36 +251,36 @@ internal static class Filhjälp
         // Stycken med punkt eller nummer i sammanhängande grupper, och varje bit med text ur sin egen rad;
         // markeringarna som hela rutan bär hålls utanför
         var html = new StringBuilder();
-        // L holds the list tag that is currently open, or null outside a list. Consecutive
+        // aktiv holds the list tag that is currently open, or null outside a list. Consecutive
         // paragraphs of the same list kind therefore share one list element.
-        string? L = null;
+        string? aktiv = null;
         foreach (var st in stycken)
         {
-            var pS = st.Punkt ? (st.Numrerad ? "ol" : "ul") : null;
-            if (pS != L)
+            var lista = st.Punkt ? (st.Numrerad ? "ol" : "ul") : null;
+            if (lista != aktiv)
             {
-                if (L != null) html.Append("</").Append(L).Append('>');
-                if (pS != null) html.Append('<').Append(pS).Append('>');
-                L = pS;
+                if (aktiv != null) html.Append("</").Append(aktiv).Append('>');
+                if (lista != null) html.Append('<').Append(lista).Append('>');
+                aktiv = lista;
             }
-            var b2 = new StringBuilder();
+            var innehåll = new StringBuilder();
             foreach (var bit in st.Bitar)
             {
                 // A run that is exactly a newline becomes a line break within the paragraph.
-                if (bit.Text == "\n") { b2.Append("<br>"); continue; }
+                if (bit.Text == "\n") { innehåll.Append("<br>"); continue; }
                 var kod = Textinnehåll.Koda(bit.Text);
                 // Underline is never box-wide, so it is always tagged per run, nested innermost
                 // with bold outermost.
                 if (bit.Under) kod = "<u>" + kod + "</u>";
                 if (bit.Kursiv && !kursiv) kod = "<i>" + kod + "</i>";
                 if (bit.Fet && !fet) kod = "<b>" + kod + "</b>";
-                b2.Append(kod);
+                innehåll.Append(kod);
             }
-            var p = pS == null ? "p" : "li";
+            var p = lista == null ? "p" : "li";
             // An empty paragraph gets a br so it keeps its line instead of collapsing.
-            html.Append('<').Append(p).Append('>').Append(b2.Length == 0 ? "<br>" : b2.ToString()).Append("</").Append(p).Append('>');
+            html.Append('<').Append(p).Append('>').Append(innehåll.Length == 0 ? "<br>" : innehåll.ToString()).Append("</").Append(p).Append('>');
         }
-        if (L != null) html.Append("</").Append(L).Append('>');
+        if (aktiv != null) html.Append("</").Append(aktiv).Append('>');
 
         // Höjden uppskattas grovt ur texten. Ryms inte texten i rutan växer rutan till textens höjd; är
         // texten lägre och förankrad i mitten eller botten flyttas rutan ner efter förankringen och krymps

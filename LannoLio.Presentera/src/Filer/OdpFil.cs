@@ -499,9 +499,9 @@ public static class OdpFil
             double bredd = OdpFil.Längd((string?)egenskaper?.Attribute(Fo + "page-width")) ?? 11.0236;
             double höjd = OdpFil.Längd((string?)egenskaper?.Attribute(Fo + "page-height")) ?? 6.2008;
             // Allt utritat omskalas och flyttas till mitten av skärmrutan.
-            _skala = Math.Min(1280 / bredd, 720 / höjd);
-            _ox = (1280 - bredd * _skala) / 2;
-            _oy = (720 - höjd * _skala) / 2;
+            _skala = Math.Min(Bildspel.Bredd / bredd, Bildspel.Höjd / höjd);
+            _ox = (Bildspel.Bredd - bredd * _skala) / 2;
+            _oy = (Bildspel.Höjd - höjd * _skala) / 2;
             if (Math.Abs(bredd / höjd - 16.0 / 9) > 0.02)
                 Varningar.Add("Presentationen har inte formatet 16:9. Bilderna visas i mitten med en kant runt om.");
 
@@ -562,7 +562,7 @@ public static class OdpFil
                         if (data != null)
                         {
                             rutor.Add(new JsonObject { ["id"] = J.NyttId(), ["t"] = "image", ["x"] = 0, ["y"] = 0,
-                                ["w"] = 1280d, ["h"] = 720d, ["src"] = data });
+                                ["w"] = Bildspel.Bredd, ["h"] = Bildspel.Höjd, ["src"] = data });
                             break;
                         }
                     }
@@ -815,21 +815,21 @@ public static class OdpFil
             {
                 foreach (XNode barn in e.Nodes())
                 {
-                    if (barn is XText tt) Tunn(tt.Value, spanstil);
+                    if (barn is XText tt) LäggTillBit(tt.Value, spanstil);
                     else if (barn is XElement el)
                     {
                         // A span without its own style name inherits the enclosing span's style.
                         if (el.Name == Text + "span") Läs(el, (string?)el.Attribute(Text + "style-name") ?? spanstil);
                         else if (el.Name == Text + "s")
-                            Tunn(new string(' ', Math.Clamp(int.TryParse((string?)el.Attribute(Text + "c"), NumberStyles.None,
+                            LäggTillBit(new string(' ', Math.Clamp(int.TryParse((string?)el.Attribute(Text + "c"), NumberStyles.None,
                                 CultureInfo.InvariantCulture, out int n) ? n : 1, 1, MestMellanslag)), spanstil);
-                        else if (el.Name == Text + "tab") Tunn("\t", spanstil);
+                        else if (el.Name == Text + "tab") LäggTillBit("\t", spanstil);
                         else if (el.Name == Text + "line-break") ut.Add(new LästBit("\n", false, false, false, 0, 0, ""));
                         else Läs(el, spanstil);
                     }
                 }
             }
-            void Tunn(string text, string? spanstil)
+            void LäggTillBit(string text, string? spanstil)
             {
                 // Spanstilen först, sedan stycket och ramen.
                 string? Värde(XName namn) =>

@@ -362,7 +362,7 @@ internal static class PptxFil
                 if (bg.Element(P + "bgPr") is XElement bgPr)
                 {
                     if (bgPr.Element(A + "blipFill") is XElement blip && BildSomData(blip, del!) is string data)
-                        rutor.Add(new JsonObject { ["id"] = J.NyttId(), ["t"] = "image", ["x"] = 0, ["y"] = 0, ["w"] = 1280d, ["h"] = 720d, ["src"] = data });
+                        rutor.Add(new JsonObject { ["id"] = J.NyttId(), ["t"] = "image", ["x"] = 0, ["y"] = 0, ["w"] = Bildspel.Bredd, ["h"] = Bildspel.Höjd, ["src"] = data });
                     else if (Fyllfärg(bgPr) is uint f) bild["bg"] = Teman.Hex(f);
                 }
                 else if (Färg(bg.Element(P + "bgRef")) is uint f) bild["bg"] = Teman.Hex(f);

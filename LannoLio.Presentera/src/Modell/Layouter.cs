@@ -81,7 +81,7 @@ public static class Layouter
             case "section":
                 // This shape spans the full 1280 by 720 area that every other layout keeps its
                 // items inside, and it is added before the white title text.
-                objekt.Add(Form(0, 0, 1280, 720, "accentBg"));
+                objekt.Add(Form(0, 0, Bildspel.Bredd, Bildspel.Höjd, "accentBg"));
                 objekt.Add(Text(120, 270, 1040, 180, "<p>" + E(rubrik ?? "Nytt avsnitt") + "</p>", 80, fet: true, justering: "center", färg: "#ffffff"));
                 break;
         }

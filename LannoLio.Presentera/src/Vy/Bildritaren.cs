@@ -31,10 +31,10 @@ public static class Bildritare
     public static void Rita(DrawingContext dc, JsonObject bild, Tema tema)
     {
         uint bakgrund = Teman.Bakgrund(bild, tema);
-        dc.FillRectangle(new SolidColorBrush(Color.FromUInt32(bakgrund)), new Rect(0, 0, 1280, 720));
+        dc.FillRectangle(new SolidColorBrush(Color.FromUInt32(bakgrund)), new Rect(0, 0, Bildspel.Bredd, Bildspel.Höjd));
         // The background fill comes before this clip, but every object is drawn under it, so
         // objects placed partly off the slide are cut at its edge.
-        using var _ = dc.PushClip(new Rect(0, 0, 1280, 720));
+        using var _ = dc.PushClip(new Rect(0, 0, Bildspel.Bredd, Bildspel.Höjd));
         foreach (var o in Bildspel.Objekt(bild).OfType<JsonObject>()) RitaObjekt(dc, o, tema);
     }
 
@@ -95,7 +95,7 @@ public static class Bildritare
         // The key is the length plus at most the last 40 characters, so long strings are not
         // hashed in full.
         string nyckel = src.Length + ":" + src[^Math.Min(40, src.Length)..];
-        if (_bilder.TryGetValue(nyckel, out Bitmap? fånnd)) return fånnd;
+        if (_bilder.TryGetValue(nyckel, out Bitmap? funnen)) return funnen;
         Bitmap? bmp = null;
         try
         {
@@ -174,7 +174,7 @@ public class BildYta : Control
     /// <summary>
     /// Converts slide units to control pixels; a control 640 wide gives 0.5.
     /// </summary>
-    public double Skala => Bounds.Width / 1280;
+    public double Skala => Bounds.Width / Bildspel.Bredd;
     public override void Render(DrawingContext dc)
     {
         // Nothing is drawn until the control has a width.

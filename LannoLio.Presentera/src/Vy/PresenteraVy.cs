@@ -341,9 +341,9 @@ public sealed class PresenteraVy : UserControl
 		// be pushed back oldest first; with 201 entries only the oldest is dropped.
 		if ( _ångra.Count > 200 )
 			{
-			List<(string, int)> som = [.. _ångra.Take( 200 ).Reverse()];
+			List<(string, int)> behållna = [.. _ångra.Take( 200 ).Reverse()];
 			_ångra.Clear();
-			foreach ( (string, int) t in som )
+			foreach ( (string, int) t in behållna )
 				_ångra.Push( t );
 			}
 		// Any new edit ends the redo chain.
@@ -506,9 +506,9 @@ public sealed class PresenteraVy : UserControl
 		// a 1280 by 720 slide inside. For a 1000 by 600 frame this gives 952 and 552 and a scale
 		// of min(0.74375, 0.767) = 0.74375, so 952 by 535 after flooring.
 		double a = System.Math.Max( 160, plats.Width - 48 ), h = System.Math.Max( 90, plats.Height - 48 );
-		double skala = System.Math.Min( a / 1280, h / 720 );
-		_scen.Width = _yta.Width = System.Math.Floor( 1280 * skala );
-		_scen.Height = _yta.Height = System.Math.Floor( 720 * skala );
+		double skala = System.Math.Min( a / Modell.Bildspel.Bredd, h / Modell.Bildspel.Höjd );
+		_scen.Width = _yta.Width = System.Math.Floor( Modell.Bildspel.Bredd * skala );
+		_scen.Height = _yta.Height = System.Math.Floor( Modell.Bildspel.Höjd * skala );
 		// En öppen textruta är förskjuten mot den gamla skalan
 		StängTextredigering();
 		}
@@ -713,8 +713,8 @@ public sealed class PresenteraVy : UserControl
 			{
 			[ "id" ] = Modell.J.NyttId(),
 			[ "t" ] = "image",
-			[ "x" ] = System.Math.Round( ( 1280 - w ) / 2 ),
-			[ "y" ] = System.Math.Round( ( 720 - h ) / 2 ),
+			[ "x" ] = System.Math.Round( ( Modell.Bildspel.Bredd - w ) / 2 ),
+			[ "y" ] = System.Math.Round( ( Modell.Bildspel.Höjd - h ) / 2 ),
 			[ "w" ] = w,
 			[ "h" ] = h,
 			[ "src" ] = src
