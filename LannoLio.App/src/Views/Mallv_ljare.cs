@@ -54,11 +54,11 @@ internal sealed class Mallväljare : Window
 
         // Dina egna mallar i molnet, om du har sparat några. Bara de mallar
         // vars modul är tillgänglig.
-        var egnaAtt = (egna ?? []).Where(p => ModulRegister.Alla
+        var egnaTillgängliga = (egna ?? []).Where(p => ModulRegister.Alla
             .Any(m => m.ÄrTillgänglig && m.Moln?.Sort == p.Sort)).ToList();
         // The filter above keeps only posts whose Sort matches an available module's Moln.Sort.
         // EgetKort depends on this, because it looks up a module with First.
-        if (egnaAtt.Count > 0)
+        if (egnaTillgängliga.Count > 0)
         {
             innehåll.Children.Add(new StackPanel
             {
@@ -73,7 +73,7 @@ internal sealed class Mallväljare : Window
             // The negative top margin cancels part of the panel's 14-pixel Spacing, which pulls
             // the cards closer to their heading.
             var egnaRad = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, -6, 0, 0) };
-            foreach (var p in egnaAtt)
+            foreach (var p in egnaTillgängliga)
                 egnaRad.Children.Add(EgetKort(p));
             innehåll.Children.Add(egnaRad);
         }

@@ -150,8 +150,8 @@ internal sealed class Molnkort : UserControl
         // The first module whose Moln.Sort equals the post's sort wins; modules with a null Moln
         // never match.
         var modul = ModulRegister.Alla.FirstOrDefault(m => m.Moln?.Sort == p.Sort);
-        var vänster = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        vänster.Children.Add(Ui.IconBubble(modul?.Ikon ?? Geometry.Parse(Ikon), modul != null ? modul.Färg : Färg));
+        var rutnät = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
+        rutnät.Children.Add(Ui.IconBubble(modul?.Ikon ?? Geometry.Parse(Ikon), modul != null ? modul.Färg : Färg));
         var mitt = new StackPanel { Margin = new Thickness(12, 0), VerticalAlignment = VerticalAlignment.Center };
         mitt.Children.Add(new TextBlock { Text = p.Titel, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
         // Known sorts get a capitalised label, and any other sort string is shown unchanged.
@@ -162,15 +162,15 @@ internal sealed class Molnkort : UserControl
         if (p.ÄrDelat) detaljer.Add(p.FårÄndras ? "Delat av " + (p.Ägare ?? "någon") : "Delat av " + (p.Ägare ?? "någon") + " (bara läsa)");
         mitt.Children.Add(new TextBlock { Text = string.Join(" · ", detaljer), FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis, Classes = { "muted" } });
         Grid.SetColumn(mitt, 1);
-        vänster.Children.Add(mitt);
+        rutnät.Children.Add(mitt);
         var höger = Ui.Text(Tid(p.Uppdaterad), "muted");
         höger.VerticalAlignment = VerticalAlignment.Center;
         höger.FontSize = 12;
         Grid.SetColumn(höger, 2);
-        vänster.Children.Add(höger);
+        rutnät.Children.Add(höger);
         // Rows without a matching module are disabled, and a tooltip points to the web version
         // instead.
-        var rad = new Button { Content = vänster, IsEnabled = modul != null };
+        var rad = new Button { Content = rutnät, IsEnabled = modul != null };
         rad.Classes.Add("listrad");
         if (modul == null)
         {
