@@ -198,11 +198,11 @@ public sealed partial class KalkylDokument : IDokument
             && (Bok.Blad.Count > 1 || Blad.Celler.Any(c => c.Value.ÄrFormel)))
         {
             _csvVarningVisad = true;
-            string nar = Bok.Blad.Count > 1
+            string bladnotis = Bok.Blad.Count > 1
                 ? $"Bara bladet \"{Blad.Namn}\" sparades – en CSV-fil kan bara ha ett blad. "
                 : "";
             await _värd.VisaMeddelandeAsync("Sparat som CSV",
-                nar + "CSV-filer kan bara innehålla värden. Formlerna finns kvar här så länge fliken " +
+                bladnotis + "CSV-filer kan bara innehålla värden. Formlerna finns kvar här så länge fliken " +
                 "är öppen, men i filen har de blivit sina resultat.\n\n" +
                 "Välj Arkiv → Spara som… och Excel-arbetsbok (.xlsx) för att behålla formlerna och alla blad.");
         }

@@ -153,13 +153,13 @@ internal static class DiagramOds
             return null;
         }
         string sökvägInuti = sökväg.TrimStart('.', '/').TrimEnd('/');
-        if (zip.GetEntry(sökvägInuti + "/content.xml") is not { } förankring)
+        if (zip.GetEntry(sökvägInuti + "/content.xml") is not { } post)
         {
             return null;
         }
 
         XDocument inre;
-        using (Stream ström = förankring.Open())
+        using (Stream ström = post.Open())
         {
             inre = XDocument.Load(ström, LoadOptions.PreserveWhitespace);
         }
@@ -245,7 +245,7 @@ internal static class DiagramOds
         {
             int kolumn = 0;
             double avståndVänster = 0;
-            while (kolumn < 701 && avståndVänster + blad.Kolumnbredd(kolumn) <= x)
+            while (kolumn < CellAdress.MaxKolumner - 1 && avståndVänster + blad.Kolumnbredd(kolumn) <= x)
             {
                 avståndVänster += blad.Kolumnbredd(kolumn++);
             }

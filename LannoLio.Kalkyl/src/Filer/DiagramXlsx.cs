@@ -207,12 +207,12 @@ internal static class DiagramXlsx
 			var ext = ankare.Element(xdr + "ext");
 			double x = (double?)pos?.Attribute("x") / EmuPerBildpunkt ?? 0, y = (double?)pos?.Attribute("y") / EmuPerBildpunkt ?? 0;
 			int kol = 0;
-			while (kol < 701 && TomPlats(kol + 1, blad) <= x) kol++;
+			while (kol < CellAdress.MaxKolumner - 1 && Vänsterkant(kol + 1, blad) <= x) kol++;
 			int rad = 0;
-			while (höjder.Mellan(0, rad + 1) <= y && rad < 1048575) rad++;
+			while (höjder.Mellan(0, rad + 1) <= y && rad < CellAdress.MaxRader - 1) rad++;
 			return d with
 			{
-				Ankare = new CellAdress(rad, kol), FörskjutningX = x - TomPlats(kol, blad), FörskjutningY = y - höjder.Mellan(0, rad),
+				Ankare = new CellAdress(rad, kol), FörskjutningX = x - Vänsterkant(kol, blad), FörskjutningY = y - höjder.Mellan(0, rad),
 				Bredd = (double?)ext?.Attribute("cx") / EmuPerBildpunkt ?? 4572000d / EmuPerBildpunkt,
 				Höjd = (double?)ext?.Attribute("cy") / EmuPerBildpunkt ?? 2743200d / EmuPerBildpunkt
 			};
@@ -232,9 +232,9 @@ internal static class DiagramXlsx
 			var to = ankare.Element(xdr + "to")!;
 			// Diagrammets storlek är den mellan ankarets hörn i **skärmens** mått med dagens kolumnbredder
 			// och radhöjder (radhöjderna i bildpunkter).
-			int kolInto = (int)Tal(to, "col"), radInto = (int)Tal(to, "row");
-			bredd = TomPlats(kolInto, blad) + Tal(to, "colOff") / EmuPerBildpunkt - TomPlats(cell.Kolumn, blad) - förskjutningX;
-			höjd = höjder.Mellan(cell.Rad, radInto) + Tal(to, "rowOff") / EmuPerBildpunkt - förskjutningY;
+			int kolTill = (int)Tal(to, "col"), radTill = (int)Tal(to, "row");
+			bredd = Vänsterkant(kolTill, blad) + Tal(to, "colOff") / EmuPerBildpunkt - Vänsterkant(cell.Kolumn, blad) - förskjutningX;
+			höjd = höjder.Mellan(cell.Rad, radTill) + Tal(to, "rowOff") / EmuPerBildpunkt - förskjutningY;
 		}
 		return d with { Ankare = cell, FörskjutningX = förskjutningX, FörskjutningY = förskjutningY, Bredd = Math.Max(160, bredd), Höjd = Math.Max(120, höjd) };
 	}
@@ -243,7 +243,7 @@ internal static class DiagramXlsx
 		double.TryParse(e?.Element(XNamespace.Get(Xdr) + namn)?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
 
 	/// <summary>Summan av kolumnbredderna före kolumn k (0-baserad), alltså kolumnens vänsterkant.</summary>
-	private static double TomPlats(int k, Kalkylblad blad) { double s = 0; for (int i = 0; i < k; i++) s += blad.Kolumnbredd(i); return s; }
+	private static double Vänsterkant(int k, Kalkylblad blad) { double s = 0; for (int i = 0; i < k; i++) s += blad.Kolumnbredd(i); return s; }
 
 	/// <summary>
 	/// Diagrammets XML till modell, eller null om typen inte stöds eller någon seriereferens inte går att

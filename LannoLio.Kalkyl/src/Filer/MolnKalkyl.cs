@@ -53,9 +53,9 @@ public static class MolnKalkyl
         {
             rot = JsonNode.Parse(json);
         }
-        catch (JsonException komPåAvbrott)
+        catch (JsonException fel)
         {
-            throw new InvalidDataException("Kalkylbladet från molnet gick inte att läsa.", komPåAvbrott);
+            throw new InvalidDataException("Kalkylbladet från molnet gick inte att läsa.", fel);
         }
         // A missing or non-numeric "v" reads as 0 and is accepted. Only versions above 1 are
         // rejected.
@@ -130,14 +130,14 @@ public static class MolnKalkyl
         // Non-positive or non-numeric widths and column keys of 702 and above are ignored.
         if (o["colW"] is JsonObject colW)
             foreach (var (nyckel, mått) in colW)
-                if (int.TryParse(nyckel, out int kol) && Decimaltal(mått) is var b && b > 0 && kol < 702)
-                    blad.SättKolumnbredd(kol, Math.Round(b * 90 / WebbBredd));
+                if (int.TryParse(nyckel, out int kol) && Decimaltal(mått) is var b && b > 0 && kol < CellAdress.MaxKolumner)
+                    blad.SättKolumnbredd(kol, Math.Round(b * Kalkylblad.StandardBredd / WebbBredd));
         // Heights are scaled by 24/WebbHöjd, so 52 browser points become 48. Row keys of 1048576
         // and above are ignored.
         if (o["rowH"] is JsonObject rowH)
             foreach (var (nyckel, mått) in rowH)
-                if (int.TryParse(nyckel, out int rad) && Decimaltal(mått) is var h && h > 0 && rad < 1048576)
-                    blad.SättRadhöjd(rad, Math.Round(h * 24 / WebbHöjd));
+                if (int.TryParse(nyckel, out int rad) && Decimaltal(mått) is var h && h > 0 && rad < CellAdress.MaxRader)
+                    blad.SättRadhöjd(rad, Math.Round(h * Kalkylblad.StandardRadhöjd / WebbHöjd));
 
         if (o["merges"] is JsonArray sammanfogade)
         {
@@ -181,10 +181,10 @@ public static class MolnKalkyl
 
         if (o["hiddenRows"] is JsonArray hr)
             foreach (JsonNode? n in hr)
-                if (Heltal(n) is int rad and >= 0 and < 1048576) blad.SättDold(rad, true);
+                if (Heltal(n) is int rad and >= 0 and < CellAdress.MaxRader) blad.SättDold(rad, true);
         if (o["hiddenCols"] is JsonArray hc)
             foreach (JsonNode? n in hc)
-                if (Heltal(n) is int kol and >= 0 and < 702) blad.SättKolumnDold(kol, true);
+                if (Heltal(n) is int kol and >= 0 and < CellAdress.MaxKolumner) blad.SättKolumnDold(kol, true);
 
         // The filter is only set when its "ref" parses. Each column's allowed values become a set,
         // so duplicate strings collapse.
@@ -202,11 +202,11 @@ public static class MolnKalkyl
         {
             // The lookup reads this sheet's own colW and rowH in browser points, which is what
             // chart x and y were measured against.
-            var vy = new Webbmått(o);
-            var regler = new List<Diagram>();
+            var webb = new Webbmått(o);
+            var diagrammen = new List<Diagram>();
             foreach (JsonObject d in charts.OfType<JsonObject>())
-                if (TillDiagram(d, blad, vy) is { } diagram) regler.Add(diagram);
-            if (regler.Count > 0) blad.SättDiagram(regler);
+                if (TillDiagram(d, blad, webb) is { } diagram) diagrammen.Add(diagram);
+            if (diagrammen.Count > 0) blad.SättDiagram(diagrammen);
         }
         return blad;
     }
@@ -478,10 +478,10 @@ public static class MolnKalkyl
 
         var colW = new JsonObject();
         foreach (var (kol, bredd) in blad.Kolumnbredder)
-            if (kol < 200) colW[kol.ToString(CultureInfo.InvariantCulture)] = Math.Round(bredd * WebbBredd / 90);
+            if (kol < 200) colW[kol.ToString(CultureInfo.InvariantCulture)] = Math.Round(bredd * WebbBredd / Kalkylblad.StandardBredd);
         var rowH = new JsonObject();
         foreach (var (rad, höjd) in blad.Radhöjder)
-            if (rad < 5000) rowH[rad.ToString(CultureInfo.InvariantCulture)] = Math.Round(höjd * WebbHöjd / 24);
+            if (rad < 5000) rowH[rad.ToString(CultureInfo.InvariantCulture)] = Math.Round(höjd * WebbHöjd / Kalkylblad.StandardRadhöjd);
 
         var merges = new JsonArray();
         foreach (Område om in blad.Sammanfogade) merges.Add($"{om.Start}:{om.Slut}");
@@ -500,7 +500,7 @@ public static class MolnKalkyl
         // Positions are measured against the widths and heights just computed. The maps are cloned
         // because a JsonNode can have only one parent, and colW and rowH are attached to the
         // output object below.
-        var vy = new Webbmått(new JsonObject { ["colW"] = colW.DeepClone(), ["rowH"] = rowH.DeepClone() });
+        var webb = new Webbmått(new JsonObject { ["colW"] = colW.DeepClone(), ["rowH"] = rowH.DeepClone() });
         List<JsonObject> gamlaDiagram = (gammalt?["charts"] as JsonArray)?.OfType<JsonObject>().ToList()
             ?? new List<JsonObject>();
         var diagram = new JsonArray();
@@ -511,7 +511,7 @@ public static class MolnKalkyl
             // Matching is by range text. Removing a matched entry means two charts over the same
             // range take different saved ids rather than sharing one.
             if (motsvarande is not null) gamlaDiagram.Remove(motsvarande);
-            diagram.Add(FrånDiagram(d, blad, vy, motsvarande));
+            diagram.Add(FrånDiagram(d, blad, webb, motsvarande));
         }
 
         var ut = new JsonObject
@@ -663,7 +663,7 @@ public static class MolnKalkyl
                 if (f.Fyllning is uint fyll) stil.Add("background-color: " + Hex(fyll));
                 if (f.Textfärg is uint text) stil.Add("color: " + Hex(text));
                 Värde v = blad.HämtaVärde(adress);
-                string tom = v.ÄrTom ? "" : blad.Visningstext(adress).Text;
+                string visning = v.ÄrTom ? "" : blad.Visningstext(adress).Text;
                 // The && binds tighter than ||, so cells are right-aligned when explicitly
                 // right-aligned, or when alignment is standard and the value is a number.
                 if (f.Justering == Justering.Höger || f.Justering == Justering.Standard && v.Typ == VärdeTyp.Tal)
@@ -673,7 +673,7 @@ public static class MolnKalkyl
                 html.Append("<td")
                     .Append(stil.Count > 0 ? " style=\"" + string.Join("; ", stil) + "\"" : "")
                     .Append('>')
-                    .Append(WebUtility.HtmlEncode(tom))
+                    .Append(WebUtility.HtmlEncode(visning))
                     .Append("</td>");
             }
             html.Append("</tr>");

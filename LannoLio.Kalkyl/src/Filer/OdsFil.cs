@@ -25,7 +25,7 @@ public static class OdsFil
 
     public const string Mimetyp = "application/vnd.oasis.opendocument.spreadsheet";
 
-    private const double PunkterPerTum = 96;
+    private const double BildpunkterPerTum = 96;
 
     public static Inläsning Läs(string sökväg)
     {
@@ -70,7 +70,7 @@ public static class OdsFil
             int antal = Upprepning(k, "number-columns-repeated");
             var bredd = stilbok.Kolumnbredd((string?)k.Attribute(Table + "style-name"));
             var format = stilbok.Cellformat((string?)k.Attribute(Table + "default-cell-style-name"));
-            for (int n = 0; n < antal && kolumn < 702; n++, kolumn++)
+            for (int n = 0; n < antal && kolumn < CellAdress.MaxKolumner; n++, kolumn++)
             {
                 if (bredd is { } b)
                     blad.SättKolumnbredd(kolumn, b);
@@ -99,7 +99,7 @@ public static class OdsFil
             int antalRader = Upprepning(r, "number-rows-repeated");
             if (antalRader <= 1000
                 && stilbok.Radhöjd((string?)r.Attribute(Table + "style-name")) is { } höjd)
-                for (int n = 0; n < antalRader && rad + n < 1048576; n++)
+                for (int n = 0; n < antalRader && rad + n < CellAdress.MaxRader; n++)
                     blad.SättRadhöjd(rad + n, höjd);
 
             int kol = 0;
@@ -108,21 +108,21 @@ public static class OdsFil
                 int upprepade = Upprepning(c, "number-columns-repeated");
                 if (c.Name == Table + "table-cell"
                     && (Upprepning(c, "number-columns-spanned") > 1 || Upprepning(c, "number-rows-spanned") > 1)
-                    && kol < 702 && rad < 1048576)
+                    && kol < CellAdress.MaxKolumner && rad < CellAdress.MaxRader)
                     sammanfogade.Add(new Område(new CellAdress(rad, kol),
-                        new CellAdress(Math.Min(rad + Upprepning(c, "number-rows-spanned") - 1, 1048575),
-                            Math.Min(kol + Upprepning(c, "number-columns-spanned") - 1, 701))));
+                        new CellAdress(Math.Min(rad + Upprepning(c, "number-rows-spanned") - 1, CellAdress.MaxRader - 1),
+                            Math.Min(kol + Upprepning(c, "number-columns-spanned") - 1, CellAdress.MaxKolumner - 1))));
                 var validering = (string?)c.Attribute(Table + "content-validation-name");
-                if (validering is not null && kol < 702 && rad < 1048576)
+                if (validering is not null && kol < CellAdress.MaxKolumner && rad < CellAdress.MaxRader)
                     valideringar.Add((validering, new Område(new CellAdress(rad, kol),
-                        new CellAdress(Math.Min(rad + antalRader - 1, 1048575),
-                            Math.Min(kol + upprepade - 1, 701)))));
+                        new CellAdress(Math.Min(rad + antalRader - 1, CellAdress.MaxRader - 1),
+                            Math.Min(kol + upprepade - 1, CellAdress.MaxKolumner - 1)))));
                 kol += upprepade;
             }
 
             var synlig = (string?)r.Attribute(Table + "visibility");
             if (synlig == "filter" || synlig == "collapse")
-                for (int n = 0; n < antalRader && rad + n < 1048576; n++)
+                for (int n = 0; n < antalRader && rad + n < CellAdress.MaxRader; n++)
                     blad.SättDold(rad + n, true);
 
             var celler = r.Elements().Where(ÄrCell).ToList();
@@ -133,7 +133,7 @@ public static class OdsFil
                 continue;
             }
 
-            for (int n = 0; n < antalRader && rad < 1048576; n++, rad++)
+            for (int n = 0; n < antalRader && rad < CellAdress.MaxRader; n++, rad++)
             {
                 int kolumnNr = 0;
                 foreach (var c in celler)
@@ -358,8 +358,8 @@ public static class OdsFil
             if ((string?)egenskaper?.Attribute(Style + "use-optimal-row-height") == "true")
                 return null;
             var höjd = (string?)egenskaper?.Attribute(Style + "row-height");
-            double? punkter = höjd is null ? null : TillBildpunkter(höjd);
-            return punkter is { } p && Math.Abs(p - 24) >= 1.5 ? p : null;
+            double? bildpunkter = höjd is null ? null : TillBildpunkter(höjd);
+            return bildpunkter is { } p && Math.Abs(p - Kalkylblad.StandardRadhöjd) >= 1.5 ? p : null;
         }
 
         /// <summary>Kolumnbredden, om stilen har en egen.</summary>
@@ -401,7 +401,7 @@ public static class OdsFil
                 if (storlek is not null && storlek.EndsWith("pt")
                     && double.TryParse(storlek[..^2], NumberStyles.Float,
                         CultureInfo.InvariantCulture, out var pt))
-                    f = f with { Storlek = Math.Abs(pt - 11) < 0.01 ? null : pt };
+                    f = f with { Storlek = Math.Abs(pt - Motor.Cellformat.Standardstorlek) < 0.01 ? null : pt };
 
                 string? typsnitt = (string?)textegenskaper?.Attribute(Style + "font-name")
                                    ?? (string?)textegenskaper?.Attribute(Fo + "font-family");
@@ -428,9 +428,9 @@ public static class OdsFil
                 if (stil2 is not null)
                     f = f with { Kursiv = stil2 is "italic" or "oblique" };
 
-                string? kvastpil = (string?)textegenskaper?.Attribute(Style + "text-underline-style");
-                if (kvastpil is not null)
-                    f = f with { Understruken = kvastpil != "none" };
+                string? understrykning = (string?)textegenskaper?.Attribute(Style + "text-underline-style");
+                if (understrykning is not null)
+                    f = f with { Understruken = understrykning != "none" };
 
                 string? färg = (string?)textegenskaper?.Attribute(Fo + "color");
                 if (färg is not null && Färg(färg) is { } fc)
@@ -572,17 +572,17 @@ public static class OdsFil
         if (!double.TryParse(längd[..i], NumberStyles.Float, CultureInfo.InvariantCulture,
                 out var tal))
             return null;
-        double? tumThRR = längd[i..] switch
+        double? tumVärde = längd[i..] switch
         {
             "in" => tal,
             "cm" => tal / 2.54,
             "mm" => tal / 25.4,
             "pt" => tal / 72.0,
             "pc" => tal / 6.0,
-            "px" => tal / PunkterPerTum,
+            "px" => tal / BildpunkterPerTum,
             _ => null,
         };
-        return tumThRR is { } tum ? tum * PunkterPerTum : null;
+        return tumVärde is { } tum ? tum * BildpunkterPerTum : null;
     }
 
     public static void Skriv(Kalkylblad blad, string sökväg)
@@ -800,13 +800,13 @@ public static class OdsFil
                 new XAttribute(Style + "family", "table-column"),
                 new XElement(Style + "table-column-properties",
                     new XAttribute(Style + "column-width",
-                        (bredd / PunkterPerTum).ToString("0.####", CultureInfo.InvariantCulture) + "in"))));
+                        (bredd / BildpunkterPerTum).ToString("0.####", CultureInfo.InvariantCulture) + "in"))));
             return namn;
         }
 
         string Radstil(double höjd)
         {
-            if (Math.Abs(höjd - 24) < 0.5) return "ro1";
+            if (Math.Abs(höjd - Kalkylblad.StandardRadhöjd) < 0.5) return "ro1";
             if (radstilar.TryGetValue(höjd, out var namn)) return namn;
             namn = "ro" + (radstilar.Count + 2);
             radstilar[höjd] = namn;
@@ -815,7 +815,7 @@ public static class OdsFil
                 new XAttribute(Style + "family", "table-row"),
                 new XElement(Style + "table-row-properties",
                     new XAttribute(Style + "row-height",
-                        (höjd / PunkterPerTum).ToString("0.####", CultureInfo.InvariantCulture) + "in"),
+                        (höjd / BildpunkterPerTum).ToString("0.####", CultureInfo.InvariantCulture) + "in"),
                     new XAttribute(Style + "use-optimal-row-height", "false"))));
             return namn;
         }
@@ -878,7 +878,7 @@ public static class OdsFil
             foreach (var a in sammanfogade.Keys)
                 LäggTill(a);
             int sistaDiagramrad = blad.Diagrammen
-                .Select(d => d.Ankare.Rad + (int)Math.Ceiling((d.FörskjutningY + d.Höjd) / 24))
+                .Select(d => d.Ankare.Rad + (int)Math.Ceiling((d.FörskjutningY + d.Höjd) / Kalkylblad.StandardRadhöjd))
                 .DefaultIfEmpty(-1).Max();
             if (sistaDiagramrad >= 0 && !perRad.ContainsKey(sistaDiagramrad))
                 perRad[sistaDiagramrad] = [];

@@ -137,7 +137,7 @@ public static class PdfExport
                         var data = Diagramdata.Läs(blad, d.Data, d.SerierIRader);
                         var layout = Diagramlayout.Rita(d, data, d.Bredd, d.Höjd);
                         string svg = DiagramSvg.Skapa(layout, d.Bredd, d.Höjd);
-                        float w = Math.Min((float)d.Bredd * 0.75f, tillgängligBredd);
+                        float w = Math.Min((float)d.Bredd * PunkterPerBildpunkt, tillgängligBredd);
                         float h = w * (float)(d.Höjd / d.Bredd);
                         kolumn.Item().AlignCenter()
                             .Width(w).Height(h).Border(0.5f).BorderColor("#DCE3EA")
@@ -192,8 +192,8 @@ public static class PdfExport
             var adress = new CellAdress(rad, kolumn);
 
             int span = 1;
-            var sammanS = blad.Sammanfogade.Count > 0 ? blad.SammanfogatVid(adress) : null;
-            if (sammanS is { } s)
+            var sammanfogat = blad.Sammanfogade.Count > 0 ? blad.SammanfogatVid(adress) : null;
+            if (sammanfogat is { } s)
             {
                 if (s.Start != adress)                  // övertäckt av en sammanfogad ruta
                 {
@@ -228,7 +228,7 @@ public static class PdfExport
                     span++;
                 }
             }
-            if (sammanS is { } spann)
+            if (sammanfogat is { } spann)
             {
                 span = 1;
                 while (i + span < grupp.Count && grupp[i + span].kolumn <= spann.Slut.Kolumn)
@@ -262,7 +262,7 @@ public static class PdfExport
 
             if (!värde.ÄrTom)
             {
-                float teckenstorlek = Teckenstorlek * (float)((format.Storlek ?? 11) / 11);
+                float teckenstorlek = Teckenstorlek * (float)((format.Storlek ?? Cellformat.Standardstorlek) / Cellformat.Standardstorlek);
                 int radbryt = format.Radbryt && !värde.ÄrTal
                     ? Math.Max(1, (int)((höjd - 2) / (teckenstorlek * 1.25f))) : 1;
                 var text = innehåll.Text(tf.Text).FontSize(teckenstorlek).ClampLines(radbryt, "…");

@@ -61,13 +61,13 @@ internal static class ReglerOds
             if (r.Villkor == Villkor.Färgskala)
             {
                 // Utan omvänd: låga = rött, höga = grönt; med omvänd byts ändarna.
-                uint låg = r.Omvänd ? 0xFF63BE7Bu : 0xFFF8696Bu, hög = r.Omvänd ? 0xFFF8696Bu : 0xFF63BE7Bu;
+                uint låg = r.Omvänd ? Formatregel.SkalaHög : Formatregel.SkalaLåg, hög = r.Omvänd ? Formatregel.SkalaLåg : Formatregel.SkalaHög;
                 XElement Steg(string typ, string värde, uint färg) => new(Calcext + "color-scale-entry",
                     new XAttribute(Calcext + "value", värde),
                     new XAttribute(Calcext + "type", typ),
                     new XAttribute(Calcext + "color", Hex(färg)));
                 element.Add(new XElement(Calcext + "color-scale",
-                    Steg("minimum", "0", låg), Steg("percentile", "50", 0xFFFFEB84u),
+                    Steg("minimum", "0", låg), Steg("percentile", "50", Formatregel.SkalaMitt),
                     Steg("maximum", "0", hög)));
             }
             else

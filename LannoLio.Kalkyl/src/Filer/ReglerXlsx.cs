@@ -10,10 +10,6 @@ namespace LannoLio.Kalkyl.Filer;
 /// </summary>
 internal static class ReglerXlsx
 {
-    private const uint Rödrosa = 0xFFF8696B;
-    private const uint Mint = 0xFF63BE7B;
-    private const uint Gul = 0xFFFFEB84;
-
     private static IXLRange Område(IXLWorksheet ark, Område o) =>
         ark.Range(o.Start.Rad + 1, o.Start.Kolumn + 1, o.Slut.Rad + 1, o.Slut.Kolumn + 1);
 
@@ -21,9 +17,9 @@ internal static class ReglerXlsx
     {
         var r1 = a.FirstAddress.RowNumber - 1;
         var c1 = a.FirstAddress.ColumnNumber - 1;
-        var r2 = Math.Min(a.LastAddress.RowNumber - 1, 1048575);
-        var c2 = Math.Min(a.LastAddress.ColumnNumber - 1, 701);
-        return r1 >= 0 && c1 >= 0 && c1 < 702 && r1 <= r2 && c1 <= c2
+        var r2 = Math.Min(a.LastAddress.RowNumber - 1, CellAdress.MaxRader - 1);
+        var c2 = Math.Min(a.LastAddress.ColumnNumber - 1, CellAdress.MaxKolumner - 1);
+        return r1 >= 0 && c1 >= 0 && c1 < CellAdress.MaxKolumner && r1 <= r2 && c1 <= c2
             ? new Område(new CellAdress(r1, c1), new CellAdress(r2, c2)) : null;
     }
 
@@ -36,10 +32,10 @@ internal static class ReglerXlsx
             var cf = Område(ark, regel.Område).AddConditionalFormat();
             if (regel.Villkor == Villkor.Färgskala)
             {
-                var (låg, hög) = regel.Omvänd ? (Mint, Rödrosa) : (Rödrosa, Mint);
+                var (låg, hög) = regel.Omvänd ? (Formatregel.SkalaHög, Formatregel.SkalaLåg) : (Formatregel.SkalaLåg, Formatregel.SkalaHög);
                 cf.ColorScale()
                     .LowestValue(Färg(låg))
-                    .Midpoint(XLCFContentType.Percentile, 50, Färg(Gul))
+                    .Midpoint(XLCFContentType.Percentile, 50, Färg(Formatregel.SkalaMitt))
                     .HighestValue(Färg(hög));
                 continue;
             }

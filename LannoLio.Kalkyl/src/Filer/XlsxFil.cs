@@ -120,7 +120,7 @@ public static class XlsxFil
 
         // Kolumnbredder och dolda kolumner fram till den sista använda kolumnen, därefter radhöjder och dolda rader.
         int kolumnDjup = ark.LastColumnUsed()?.ColumnNumber() ?? 0;
-        for (int kolumn = 1; kolumn <= Math.Min(kolumnDjup, 702); kolumn++)
+        for (int kolumn = 1; kolumn <= Math.Min(kolumnDjup, CellAdress.MaxKolumner); kolumn++)
         {
             var ixkolumn = ark.Column(kolumn);
             if (Math.Abs(ixkolumn.Width - ark.ColumnWidth) > 0.01)
@@ -129,7 +129,7 @@ public static class XlsxFil
         }
         foreach (var ixrad in ark.Rows())
         {
-            if (ixrad.RowNumber() - 1 >= 1048576) continue;
+            if (ixrad.RowNumber() - 1 >= CellAdress.MaxRader) continue;
             if (ixrad.IsHidden) blad.SättDold(ixrad.RowNumber() - 1, true);
             if (Math.Abs(ixrad.Height - ark.RowHeight) > 0.05)
                 blad.SättRadhöjd(ixrad.RowNumber() - 1, ixrad.Height * BildpunkterPerRadpunkt);
@@ -141,13 +141,13 @@ public static class XlsxFil
         {
             var område = new Område(
                 new CellAdress(fr.FirstRow().RowNumber() - 1, fr.FirstColumn().ColumnNumber() - 1),
-                new CellAdress(fr.LastRow().RowNumber() - 1, Math.Min(fr.LastColumn().ColumnNumber() - 1, 701)));
+                new CellAdress(fr.LastRow().RowNumber() - 1, Math.Min(fr.LastColumn().ColumnNumber() - 1, CellAdress.MaxKolumner - 1)));
             blad.Filter = new Autofilter(område);
             ÅterskapaFilter(blad);
         }
 
         // Kolumnstilar; en cellstil som är densamma som kolumnens tas bort från cellen.
-        foreach (var kolumn in ark.Columns().Where(k => k.ColumnNumber() <= 702).ToList())
+        foreach (var kolumn in ark.Columns().Where(k => k.ColumnNumber() <= CellAdress.MaxKolumner).ToList())
         {
             var formatet = TillFormat(bok, kolumn.Style);
             if (formatet is { ÄrStandard: false })
@@ -165,8 +165,8 @@ public static class XlsxFil
         foreach (var s in ark.MergedRanges)
         {
             var område = new Område(new CellAdress(s.RangeAddress.FirstAddress.RowNumber - 1, s.RangeAddress.FirstAddress.ColumnNumber - 1),
-                new CellAdress(Math.Min(s.RangeAddress.LastAddress.RowNumber - 1, 1048575),
-                               Math.Min(s.RangeAddress.LastAddress.ColumnNumber - 1, 701)));
+                new CellAdress(Math.Min(s.RangeAddress.LastAddress.RowNumber - 1, CellAdress.MaxRader - 1),
+                               Math.Min(s.RangeAddress.LastAddress.ColumnNumber - 1, CellAdress.MaxKolumner - 1)));
             if (område.Start.ÄrGiltig && !område.ÄrEnCell) sammanfogade.Add(område);
         }
         if (sammanfogade.Count > 0) blad.SättSammanfogade(sammanfogade);
@@ -217,9 +217,9 @@ public static class XlsxFil
             using var dok = SpreadsheetDocument.Open(sökväg, false);
             if (Bladdel(dok, blad.Namn) is not { } arkdel) return;
             blad.SättDiagram(DiagramXlsx.Läs(arkdel, blad, varningar));
-            if (blad.Filter is { } specb && arkdel.Worksheet.Elements<AutoFilter>().FirstOrDefault() is { } autofil)
+            if (blad.Filter is { } autofilter && arkdel.Worksheet.Elements<AutoFilter>().FirstOrDefault() is { } autofil)
             {
-                specb.Kolumnfilter.Clear();
+                autofilter.Kolumnfilter.Clear();
                 foreach (var filterkolumn in autofil.Elements<FilterColumn>())
                 {
                     var filter = filterkolumn.GetFirstChild<Filters>();
@@ -227,7 +227,7 @@ public static class XlsxFil
                     if (filterkolumn.ColumnId?.Value is not { } fkol) continue;
                     var värden = new HashSet<string>(filter.Elements<Filter>().Select(x => x.Val?.Value ?? ""));
                     if (filter.Blank?.Value ?? false) värden.Add("(Tomma)");
-                    specb.Kolumnfilter[specb.Område.Start.Kolumn + (int)fkol] = värden;
+                    autofilter.Kolumnfilter[autofilter.Område.Start.Kolumn + (int)fkol] = värden;
                 }
             }
         }
@@ -503,8 +503,8 @@ public static class XlsxFil
                     break;
             }
         }
-        foreach (var (indexv, bredd) in blad.Kolumnbredder)
-            ark.Column(indexv + 1).Width = Math.Max(0.5, (bredd - Marginal) / PunkterPerTecken);
+        foreach (var (kolumn, bredd) in blad.Kolumnbredder)
+            ark.Column(kolumn + 1).Width = Math.Max(0.5, (bredd - Marginal) / PunkterPerTecken);
 
         if (blad.LåstaRader > 0 || blad.LåstaKolumner > 0)
             ark.SheetView.Freeze(blad.LåstaRader, blad.LåstaKolumner);
@@ -514,11 +514,11 @@ public static class XlsxFil
             ark.Range(område.Start.Rad + 1, område.Start.Kolumn + 1, område.Slut.Rad + 1, område.Slut.Kolumn + 1).Merge(false);
         if (blad.Filter is { } f)
         {
-            var rad = f.Område;
-            var autofilter = ark.Range(rad.Start.Rad + 1, rad.Start.Kolumn + 1, rad.Slut.Rad + 1, rad.Slut.Kolumn + 1).SetAutoFilter();
+            var område = f.Område;
+            var autofilter = ark.Range(område.Start.Rad + 1, område.Start.Kolumn + 1, område.Slut.Rad + 1, område.Slut.Kolumn + 1).SetAutoFilter();
             foreach (var (kolumn, värden) in f.Kolumnfilter)
             {
-                var filterkolumn = autofilter.Column(kolumn - rad.Start.Kolumn + 1);
+                var filterkolumn = autofilter.Column(kolumn - område.Start.Kolumn + 1);
                 foreach (var värde in värden.Where(v => v != "(Tomma)"))
                     filterkolumn.AddFilter(värde, false);
             }

@@ -18,8 +18,8 @@ public static class Autofyll
         var lodrätt = mål.Rader != källa.Rader;
         var bakåt = lodrätt ? mål.Start.Rad < källa.Start.Rad : mål.Start.Kolumn < källa.Start.Kolumn;
         int längd = lodrätt ? källa.Kolumner : källa.Rader;       // celler, bredvid varandra i lodrätt läge
-        int mot = lodrätt ? källa.Rader : källa.Kolumner;         // långs med fyllnaden
-        int stegatFram = (lodrätt ? mål.Rader : mål.Kolumner) - mot;
+        int längsFyllning = lodrätt ? källa.Rader : källa.Kolumner;         // långs med fyllnaden
+        int stegatFram = (lodrätt ? mål.Rader : mål.Kolumner) - längsFyllning;
 
         var ut = new List<(CellAdress, string, Cellformat?)>();
         if (stegatFram <= 0)
@@ -28,7 +28,7 @@ public static class Autofyll
         for (int l = 0; l < längd; l++)
         {
             // Källcellerna i den här raden eller kolumnen, i fyllriktningen.
-            var celler = Enumerable.Range(0, mot).Select(i => lodrätt
+            var celler = Enumerable.Range(0, längsFyllning).Select(i => lodrätt
                 ? new CellAdress(källa.Start.Rad + i, källa.Start.Kolumn + l)
                 : new CellAdress(källa.Start.Rad + l, källa.Start.Kolumn + i)).ToList();
             if (bakåt)
@@ -38,11 +38,11 @@ public static class Autofyll
             for (int steg = 1; steg <= stegatFram; steg++)
             {
                 var sist = celler[^1];
-                int programm = bakåt ? -steg : steg;
+                int förskjutning = bakåt ? -steg : steg;
                 var till = lodrätt
-                    ? new CellAdress(sist.Rad + programm, sist.Kolumn)
-                    : new CellAdress(sist.Rad, sist.Kolumn + programm);
-                var från = celler[(steg - 1) % mot];
+                    ? new CellAdress(sist.Rad + förskjutning, sist.Kolumn)
+                    : new CellAdress(sist.Rad, sist.Kolumn + förskjutning);
+                var från = celler[(steg - 1) % längsFyllning];
 
                 string indata = serie?.Invoke(steg) ?? Kopia(blad, från, till);
                 // Formatet följer med — annars tappar fyllhandtaget siffrornas utseende.

@@ -18,8 +18,8 @@ internal sealed class Beroendegraf
     /// <param name="egetBlad">Bladet formeln står på; referenser som nämner det bladet räknas som lokala.</param>
     public void Sätt(CellAdress formelcell, Uttryck? formel, string? egetBlad = null)
     {
-        bool utan(string? b) => b is not null && !string.Equals(b, egetBlad, StringComparison.OrdinalIgnoreCase);
-        Ta(formelcell);
+        bool påAnnatBlad(string? b) => b is not null && !string.Equals(b, egetBlad, StringComparison.OrdinalIgnoreCase);
+        TaBort(formelcell);
         if (formel is null)
             return;
 
@@ -29,7 +29,7 @@ internal sealed class Beroendegraf
             if (n is CellReferens cr)
             {
                 // Celler på andra blad hör inte till det här bladets graf.
-                if (utan(cr.Blad))
+                if (påAnnatBlad(cr.Blad))
                     continue;
                 if (!ÄrDelAvOmråde(formel, cr))
                     läser.Celler.Add(cr.Adress);
@@ -37,7 +37,7 @@ internal sealed class Beroendegraf
             else if (n is OmrådesReferens omr)
             {
                 // Områden på andra blad hör inte heller hit.
-                if (utan(omr.Start.Blad))
+                if (påAnnatBlad(omr.Start.Blad))
                     continue;
                 läser.Områden.Add(omr.Område);
             }
@@ -67,7 +67,7 @@ internal sealed class Beroendegraf
     internal static bool ÄrDelAvOmråde(Uttryck formel, CellReferens r) =>
         formel.AllaNoder().OfType<OmrådesReferens>().Any(o => ReferenceEquals(o.Start, r) || ReferenceEquals(o.Slut, r));
 
-    private void Ta(CellAdress formelcell)
+    private void TaBort(CellAdress formelcell)
     {
         if (!_läser.Remove(formelcell, out var läser))
             return;

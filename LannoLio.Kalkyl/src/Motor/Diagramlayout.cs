@@ -30,14 +30,14 @@ public static class Diagramlayout
         if (d.VisaFörklaring && förklaring.Count > 0
             && (cirkel || data.Serier.Count > 1 || data.Serier[0].NamnCell != null))
         {
-            double rubbredd = Math.Min(förklaring.Max(p => Textbredd(p.Item1, Liten)) + 26, bredd * 0.35);
+            double förklaringsbredd = Math.Min(förklaring.Max(p => Textbredd(p.Item1, Liten)) + 26, bredd * 0.35);
             if (bredd >= 320)
             {
-                double rad = övre + 6, rx = höger - rubbredd;
+                double rad = övre + 6, rx = höger - förklaringsbredd;
                 foreach (var (namn, färg) in förklaring.Take((int)((undre - övre) / 18)))
                 {
                     ut.Add(new RitRekt(rx, rad + 3, 10, 10, färg));
-                    ut.Add(new RitText(rx + 16, rad + 8, Korta(namn, rubbredd - 18, Liten), Liten, Text));
+                    ut.Add(new RitText(rx + 16, rad + 8, Korta(namn, förklaringsbredd - 18, Liten), Liten, Text));
                     rad += 18;
                 }
                 höger = rx - 12;
@@ -122,32 +122,32 @@ public static class Diagramlayout
         if (!liggande)
         {
             double labelb = gridstegen.Max(e => Textbredd(Axeltext(e), Liten)) + 8;
-            double y0 = vänster + labelb, y1 = undre - 20;
+            double x0 = vänster + labelb, y1 = undre - 20;
             double koord(double värde) => y1 - (värde - min) / (max - min) * (y1 - övre);
             foreach (double v in gridstegen)
             {
                 double y = koord(v);
-                ut.Add(new RitLinje(y0, y, höger, y, v == 0 ? Axel : Stödlinje));
-                ut.Add(new RitText(y0 - 6, y, Axeltext(v), Liten, Dämpad, Textjustering.Höger));
+                ut.Add(new RitLinje(x0, y, höger, y, v == 0 ? Axel : Stödlinje));
+                ut.Add(new RitText(x0 - 6, y, Axeltext(v), Liten, Dämpad, Textjustering.Höger));
             }
-            double rutbredd = (höger - y0) / n;
+            double rutbredd = (höger - x0) / n;
             int var = Math.Max(1, (int)Math.Ceiling(data.Kategorier.Max(k => Textbredd(k, Liten)) / Math.Max(1, rutbredd - 4)));
             for (int i = 0; i < n; i += var)
-                ut.Add(new RitText(y0 + rutbredd * (i + .5), y1 + 12, Korta(data.Kategorier[i], rutbredd * var - 4, Liten),
+                ut.Add(new RitText(x0 + rutbredd * (i + .5), y1 + 12, Korta(data.Kategorier[i], rutbredd * var - 4, Liten),
                     Liten, Dämpad, Textjustering.Mitten));
-            ut.Add(new RitLinje(y0, övre, y0, y1, Axel));
+            ut.Add(new RitLinje(x0, övre, x0, y1, Axel));
 
             if (typ == Diagramtyp.Stapel)
             {
                 int serier = data.Serier.Count;
-                double bred = rutbredd * 0.7, södra = bred / serier;
+                double bred = rutbredd * 0.7, stapelbredd = bred / serier;
                 for (int s = 0; s < serier; s++)
                     for (int k = 0; k < n; k++)
                         if (data.Serier[s].Värden.ElementAtOrDefault(k) is double v)
                         {
-                            double x = y0 + rutbredd * k + (rutbredd - bred) / 2 + s * södra;
+                            double x = x0 + rutbredd * k + (rutbredd - bred) / 2 + s * stapelbredd;
                             double noll = koord(Math.Max(0, v)), topp = koord(Math.Min(0, v));
-                            ut.Add(new RitRekt(x + .5, noll, Math.Max(1, södra - 1), Math.Max(.5, topp - noll), Färger[s % Färger.Length]));
+                            ut.Add(new RitRekt(x + .5, noll, Math.Max(1, stapelbredd - 1), Math.Max(.5, topp - noll), Färger[s % Färger.Length]));
                         }
             }
             else
@@ -160,7 +160,7 @@ public static class Diagramlayout
                     {
                         double? värde = k < n ? data.Serier[s].Värden.ElementAtOrDefault(k) : null;
                         if (värde is double v)
-                            rad.Add((y0 + rutbredd * (k + .5), koord(v)));
+                            rad.Add((x0 + rutbredd * (k + .5), koord(v)));
                         else
                         {
                             if (rad.Count > 1)
@@ -187,7 +187,7 @@ public static class Diagramlayout
             }
             double rutbredd = (y1 - övre) / n;
             int serier = data.Serier.Count;
-            double bred = rutbredd * 0.7, södra = bred / serier;
+            double bred = rutbredd * 0.7, stapelbredd = bred / serier;
             for (int k = 0; k < n; k++)
             {
                 double y = övre + rutbredd * k;
@@ -195,10 +195,10 @@ public static class Diagramlayout
                 for (int s = 0; s < serier; s++)
                     if (data.Serier[s].Värden.ElementAtOrDefault(k) is double v)
                     {
-                        double y2 = y + (rutbredd - bred) / 2 + s * södra;
+                        double y2 = y + (rutbredd - bred) / 2 + s * stapelbredd;
                         double noll = koord(Math.Min(0, v)), ände = koord(Math.Max(0, v));
                         ut.Add(new RitRekt(Math.Min(noll, ände), y2 + .5, Math.Max(.5, Math.Abs(ände - noll)),
-                            Math.Max(1, södra - 1), Färger[s % Färger.Length]));
+                            Math.Max(1, stapelbredd - 1), Färger[s % Färger.Length]));
                     }
             }
         }

@@ -251,11 +251,8 @@ public sealed class Kalkylblad : ICellKälla
         // Bara formler vars område överlappar de ändrade cellernas omslutande rektangel behöver prövas närmare.
         Område innesluter = new(new CellAdress(adresser.Min(a => a.Rad), adresser.Min(a => a.Kolumn)), new CellAdress(adresser.Max(a => a.Rad), adresser.Max(a => a.Kolumn)));
         List<CellAdress> smutsiga = [];
-        foreach (KeyValuePair<CellAdress, List<(string blad, Område område)>> kv in _externa)
+        foreach (var (a, refererar) in _externa)
         {
-            CellAdress a;
-            List<(string blad, Område område)> refererar;
-            kv.Deconstruct(out a, out refererar);
             foreach ((string b, Område o) in refererar)
                 if (string.Equals(b, blad, StringComparison.OrdinalIgnoreCase) && o.Överlappar(innesluter) && Berör(o, adresser))
                 {
@@ -314,8 +311,7 @@ public sealed class Kalkylblad : ICellKälla
         if (Format(a).Talformat == "@") { Cell c0 = NyCell(a); c0.Konstanttext = text; c0.Värde = Värde.FrånText(text); return; }
         if (text.Length > 1 && text[0] == '=')
         {
-            var tolkad = Parser.Tolka(text, Dialekt.Svensk);
-            SättFormelträd(a, tolkad);
+            SättFormelträd(a, Parser.Tolka(text, Dialekt.Svensk));
             return;
         }
         Cell c = NyCell(a);
@@ -658,8 +654,8 @@ public sealed class Kalkylblad : ICellKälla
                 }
         else if (o.Kolumner == 1) // En enda kolumn kommer redan i radordning ur indexet.
         {
-            if (_kolumnrader.TryGetValue(o.Start.Kolumn, out var inomOmrådet) && inomOmrådet.Count > 0)
-                foreach (int r in inomOmrådet.GetViewBetween(o.Start.Rad, o.Slut.Rad))
+            if (_kolumnrader.TryGetValue(o.Start.Kolumn, out var rader) && rader.Count > 0)
+                foreach (int r in rader.GetViewBetween(o.Start.Rad, o.Slut.Rad))
                 {
                     var a = new CellAdress(r, o.Start.Kolumn);
                     if (_celler.TryGetValue(a, out Cell? c) && !c.Värde.ÄrTom) yield return (a, c.Värde);
@@ -683,7 +679,7 @@ public sealed class Kalkylblad : ICellKälla
         }
     }
     public IEnumerable<KeyValuePair<CellAdress, Cell>> CellerIRad(int rad)
-        => CellerI(new Område(new CellAdress(rad, 0), new CellAdress(rad, 701)));
+        => CellerI(new Område(new CellAdress(rad, 0), new CellAdress(rad, CellAdress.MaxKolumner - 1)));
 
     /// <summary>Cellerna som finns i ett område, rad för rad – uppslag ruta för ruta när området är litet jämfört
     /// med antalet celler, annars ett svep över alla celler.</summary>

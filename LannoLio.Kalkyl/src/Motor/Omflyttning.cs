@@ -13,7 +13,7 @@ public sealed record Omflyttning(bool Rader, int Från, int Antal, bool Infoga)
     public static Omflyttning InfogaKolumner(int från, int antal) => new(false, från, antal, true);
     public static Omflyttning TaBortKolumner(int från, int antal) => new(false, från, antal, false);
 
-    private int Max => Rader ? 1048576 : 702;
+    private int Max => Rader ? CellAdress.MaxRader : CellAdress.MaxKolumner;
 
     ///<summary>Nytt index, eller null när indexet tas bort eller hamnar utanför bladet.</summary>
     public int? Flytta(int i)

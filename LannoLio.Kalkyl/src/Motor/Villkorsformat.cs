@@ -54,16 +54,16 @@ public sealed record Formatregel(Område Område, Villkor Villkor, string Värde
             return Värde1.Length > 0 && Text(v).Contains(Värde1, StringComparison.CurrentCultureIgnoreCase);
         if (v.ÄrTal && Tal(Värde1) is double tal)
         {
-            double nytt = v.Tal;
+            double värde = v.Tal;
             return Villkor switch
             {
-                Villkor.StörreÄn => nytt > tal,
-                Villkor.MindreÄn => nytt < tal,
-                Villkor.StörreÄnEllerLikaMed => nytt >= tal,
-                Villkor.MindreÄnEllerLikaMed => nytt <= tal,
-                Villkor.LikaMed => Math.Abs(nytt - tal) < 1e-9,
-                Villkor.InteLikaMed => Math.Abs(nytt - tal) >= 1e-9,
-                Villkor.Mellan => Tal(Värde2) is double högre && nytt >= Math.Min(tal, högre) && nytt <= Math.Max(tal, högre),
+                Villkor.StörreÄn => värde > tal,
+                Villkor.MindreÄn => värde < tal,
+                Villkor.StörreÄnEllerLikaMed => värde >= tal,
+                Villkor.MindreÄnEllerLikaMed => värde <= tal,
+                Villkor.LikaMed => Math.Abs(värde - tal) < 1e-9,
+                Villkor.InteLikaMed => Math.Abs(värde - tal) >= 1e-9,
+                Villkor.Mellan => Tal(Värde2) is double högre && värde >= Math.Min(tal, högre) && värde <= Math.Max(tal, högre),
                 _ => false,
             };
         }

@@ -86,9 +86,9 @@ public sealed class Ändring
         {
             blad.SättRadhöjd(rad, framåt ? efter : före);
         }
-        foreach (var (hetRad, index, före, efter) in Dolda)
+        foreach (var (ärRad, index, före, efter) in Dolda)
         {
-            if (hetRad)
+            if (ärRad)
             {
                 blad.SättDold(index, framåt ? efter : före);
             }

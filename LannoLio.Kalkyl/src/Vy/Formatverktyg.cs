@@ -78,7 +78,7 @@ internal sealed class Formatverktyg : UserControl
         {
             if (_uppdaterar || _storlek.SelectedIndex < 0) return;
             var st = Storlekar[_storlek.SelectedIndex];
-            _vy.Formatera(f => f with { Storlek = Math.Abs(st - 11.0) < 0.01 ? null : st });
+            _vy.Formatera(f => f with { Storlek = Math.Abs(st - Cellformat.Standardstorlek) < 0.01 ? null : st });
         };
 
         _radbryt = Växel(Ui.Ikon(Avalonia.Media.Geometry.Parse(
@@ -453,8 +453,8 @@ internal sealed class Formatverktyg : UserControl
         _uppdaterar = true;
         _typsnitt.SelectedIndex = Array.IndexOf(Typsnitt, f.Typsnitt ?? "Calibri");
         if (_typsnitt.SelectedIndex < 0) _typsnitt.PlaceholderText = f.Typsnitt;
-        _storlek.SelectedIndex = Array.FindIndex(Storlekar, x => Math.Abs(x - (f.Storlek ?? 11)) < 0.01);
-        if (_storlek.SelectedIndex < 0) _storlek.PlaceholderText = (f.Storlek ?? 11).ToString("0.#");
+        _storlek.SelectedIndex = Array.FindIndex(Storlekar, x => Math.Abs(x - (f.Storlek ?? Cellformat.Standardstorlek)) < 0.01);
+        if (_storlek.SelectedIndex < 0) _storlek.PlaceholderText = (f.Storlek ?? Cellformat.Standardstorlek).ToString("0.#");
         _fet.IsChecked = f.Fet;
         _radbryt.IsChecked = f.Radbryt;
         _kursiv.IsChecked = f.Kursiv;

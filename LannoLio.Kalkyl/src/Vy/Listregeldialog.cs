@@ -70,8 +70,8 @@ internal sealed class Listregeldialog : Regelfönster
             fel.Text = fel_; fel.IsVisible = true;
         };
 
-        Button? uta = null;
-        if (nu != null) { uta = new Button { Content = "Ta bort listrutan" }; uta.Click += (_, _) => { TaBort = true; Close(); }; }
+        Button? taBortKnapp = null;
+        if (nu != null) { taBortKnapp = new Button { Content = "Ta bort listrutan" }; taBortKnapp.Click += (_, _) => { TaBort = true; Close(); }; }
 
         Sätt("Listruta", new Control[]
         {
@@ -79,6 +79,6 @@ internal sealed class Listregeldialog : Regelfönster
             Rubrik("Värden"),
             skriv, värden,
             områdeRuta, källa, fel,
-        }, uta, new Control[] { ok, Avbryt("Avbryt") });
+        }, taBortKnapp, new Control[] { ok, Avbryt("Avbryt") });
     }
 }

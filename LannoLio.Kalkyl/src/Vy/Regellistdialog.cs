@@ -48,16 +48,16 @@ internal sealed class Regellistdialog : Regelfönster
 
         Control Rad(string område, string text, Control? prov, Action taBort)
         {
-            var ta = new Button
+            var taBortKnapp = new Button
             {
                 Content = "Ta bort",
                 Padding = new Avalonia.Thickness(8, 2)
             };
-            ta.Click += (_, _) => { taBort(); Ändrad = true; Bygg(); };
+            taBortKnapp.Click += (_, _) => { taBort(); Ändrad = true; Bygg(); };
 
             var rad = new DockPanel { LastChildFill = true };
-            DockPanel.SetDock(ta, Dock.Right);
-            rad.Children.Add(ta);
+            DockPanel.SetDock(taBortKnapp, Dock.Right);
+            rad.Children.Add(taBortKnapp);
 
             var mitt = new StackPanel
             {
@@ -114,11 +114,11 @@ internal sealed class Regellistdialog : Regelfönster
                 EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative)
             };
             gradient.GradientStops.Add(new GradientStop(
-                Color.FromUInt32(r.Omvänd ? 0xFF63BE7Bu : 0xFFF8696Bu), 0));
+                Color.FromUInt32(r.Omvänd ? Formatregel.SkalaHög : Formatregel.SkalaLåg), 0));
             gradient.GradientStops.Add(new GradientStop(
-                Color.FromUInt32(0xFFFFEB84u), 0.5));
+                Color.FromUInt32(Formatregel.SkalaMitt), 0.5));
             gradient.GradientStops.Add(new GradientStop(
-                Color.FromUInt32(r.Omvänd ? 0xFFF8696Bu : 0xFF63BE7Bu), 1));
+                Color.FromUInt32(r.Omvänd ? Formatregel.SkalaLåg : Formatregel.SkalaHög), 1));
             f.Background = gradient;
             return f;
         }

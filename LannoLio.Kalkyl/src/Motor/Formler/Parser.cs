@@ -302,7 +302,7 @@ public sealed class Parser
         var kärna = låst ? text[1..] : text;
         if (kärna.Length is 0 or > 3 || !kärna.All(char.IsAsciiLetter)) return null;
         int kolumn = CellAdress.KolumnNummer(kärna.ToUpperInvariant().AsSpan());
-        return kolumn is >= 0 and < 702 ? (kolumn, låst) : null;
+        return kolumn is >= 0 and < CellAdress.MaxKolumner ? (kolumn, låst) : null;
     }
 
     /// <summary>
@@ -323,7 +323,7 @@ public sealed class Parser
 
         // "D:B" skrivs "B:D" — området sorteras som ett rektangelområde.
         var (a, b) = från > till ? ((till, låstTill), (från, låstFrån)) : ((från, låstFrån), (till, låstTill));
-        const int högstaRaden = 1_048_575; // sista raden av 1 048 576
+        const int högstaRaden = CellAdress.MaxRader - 1; // sista raden av 1 048 576
         return new OmrådesReferens(
             new CellReferens(new CellAdress(0, a.Item1), true, a.Item2, blad),
             new CellReferens(new CellAdress(högstaRaden, b.Item1), true, b.Item2, blad))

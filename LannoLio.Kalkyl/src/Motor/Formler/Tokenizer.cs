@@ -187,9 +187,9 @@ public static class Tokenizer
                 // En referens eller ett namn? Följs det av ( är det ett funktionsnamn.
                 int j = i;
                 while (j < formel.Length && char.IsWhiteSpace(formel[j])) j++;
-                bool demAnrop = j < formel.Length && formel[j] == '(';
+                bool ärAnrop = j < formel.Length && formel[j] == '(';
                 tokens.Add(new Token(
-                    demAnrop || !SerUtSomReferens(text) ? TokenTyp.Namn : TokenTyp.Referens,
+                    ärAnrop || !SerUtSomReferens(text) ? TokenTyp.Namn : TokenTyp.Referens,
                     text,
                     start));
                 continue;
@@ -267,23 +267,23 @@ internal static class ReferensParser
         referens = null;
         int i = 0;
 
-        bool läsaKolumn = i < text.Length && text[i] == '$';
-        if (läsaKolumn) i++;
+        bool absolutKolumn = i < text.Length && text[i] == '$';
+        if (absolutKolumn) i++;
         int kolumnStart = i;
         while (i < text.Length && char.IsAsciiLetter(text[i])) i++;
 
         int kolumn = CellAdress.KolumnNummer(text.AsSpan(kolumnStart, i - kolumnStart));
-        if (kolumn is < 0 or >= 702) return false;
+        if (kolumn is < 0 or >= CellAdress.MaxKolumner) return false;
 
-        bool läsaRad = i < text.Length && text[i] == '$';
-        if (läsaRad) i++;
+        bool absolutRad = i < text.Length && text[i] == '$';
+        if (absolutRad) i++;
         if (i >= text.Length || text[i] == '0') return false;
         for (int rj = i; rj < text.Length; rj++) { if (!char.IsAsciiDigit(text[rj])) return false; }
         if (!int.TryParse(text.AsSpan(i), NumberStyles.None, CultureInfo.InvariantCulture, out int rad)
-            || rad > 1_048_576)
+            || rad > CellAdress.MaxRader)
             return false;
 
-        referens = new CellReferens(new CellAdress(rad - 1, kolumn), läsaRad, läsaKolumn, null);
+        referens = new CellReferens(new CellAdress(rad - 1, kolumn), absolutRad, absolutKolumn, null);
         return true;
     }
 }

@@ -80,7 +80,7 @@ public sealed class Utvärderare(ICellKälla källa, Func<string, ICellKälla?>?
     /// Argumentet som en lista av värden — ett områdes icke-tomma celler, en cellreferens som ett värde,
     /// övriga argument som ett värde. Flaggan anger om värdet kom från en referens.
     /// </summary>
-    public IEnumerable<(Värde Värde, bool INteget)> Platta(Uttryck argument)
+    public IEnumerable<(Värde Värde, bool IReferens)> Platta(Uttryck argument)
     {
         switch (argument)
         {
