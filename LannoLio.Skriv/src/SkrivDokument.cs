@@ -136,10 +136,9 @@ public sealed class SkrivDokument : IDokument
             // The suggested name is the current stem plus the first type's first extension, e.g.
             // path "brev.txt" with the text type first gives "brev.txt"; with no path the stem
             // comes from Titel.
-            string? nyPlats = await _värd.VäljSparaFilAsync("Spara dokument",
+            sökväg = await _värd.VäljSparaFilAsync("Spara dokument",
                 Path.GetFileNameWithoutExtension(sökväg ?? Titel) + filtyper[0].Ändelser[0],
                 filtyper);
-            sökväg = nyPlats;
             if (sökväg is null) return false;
             // A chosen name whose extension matches no module type gets ".docx" added, e.g. "brev"
             // becomes "brev.docx".

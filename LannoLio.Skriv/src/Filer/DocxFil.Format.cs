@@ -56,8 +56,7 @@ public static partial class DocxFil
             // Looks up the hyperlink relationship by id. An id with no matching relationship gives
             // null.
             HyperlinkRelationship h = huvud.HyperlinkRelationships.FirstOrDefault(r => r.Id == id);
-            string url = h?.Uri.OriginalString;
-            return url;
+            return h?.Uri.OriginalString;
         }
 
         internal string Kommentar(Run r)
@@ -138,8 +137,8 @@ public static partial class DocxFil
 
                 // Extents are in EMU, and 12700 EMU make one point, so a Cx of 1270000 gives a
                 // width of 100 pt. A missing value gives 0.
-                double vBredd = (store.Cx?.Value ?? 0L) / 12700d;
-                double vHöjd = (store.Cy?.Value ?? 0L) / 12700d;
+                double vBredd = (store.Cx?.Value ?? 0L) / (double)EmuPerPunkt;
+                double vHöjd = (store.Cy?.Value ?? 0L) / (double)EmuPerPunkt;
                 return new Bild(data, info.Value.typ, vBredd, vHöjd);
             }
             catch (ArgumentOutOfRangeException) { return null; }

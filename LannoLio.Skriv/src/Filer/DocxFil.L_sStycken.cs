@@ -48,7 +48,7 @@ public static partial class DocxFil
                 : 0
             : pp?.NumberingProperties?.NumberingLevelReference?.Val?.Value ?? 0;
         // Keeps levels from numbering or large indents in the 0–8 range.
-        nivå = Math.Clamp(nivå, 0, 8);
+        nivå = Math.Clamp(nivå, 0, Stycke.MaxNivå);
 
         // The switch value itself is not matched; each arm tests the value in its guard, so null
         // and any unlisted value fall through to left.
@@ -100,7 +100,7 @@ public static partial class DocxFil
             // underline, and one specific colour is dropped so the link keeps no explicit colour.
             if (run.Ancestors<Hyperlink>().FirstOrDefault()?.Id?.Value is { } rId
                 && länkFör(rId) is { } länk)
-                format = format with { Länk = länk, Färg = format.Färg == 0xFF0563C1
+                format = format with { Länk = länk, Färg = format.Färg == Teckenformat.Länkfärg
                     ? (uint?)null : format.Färg, Understruken = false };
             if (kommentarFör?.Invoke(run) is { } kommentar)
                 format = format with { Kommentar = kommentar };

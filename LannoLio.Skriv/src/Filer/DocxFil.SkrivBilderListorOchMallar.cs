@@ -28,12 +28,12 @@ public static partial class DocxFil
         // Multiplies the size in points by 12700 EMU per point, so 100 pt becomes 1,270,000 EMU.
         // The same values feed Extent and Transform2D, which must agree or the picture is drawn
         // stretched.
-        long brUtan = (long)Math.Round(bild.Bredd * 12700), hUtan = (long)Math.Round(bild.Höjd * 12700);
+        long cx = (long)Math.Round(bild.Bredd * EmuPerPunkt), cy = (long)Math.Round(bild.Höjd * EmuPerPunkt);
         string namn = $"Bild {nr}";
         return new Run(
             new Drawing(
                 new DW.Inline(
-                    new DW.Extent { Cx = brUtan, Cy = hUtan },
+                    new DW.Extent { Cx = cx, Cy = cy },
                     new DW.EffectExtent { LeftEdge = 0, TopEdge = 0, RightEdge = 0, BottomEdge = 0 },
                     new DW.DocProperties { Id = nr, Name = namn },
                     new DW.NonVisualGraphicFrameDrawingProperties(
@@ -50,7 +50,7 @@ public static partial class DocxFil
                                 new PIC.ShapeProperties(
                                     new A.Transform2D(
                                         new A.Offset { X = 0L, Y = 0L },
-                                        new A.Extents { Cx = brUtan, Cy = hUtan }),
+                                        new A.Extents { Cx = cx, Cy = cy }),
                                     new A.PresetGeometry(new A.AdjustValueList())
                                     { Preset = A.ShapeTypeValues.Rectangle })))
                         { Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture" }))

@@ -38,8 +38,8 @@ public static partial class DocxFil
         /// <summary>En ny listinstans för den abstrakta numreringen (0 punkt, 1 numrerad).</summary>
         private int NyLista(int abstraktId) => SkapaOmstart(nummer, abstraktId);
         private int KommentarNr(string id) => KommentarsnumretFör(kommentarnr, id);
-        private string ArkivnamnFör(Modell.Bild bild) => SkapaBildrelation(huvud, bilddelar, bild);
-        private string? NormaliseradLänk(string url) => SkapaHyperlänkrelation(huvud, länkar, url);
+        private string BildrelationFör(Modell.Bild bild) => SkapaBildrelation(huvud, bilddelar, bild);
+        private string? LänkrelationFör(string url) => SkapaHyperlänkrelation(huvud, länkar, url);
 
         /// <summary>
         /// förstICell and sistICell zero the space before the first paragraph and after the last
@@ -171,14 +171,14 @@ public static partial class DocxFil
                 var bild = bit.Bild;
                 var run = bild == null
                     ? Run(bit)
-                    : Bildrun(bit, ArkivnamnFör(bild), ++bildnr);
-                if (bit.Format.Länk is { } url && NormaliseradLänk(url) is { } åtkomst)
+                    : Bildrun(bit, BildrelationFör(bild), ++bildnr);
+                if (bit.Format.Länk is { } url && LänkrelationFör(url) is { } relId)
                 {
-                    // Consecutive runs share one Hyperlink while the value from NormaliseradLänk
+                    // Consecutive runs share one Hyperlink while the value from LänkrelationFör
                     // stays the same. A run without a link ends the grouping.
-                    if (länk?.Id?.Value != åtkomst)
+                    if (länk?.Id?.Value != relId)
                     {
-                        p.Append(länk = new Hyperlink { Id = åtkomst, History = true });
+                        p.Append(länk = new Hyperlink { Id = relId, History = true });
                     }
                     länk.Append(run);
                 }

@@ -36,7 +36,7 @@ public static partial class DocxFil
         if (format.Färg is { } färg)
             rPr.Append(new Color { Val = Hex(färg) });
         else if (format.Länk is not null)
-            rPr.Append(new Color { Val = Hex(0xFF0563C1) });
+            rPr.Append(new Color { Val = Hex(Teckenformat.Länkfärg) });
         if (format.Storlek is { } storlek)
             rPr.Append(new FontSize { Val = Halvpunkter(storlek) });
         Shading? skuggning = null;

@@ -32,9 +32,9 @@ public static partial class DocxFil
     private static void LäsTabell(
         Table t, List<Stycke> stycken,
         Func<string, int, Formatmall> läsFormatmall,
-        Func<string, Listtyp?> läsListtyp, Func<int, Listtyp> punktLista,
+        Func<string, Listtyp?> läsListtyp, Func<int, Listtyp> listtyp,
         Func<Drawing, Bild?> läsBild, HashSet<string> varningar,
-        Func<string, string> läsFält, Func<Run, string?>? läsRunFält = null)
+        Func<string, string> länkFör, Func<Run, string?>? kommentarFör = null)
     {
         // When the last paragraph already sits in a cell, an empty paragraph is put in between, so
         // the new table's cells do not follow straight after another table's cells.
@@ -125,7 +125,7 @@ public static partial class DocxFil
                     // lands flat in this cell.
                     foreach (var p in cell.Descendants<Paragraph>())
                     {
-                        innehåll.AddRange(LäsStycken(p, läsFormatmall, läsListtyp, punktLista, läsBild, varningar, läsFält, läsRunFält));
+                        innehåll.AddRange(LäsStycken(p, läsFormatmall, läsListtyp, listtyp, läsBild, varningar, länkFör, kommentarFör));
                     }
                 }
 

@@ -246,7 +246,7 @@ public static class OdtFil
         // Each template gets a named paragraph style from the Mallar table, with sizes, colours
         // and spacing from Mallinfo for the current theme; pressing Enter after any of them
         // continues in the body style.
-        foreach (var (mall, (tvNamn, visas)) in Mallar)
+        foreach (var (mall, (stilnamn, visas)) in Mallar)
         {
             var info = Mallinfo.För(mall, tema);
             var typsnitt = Dokumenttema.FörstaTypsnitt(info.Typsnitt);
@@ -254,7 +254,7 @@ public static class OdtFil
             // Styckeelement, so heading styles and text:h elements agree; the template indent is
             // scaled by 0.75 into points.
             var stil = new XElement(Style + "style",
-                new XAttribute(Style + "name", tvNamn), new XAttribute(Style + "display-name", visas),
+                new XAttribute(Style + "name", stilnamn), new XAttribute(Style + "display-name", visas),
                 new XAttribute(Style + "family", "paragraph"),
                 new XAttribute(Style + "parent-style-name", "Standard"),
                 new XAttribute(Style + "next-style-name", "Text_20_body"),
@@ -480,10 +480,10 @@ public static class OdtFil
             foreach (var bit in s.Bitar)
             {
                 // A change of comment id first closes the open range; a range never reaches past
-                // this paragraph, because Sykommentar runs again after the loop.
+                // this paragraph, because StängKommentar runs again after the loop.
                 if (bit.Format.Kommentar != öppen)
                 {
-                    Sykommentar();
+                    StängKommentar();
                     // Only ids found in the document's comment list open a range; the annotation
                     // holds author, UTC time and text, and marks where the range starts.
                     if (bit.Format.Kommentar is { } id && dok.Kommentarer.FirstOrDefault(k => k.Id == id) is { } kom)
@@ -540,7 +540,7 @@ public static class OdtFil
                 var ts = Textstilen(bit.Format with { Länk = null, Kommentar = null });
                 behållare.Add(ts == null ? (object)noder : new XElement(Text + "span", new XAttribute(Text + "style-name", ts), noder));
             }
-            Sykommentar();
+            StängKommentar();
             // Level 0 is the contents heading and gets no page number.
             if (s.Innehåll is { Nivå: > 0 } rad2)
                 // Sidnumret står efter en tabb mot stilens högertabb.
@@ -549,7 +549,7 @@ public static class OdtFil
 
             // Closes the open comment range with annotation-end and forgets the link, so nothing
             // after it is added to the old text:a.
-            void Sykommentar()
+            void StängKommentar()
             {
                 if (öppen == null) return;
                 ramen.Add(new XElement(Office + "annotation-end", new XAttribute(Office + "name", öppen)));
@@ -678,14 +678,14 @@ public static class OdtFil
                 // paragraphs gathered for it are not written.
                 if (tabell.ÄrTäckt(plats.Rad, plats.Kolumn)) { rad.Add(new XElement(Table + "covered-table-cell")); continue; }
 
-                var första = tabell.SpannVid(plats.Rad, plats.Kolumn);
+                var spann = tabell.SpannVid(plats.Rad, plats.Kolumn);
                 // A merged cell counts as last when its span reaches the last column, so it also
                 // gets the right border.
-                var sist = (första?.SistaKolumn ?? plats.Kolumn) >= tabell.Kolumner - 1;
+                var sist = (spann?.SistaKolumn ?? plats.Kolumn) >= tabell.Kolumner - 1;
                 var cell = new XElement(Table + "table-cell",
                     new XAttribute(Table + "style-name", Cellstil(plats.Rad == 0, sist, Tabellutseende.Fyllning(tabell, plats.Rad, plats.Kolumn))),
                     new XAttribute(Office + "value-type", "string"));
-                if (första is { } f)
+                if (spann is { } f)
                 {
                     if (f.Kolumner > 1) cell.Add(new XAttribute(Table + "number-columns-spanned", f.Kolumner));
                     if (f.Rader > 1) cell.Add(new XAttribute(Table + "number-rows-spanned", f.Rader));
@@ -901,7 +901,7 @@ public static class OdtFil
                     format = format with { Färg = 0xFF000000 | färgen };
                 // Bakgrundsfärgen läses som överstrykning.
                 if ((string)e.Attribute(Fo + "background-color") is { } bakgrund)
-                    format = format with { Överstrykning = bakgrund.Length == 7 && uint.TryParse(bakgrund[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var markören) ? 0xFF000000 | markören : null };
+                    format = format with { Överstrykning = bakgrund.Length == 7 && uint.TryParse(bakgrund[1..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var bakgrundsfärg) ? 0xFF000000 | bakgrundsfärg : null };
                 // Sizes are read only in points; any other unit leaves the inherited size
                 // unchanged.
                 if ((string)e.Attribute(Fo + "font-size") is { } storlek && storlek.EndsWith("pt")
@@ -998,7 +998,7 @@ public static class OdtFil
                 ? mall == Formatmall.Normal && Stilkedja("paragraph", (string)p.Attribute(Text + "style-name"))
                     .Select(s => (string)s.Element(Style + "paragraph-properties")?.Attribute(Fo + "margin-left"))
                     .FirstOrDefault(v => v != null) is { } avstånd && Punkter(avstånd) is { } pt
-                        ? Math.Clamp((int)Math.Round(pt / 72 * 2.54 / 1.27, MidpointRounding.AwayFromZero), 0, 8)
+                        ? Math.Clamp((int)Math.Round(pt / 72 * 2.54 / 1.27, MidpointRounding.AwayFromZero), 0, Stycke.MaxNivå)
                     : 0
                 : listnivå;
             var stycket = new Stycke
@@ -1229,7 +1229,7 @@ public static class OdtFil
                         // at the new level.
                         foreach (var steg in e.Elements())
                             foreach (var innehållet in steg.Elements())
-                                Block(innehållet, listtyp, Math.Min(nivå + 1, 8));
+                                Block(innehållet, listtyp, Math.Min(nivå + 1, Stycke.MaxNivå));
                         break;
                     }
                 case "table":

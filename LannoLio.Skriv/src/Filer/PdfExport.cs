@@ -46,7 +46,7 @@ public static class PdfExport
         // 72 ≈ 453.5 pt.
         var textbredd = f.Textbredd / 2.54 * 72;
         p.DefaultTextStyle(t => t.FontFamily(Typsnitt).FontSize(11));
-        if (dok.Tema.Sidfärg is { } página) p.PageColor(Hex(página));
+        if (dok.Tema.Sidfärg is { } sidfärg) p.PageColor(Hex(sidfärg));
 
         HoppaFörsta(p.Header()).Height((float)f.Överst, Unit.Centimetre).AlignMiddle()
             .Element(c => Sidtext(c, dok.Sidhuvud, dok.Sidnumrering));
@@ -156,13 +156,13 @@ public static class PdfExport
         var sammaList = i > 0 && s.Lista != Listtyp.Ingen && dok.Stycken[i - 1].Lista == s.Lista;
         var nästaList = s.Lista != Listtyp.Ingen && i + 1 < dok.Stycken.Count
                         && dok.Stycken[i + 1].Lista == s.Lista;
-        // rad and slut mark the first and last paragraph in a cell. The last one gets no bottom
+        // förstICell and slut mark the first and last paragraph in a cell. The last one gets no bottom
         // spacing.
-        var rad = s.Cell != null && (i == 0 || !Cellplats.SammaCell(dok.Stycken[i - 1].Cell, s.Cell));
+        var förstICell = s.Cell != null && (i == 0 || !Cellplats.SammaCell(dok.Stycken[i - 1].Cell, s.Cell));
         var slut = s.Cell != null && (i == dok.Stycken.Count - 1
                    || !Cellplats.SammaCell(dok.Stycken[i + 1].Cell, s.Cell));
         // The left indent is Indrag × 0.75 plus 36 pt per level, or 18 pt per level in a list.
-        var ruta = kolumn.Item().PaddingTop(i == 0 || sammaList || rad || s.Cell != null ? 0 : (float)s.Avstånd.FöreFör(info))
+        var ruta = kolumn.Item().PaddingTop(i == 0 || sammaList || förstICell || s.Cell != null ? 0 : (float)s.Avstånd.FöreFör(info))
             .PaddingBottom(slut ? 0 : nästaList ? 1.5f : (float)s.Avstånd.EfterFör(info))
             .PaddingLeft((float)info.Indrag * 0.75f + (s.Lista == Listtyp.Ingen ? 36 : 18) * s.Nivå);
         // EnsureSpace(60) moves a heading to the next page when less than 60 pt remain.
@@ -242,7 +242,7 @@ public static class PdfExport
                     {
                         span.Underline();
                         // A link gets its fixed colour only when the run has no colour of its own.
-                        if (form.Färg == null) span.FontColor(Hex(0xFF0563C1));
+                        if (form.Färg == null) span.FontColor(Hex(Teckenformat.Länkfärg));
                     }
                     if (form.Storlek is { } st) span.FontSize((float)st);
                     if (form.Färg is { } färg) span.FontColor(Hex(färg));

@@ -157,7 +157,7 @@ public sealed class Redigerare
     public Position Ordsteg(Position p, int riktning)
     {
         var text = Dokument.Stycken[p.Stycke].Text;
-        var orei = p.Index;
+        var index = p.Index;
         // Example with the text "hej du": forwards from 0, the first loop passes "hej" to 3 and
         // the second passes the space to 4. Backwards from 4, the first loop passes the space to 3
         // and the second passes "hej" to 0. Only at a paragraph edge does the step leave the
@@ -165,18 +165,18 @@ public sealed class Redigerare
         if (riktning >= 0)
         {
             // Förbi ordet och mellanrummet, till början av nästa ord.
-            if (orei == text.Length) return Steg(p, 1);
-            while (orei < text.Length && Ordtecken(text[orei])) orei++;
-            while (orei < text.Length && !Ordtecken(text[orei])) orei++;
+            if (index == text.Length) return Steg(p, 1);
+            while (index < text.Length && Ordtecken(text[index])) index++;
+            while (index < text.Length && !Ordtecken(text[index])) index++;
         }
         else
         {
             // Bakåt till början av ordet.
-            if (orei == 0) return Steg(p, -1);
-            while (orei > 0 && !Ordtecken(text[orei - 1])) orei--;
-            while (orei > 0 && Ordtecken(text[orei - 1])) orei--;
+            if (index == 0) return Steg(p, -1);
+            while (index > 0 && !Ordtecken(text[index - 1])) index--;
+            while (index > 0 && Ordtecken(text[index - 1])) index--;
         }
-        return p with { Index = orei };
+        return p with { Index = index };
     }
 
     /// <summary>
@@ -744,8 +744,7 @@ public sealed class Redigerare
             // The id in the character format and the entry in Kommentarer are added in the same
             // gör call, so one undo entry removes both.
             var d = dok.Formatera(från, m, f => f with { Kommentar = id });
-            var slutlig = d with { Kommentarer = d.Kommentarer.Add(kommentar) };
-            return (slutlig, m);
+            return (d with { Kommentarer = d.Kommentarer.Add(kommentar) }, m);
         });
         Ankare = från;
         Ändrad?.Invoke(this, EventArgs.Empty);
@@ -925,7 +924,7 @@ public sealed class Redigerare
     /// <summary>
     /// Levels stay within 0 to 8. Example: level 8 plus 1 stays 8, and level 0 minus 1 stays 0.
     /// </summary>
-    public void ÄndraNivå(int steg) => ÄndraStycken(s => s with { Nivå = Math.Clamp(s.Nivå + steg, 0, 8) });
+    public void ÄndraNivå(int steg) => ÄndraStycken(s => s with { Nivå = Math.Clamp(s.Nivå + steg, 0, Stycke.MaxNivå) });
 
     /// <summary>
     /// Växlar listan: har alla markerade stycken redan den typen tas listan bort, annars sätts typen.

@@ -110,7 +110,7 @@ public sealed record Tabell(ImmutableArray<double> Kolumnbredder)
         if (färger.Count == 0) return färger;
         var urval = ImmutableDictionary.CreateBuilder<(int, int), uint>();
         foreach (KeyValuePair<(int r, int k), uint> e in färger)
-            if (ny(e.Key.r, e.Key.k) is var p && p is (int r, int k)) urval[(r, k)] = e.Value;
+            if (ny(e.Key.r, e.Key.k) is (int r, int k)) urval[(r, k)] = e.Value;
         return urval.ToImmutable();
     }
 

@@ -240,10 +240,10 @@ public sealed record Textdokument(ImmutableList<Stycke> Stycken)
         // the current row for a row above, or the next row for a row below, and the cursor lands
         // in the same column of the new row.
         List<List<Stycke>> nyRad = nät[plats.Rad].Select(c => TomCell(c[0])).ToList();
-        int var = under ? plats.Rad + 1 : plats.Rad;
-        nät.Insert(var, nyRad);
-        Textdokument d = MedNät(start, slut, plats.Tabell.MedNyRad(var), nät);
-        return (d, new Position(d.Cellstycken(start, var, plats.Kolumn).Start, 0));
+        int index = under ? plats.Rad + 1 : plats.Rad;
+        nät.Insert(index, nyRad);
+        Textdokument d = MedNät(start, slut, plats.Tabell.MedNyRad(index), nät);
+        return (d, new Position(d.Cellstycken(start, index, plats.Kolumn).Start, 0));
     }
 
     /// <summary>
@@ -254,17 +254,17 @@ public sealed record Textdokument(ImmutableList<Stycke> Stycken)
         Cellplats? plats = Stycken[p.Stycke].Cell;
         if (plats == null || TabellVid(p.Stycke) is not (int start, int slut)) return (this, p);
         List<List<List<Stycke>>> nät = Nät(start, slut, plats.Tabell.Kolumner);
-        int var = höger ? plats.Kolumn + 1 : plats.Kolumn;
-        foreach (List<List<Stycke>> rad in nät) rad.Insert(var, TomCell(rad[plats.Kolumn][0]));
+        int index = höger ? plats.Kolumn + 1 : plats.Kolumn;
+        foreach (List<List<Stycke>> rad in nät) rad.Insert(index, TomCell(rad[plats.Kolumn][0]));
         List<double> bredder = plats.Tabell.Kolumnbredder.ToList();
         // The current column's width is split evenly with the new one, so the table's total width
         // stays the same. For example, widths [2, 4, 2] with the cursor in column 1 and a column
         // added to the right become [2, 2, 2, 2].
         double halv = bredder[plats.Kolumn] / 2;
         bredder[plats.Kolumn] = halv;
-        bredder.Insert(var, halv);
-        Textdokument d = MedNät(start, slut, plats.Tabell.MedNyKolumn(var).MedBredder(bredder), nät);
-        return (d, new Position(d.Cellstycken(start, plats.Rad, var).Start, 0));
+        bredder.Insert(index, halv);
+        Textdokument d = MedNät(start, slut, plats.Tabell.MedNyKolumn(index).MedBredder(bredder), nät);
+        return (d, new Position(d.Cellstycken(start, plats.Rad, index).Start, 0));
     }
 
     /// <summary>
@@ -380,8 +380,7 @@ public sealed record Textdokument(ImmutableList<Stycke> Stycken)
         {
             return (this, new Position(stycke, 0));
         }
-        (Textdokument utan, Position p) = ÄndraTabell(start, x => x with { Summarad = false }).TaBortRad(new Position(slut, 0));
-        return (utan, p);
+        return ÄndraTabell(start, x => x with { Summarad = false }).TaBortRad(new Position(slut, 0));
     }
 
     /// <summary>
@@ -942,10 +941,10 @@ public sealed record Textdokument(ImmutableList<Stycke> Stycken)
         if (nya.Count == 0) return (this, p);
         // Pasting inside a cell gives every pasted paragraph the cursor's cell. The text joins
         // that cell, and copied tables become plain text in it, so tables are never nested.
-        if (Stycken[p.Stycke].Cell is Cellplats kolumn)
+        if (Stycken[p.Stycke].Cell is Cellplats cell)
         {
             List<Stycke> bundet = [];
-            bundet.AddRange(nya.Select(s => s with { Cell = kolumn }));
+            bundet.AddRange(nya.Select(s => s with { Cell = cell }));
             nya = [.. bundet];
         }
         else if (nya.Any(s => s.Cell != null))

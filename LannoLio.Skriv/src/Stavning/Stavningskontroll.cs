@@ -188,9 +188,9 @@ public sealed class Stavningskontroll
                 // Ord med siffror godkänns — bara formen "1990-talet" kontrolleras.
                 if (ord.IndexOfAny("0123456789") >= 0)
                 {
-                    var snedstreck = ord.IndexOf('-');
-                    if (snedstreck <= 0 || ord[..snedstreck].IndexOfAnyExcept("0123456789") >= 0
-                        || ord[(snedstreck + 1)..].IndexOfAny("0123456789") >= 0)
+                    var bindestreck = ord.IndexOf('-');
+                    if (bindestreck <= 0 || ord[..bindestreck].IndexOfAnyExcept("0123456789") >= 0
+                        || ord[(bindestreck + 1)..].IndexOfAny("0123456789") >= 0)
                         continue;
                 }
                 // Förkortningar helt i versaler, som "EU" eller "PM", granskas inte.

@@ -83,7 +83,7 @@ internal sealed class Länkdialog : Window
 
         // The DockPanel lets the remove button dock to the left, while the OK and Cancel buttons
         // fill the rest and align right.
-        var ta = new DockPanel { Margin = new Avalonia.Thickness(0, 12, 0, 0) };
+        var knapprad = new DockPanel { Margin = new Avalonia.Thickness(0, 12, 0, 0) };
         if (adress != null)
         {
             var ta_bort = new Button { Content = "Ta bort länken" };
@@ -91,9 +91,9 @@ internal sealed class Länkdialog : Window
             // user has typed in either box.
             ta_bort.Click += (_, _) => { Resultat = (text, null); Close(); };
             DockPanel.SetDock(ta_bort, Dock.Left);
-            ta.Children.Add(ta_bort);
+            knapprad.Children.Add(ta_bort);
         }
-        ta.Children.Add(knappar);
+        knapprad.Children.Add(knappar);
 
         var hjälp = new TextBlock
         {
@@ -115,7 +115,7 @@ internal sealed class Länkdialog : Window
                 Etikett("Adress"),
                 adressruta,
                 hjälp,
-                ta,
+                knapprad,
             },
         };
         // An editable, empty display text gets the first focus. Otherwise the address box does,

@@ -419,7 +419,7 @@ public sealed class Sidlayout
         {
             // Each level past the first adds 18 pt, so level 3 adds 48 pixels.
             indrag += (s.Innehåll.Nivå - 1) * 18 * PunktTillBildpunkt;
-            etiketthöger = Nivåindrag;
+            etiketthöger = Sidnummerplats;
         }
 
         bool tomt = s.Längd == 0;
@@ -603,7 +603,7 @@ public sealed class Sidlayout
         }
 
         // Länkar utan egen färg ritas blå; text med kommentar får en ljusgul bakgrund.
-        var förgrund = new SolidColorBrush(Color.FromUInt32(f.Färg ?? (f.Länk is not null ? 0xFF0563C1 : info.Färg)), 1);
+        var förgrund = new SolidColorBrush(Color.FromUInt32(f.Färg ?? (f.Länk is not null ? Teckenformat.Länkfärg : info.Färg)), 1);
         // An explicit highlight colour takes precedence over the comment background.
         SolidColorBrush? bakgrund = f.Överstrykning is { } öfärg ? new SolidColorBrush(Color.FromUInt32(öfärg), 1)
             : f.Kommentar is not null ? new SolidColorBrush(Color.FromUInt32(0xFFFFF1B8), 1) : null;
@@ -645,18 +645,18 @@ public sealed class Sidlayout
     {
         // A page with no lines gives the document's start if it is a valid page, otherwise its
         // end.
-        var banak = Rader.Where(r => r.Sida == sida).ToList();
-        if (banak.Count == 0) return sida < AntalSidor ? Dokument.Början : Dokument.Slutet;
+        var påSidan = Rader.Where(r => r.Sida == sida).ToList();
+        if (påSidan.Count == 0) return sida < AntalSidor ? Dokument.Början : Dokument.Slutet;
 
         // Lines whose horizontal band contains x are preferred, so a click in a table column picks
         // that column's lines.
-        var pa = banak.Where(r => p.X >= r.Vänster && p.X < r.Höger).ToList();
-        if (pa.Count > 0) banak = pa;
+        var iBandet = påSidan.Where(r => p.X >= r.Vänster && p.X < r.Höger).ToList();
+        if (iBandet.Count > 0) påSidan = iBandet;
 
         // Distance is 0 inside a line, the gap to its top above it, and the gap to its bottom plus
         // 0.001 below it; at y 102, between a line ending at 100 and one starting at 104, that
         // gives 2.001 against 2, so the lower line wins.
-        Radplats rad = banak.MinBy(r => p.Y < r.Y ? r.Y - p.Y : p.Y >= r.Y + r.Höjd ? p.Y - (r.Y + r.Höjd) + 0.001 : 0)!;
+        Radplats rad = påSidan.MinBy(r => p.Y < r.Y ? r.Y - p.Y : p.Y >= r.Y + r.Höjd ? p.Y - (r.Y + r.Höjd) + 0.001 : 0)!;
         return PositionPåRad(rad, p.X);
     }
 
@@ -779,8 +779,8 @@ public sealed class Sidlayout
         if (kvar.Count == 0) return riktning > 0 ? Dokument.Slutet : Dokument.Början;
 
         // Rader vars bredd omfattar x föredras, så att markören stannar i samma tabellkolumn.
-        var båge = kvar.Where(r => x >= r.Vänster && x < r.Höger).ToList();
-        if (båge.Count > 0) kvar = båge;
+        var iBandet = kvar.Where(r => x >= r.Vänster && x < r.Höger).ToList();
+        if (iBandet.Count > 0) kvar = iBandet;
 
         // The nearest line in reading order: the smallest page and y going down, the largest going
         // up.

@@ -70,10 +70,10 @@ internal sealed class Sidnummerdialog : Window
         var avbryt = new Button { Content = "Avbryt", MinWidth = 90, IsCancel = true, HorizontalContentAlignment = HorizontalAlignment.Center };
         avbryt.Click += (_, _) => Close();
 
-        var del2 = new DockPanel { Margin = new(0, 12, 0, 0) };
+        var knapprad = new DockPanel { Margin = new(0, 12, 0, 0) };
         DockPanel.SetDock(ta_bort, Dock.Left);
-        del2.Children.Add(ta_bort);
-        del2.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { ok, avbryt } });
+        knapprad.Children.Add(ta_bort);
+        knapprad.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { ok, avbryt } });
 
         var stack = new StackPanel { Margin = new(24, 20), Spacing = 6 };
         stack.Children.Add(new TextBlock { Text = "Sidnummer", FontSize = 17, FontWeight = FontWeight.SemiBold });
@@ -86,7 +86,7 @@ internal sealed class Sidnummerdialog : Window
         stack.Children.Add(dölj);
         stack.Children.Add(räknaInte);
         stack.Children.Add(anmärkning);
-        stack.Children.Add(del2);
+        stack.Children.Add(knapprad);
         Content = stack;
     }
 

@@ -28,5 +28,5 @@ internal sealed class Styckeegenskaper : TextParagraphProperties
     public override TextWrapping TextWrapping => _radbrytning;
     public override double Indent => _indrag;
     public override double LetterSpacing => _teckenavstånd;
-    public override double DefaultIncrementalTab => 47.24409448818898;
+    public override double DefaultIncrementalTab => Sidlayout.Tabbsteg;
 }

@@ -74,8 +74,7 @@ internal static class Tabellmeny
         // Leaving the grid clears all highlights and restores the heading through the zero case in
         // Markera.
         rutnät.PointerExited += (_, _) => läge.Markera(0, 0);
-        StackPanel helhet = new() { Children = { text, rutnät } };
-        return helhet;
+        return new StackPanel { Children = { text, rutnät } };
     }
 
     /// <summary>Tabellens kommandon för cellen där markören står</summary>
@@ -154,8 +153,7 @@ internal static class Tabellmeny
             poster.Add(stilmeny);
             poster.Add(färgmeny);
         }
-        ContextMenu meny = new() { ItemsSource = poster };
-        return meny;
+        return new ContextMenu { ItemsSource = poster };
     }
 
     /// <summary>En kontextmenypost — snabbtangenten visas av menyn ur InputGesture</summary>
