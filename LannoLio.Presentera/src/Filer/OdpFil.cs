@@ -794,9 +794,7 @@ public static class OdpFil
 
             // The anchor is searched in the graphic style, then the presentation style, then the
             // caller's default: "top" for frames and "middle" for shapes.
-            string förankring = (grafikstil != null ? Egenskap("graphic", grafikstil, "graphic-properties", Draw + "textarea-vertical-align") : null)
-                ?? Egenskap("presentation", presstil, "graphic-properties", Draw + "textarea-vertical-align")
-                ?? Egenskap("graphic", null, "graphic-properties", Draw + "textarea-vertical-align")
+            string förankring = PEgenskap(null, null, grafikstil, presstil, "graphic-properties", Draw + "textarea-vertical-align")
                 ?? standardFörankring;
             // Any anchor other than middle or bottom becomes "topp". The box is added only when
             // Filhjälp.Textruta returns a JsonObject.
